@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace Cinder
+{
+    public enum BodyZone
+    {
+        Head,
+        Neck,
+        Trunk,
+        Tail
+    }
+}

@@ -1,0 +1,12 @@
+namespace Cinder
+{
+    /// <summary>
+    /// Kinds of material that can be gathered.
+    /// </summary>
+    public enum GatheredMaterial
+    {
+        Crystal,
+        Felt,
+        Brine
+    }
+}
