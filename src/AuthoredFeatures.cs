@@ -5,7 +5,7 @@ namespace Cinder
     // Places LevelOverlay features as their gameplay equivalents:
     //   EmberBulb → Flora.SpawnAuthoredEmberBulbs.
     //   Ruin      → saved prefab + BasaltCollision on every child mesh.
-    //   Boulder   → saved prefab.
+    //   Mural     → saved prefab.
     //   SteamVent → SteamVent.Spawn.
     public static class AuthoredFeatures
     {
@@ -26,7 +26,7 @@ namespace Cinder
                 switch (f.kind)
                 {
                     case LevelOverlay.Kind.Ruin:
-                    case LevelOverlay.Kind.Boulder:
+                    case LevelOverlay.Kind.Mural:
                         if (f.prefab == null) { Debug.LogWarning($"[AuthoredFeatures] {f.kind} at {f.xz} has no prefab"); break; }
                         var go = Object.Instantiate(f.prefab, root);
                         // Height comes from the ash surface at the feature's XZ, so the prefab's
@@ -34,7 +34,7 @@ namespace Cinder
                         go.transform.position = new Vector3(f.xz.x, terrain.SampleAshSurface(f.xz.x, f.xz.y), f.xz.y);
                         // Yaw only.
                         go.transform.rotation = Quaternion.Euler(0f, f.yaw, 0f);
-                        // Only ruins get collision, one per child mesh; boulders keep whatever
+                        // Only ruins get collision, one per child mesh; murals keep whatever
                         // colliders their prefab carries.
                         if (f.kind == LevelOverlay.Kind.Ruin)
                             foreach (var mf in go.GetComponentsInChildren<MeshFilter>())
@@ -43,7 +43,7 @@ namespace Cinder
                     case LevelOverlay.Kind.SteamVent:
                         // Y is passed as 0; SteamVent.Spawn receives the terrain and the XZ, so
                         // the authored height is not used.
-                        SteamVent.Spawn(root, terrain, new Vector3(f.xz.x, 0f, f.xz.y), fissureStyle: false);
+                        SteamVent.Spawn(root, terrain, new Vector3(f.xz.x, 0f, f.xz.y), ember: false);
                         break;
                 }
             }

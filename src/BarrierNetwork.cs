@@ -181,7 +181,7 @@ namespace Cinder
                 tipRenderer.receiveShadows = false;
                 if (_tipActiveMat != null) tipRenderer.sharedMaterial = _tipActiveMat;
                 _pylonTipRenderers[i] = tipRenderer;
-                if (terrain != null) SurfaceAdhesion.Settle(pylonGo.transform, terrain, PylonWidth, PylonSinkMargin, rollOnSlopes: false);
+                if (terrain != null) SurfaceAdhesion.Settle(pylonGo.transform, terrain, PylonWidth, PylonSinkMargin, alignToSlope: false);
             }
         }
 
@@ -268,7 +268,7 @@ namespace Cinder
             collider.size = new Vector3(GeneratorBaseSize.x, GeneratorTowerHeight, GeneratorBaseSize.z);
             // Unlike the pylon path this is not guarded by a terrain null check, so terrain is
             // passed through even when null.
-            SurfaceAdhesion.Settle(genGo.transform, terrain, GeneratorBaseSize.x * 0.5f, GeneratorSinkMargin, rollOnSlopes: false);
+            SurfaceAdhesion.Settle(genGo.transform, terrain, GeneratorBaseSize.x * 0.5f, GeneratorSinkMargin, alignToSlope: false);
             // The Edible is added after settling, so the generator is placed on the terrain before
             // it can be eaten.
             _generatorEdible = genGo.AddComponent<Edible>();

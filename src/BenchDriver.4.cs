@@ -326,7 +326,7 @@ namespace Cinder
                 controls = distance <= 22f
                     ? MissionApproach(target, gather.Returning ? AudioDuckAttackWindow : 0.7f)
                     : CampaignRouteControls(target);
-                if (!gather.Returning && gather.CarryKind == GatheredMaterial.Ash && distance < 22f)
+                if (!gather.Returning && gather.CarryKind == GatheredMaterial.Crystal && distance < 22f)
                 {
                     Vector3 toSource = target - _wyrm.HeadPosition;
                     toSource.y = 0f;

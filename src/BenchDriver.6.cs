@@ -114,7 +114,7 @@ namespace Cinder
             // A support failure while still at the worksite after 20 s fails at once, before a
             // stride is waited for.
             if (_benchTimer > 20f &&
-                _transitDrive.CurrentPhase == MantlePhase.Worksite &&
+                _transitDrive.CurrentPhase == MantleDrive.Phase.Work &&
                 _transitDrive.LastSupportFailure != null)
                 Finish(false, "initial path rejected: " +
                     _transitDrive.LastSupportFailure);
@@ -656,7 +656,7 @@ namespace Cinder
                     WyrmController.Scripted = new WyrmController.ScriptedControls { Rise = true, Throttle = true };
                     // Only the finishing step passes the whole audio bench. Every summary built up
                     // along the way is reported here.
-                    if (mixer.LowPassCutoff > AudioOpenCutoffMin && _wyrm.Depth != DepthState.Submerged)
+                    if (mixer.LowPassCutoff > AudioOpenCutoffMin && _wyrm.Depth != DepthState.Deep)
                         Finish(true, $"{_audioBreathSummary}; {_audioLandmarkSummary}; {_audioBedSummary}; " +
                             $"{_audioBudgetSummary}; deep bed and the underground low-pass tracked the wyrm " +
                             $"(cutoff back to {mixer.LowPassCutoff:0} Hz)");

@@ -413,11 +413,11 @@ namespace Cinder
                     ProbeSummaryDismissal();
                     // While the game is paused, and on the resume frame, dismissing the summary
                     // must neither set a reload target nor replace the world object.
-                    if (GameFlow.ReloadTarget != GameFlow.State.Hidden || FindAnyObjectByType<CinderGame>() != _flowPreviousWorld)
+                    if (GameFlow.ReloadTarget != GameFlow.State.Boot || FindAnyObjectByType<CinderGame>() != _flowPreviousWorld)
                     { Finish(false, "paused summary initiated reload"); break; }
                     flow.TogglePause();
                     ProbeSummaryDismissal();
-                    if (GameFlow.ReloadTarget != GameFlow.State.Hidden || FindAnyObjectByType<CinderGame>() != _flowPreviousWorld)
+                    if (GameFlow.ReloadTarget != GameFlow.State.Boot || FindAnyObjectByType<CinderGame>() != _flowPreviousWorld)
                     { Finish(false, "resume-frame summary initiated reload"); break; }
                     Advance();
                     break;

@@ -164,6 +164,72 @@ namespace Cinder
             }
 
             private readonly Dictionary<Vector2, Vector2> samples = new Dictionary<Vector2, Vector2>();
+            // Rock height under the vertices, measured off the resting plane through the origin.
+            private float reliefLow = float.PositiveInfinity, reliefHigh = float.NegativeInfinity;
+
+            /// <summary>
+            /// Works through at most maxVertices vertices and returns true once the job is done,
+            /// with Result set, or null on failure. The first pass measures every vertex's height
+            /// above rock in the tilted pose; the second lowers each resting group until its lowest
+            /// vertex is burial metres into rock. The job fails when the rock relief across the
+            /// resting slope exceeds maximumRelief, a sample is off the terrain or not finite, or a
+            /// vertex ends up under less than cover ash.
+            /// </summary>
+            public bool Advance(int maxVertices)
+            {
+                var count = vertices.Length;
+                for (var step = 0; step < maxVertices && !failed && cursor < 2 * count; step++, cursor++)
+                {
+                    var i = cursor % count;
+                    var point = toWorld.MultiplyPoint3x4(vertices[i]);
+                    if (cursor < count)
+                    {
+                        var gap = point.y - Sample(point).x;
+                        groups[i].MinGap = Mathf.Min(groups[i].MinGap, gap);
+                        groups[i].MaxGap = Mathf.Max(groups[i].MaxGap, gap);
+                        continue;
+                    }
+                    // Relief is judged once, when every vertex has been sampled.
+                    if (cursor == count && reliefHigh - reliefLow > maximumRelief) { failed = true; break; }
+                    point.y -= groups[i].MinGap + burial;
+                    if (Sample(point).y - point.y < cover) failed = true;
+                    else vertices[i] = toLocal.MultiplyPoint3x4(point);
+                }
+                if (!complete && (failed || cursor >= 2 * count))
+                {
+                    complete = true;
+                    if (!failed)
+                    {
+                        // A copy, so the shared source mesh is left unchanged.
+                        Result = Object.Instantiate(source);
+                        Result.name = source.name;
+                        Result.vertices = vertices;
+                        Result.RecalculateNormals();
+                        Result.RecalculateBounds();
+                    }
+                }
+                return complete;
+            }
+
+            /// <summary>Rock height and ash surface at the point's XZ, sampled once per position.</summary>
+            private Vector2 Sample(Vector3 p)
+            {
+                if (p.x < bounds.min.x || p.x > bounds.max.x || p.z < bounds.min.z || p.z > bounds.max.z)
+                    failed = true;
+                var xz = new Vector2(p.x, p.z);
+                if (!samples.TryGetValue(xz, out var sample))
+                {
+                    sample = new Vector2(terrain.SampleRockHeight(p.x, p.z), terrain.SampleAshSurface(p.x, p.z));
+                    samples.Add(xz, sample);
+                    if (!float.IsFinite(sample.x) || !float.IsFinite(sample.y)) failed = true;
+                    // Height off the plane through the origin with the resting normal; only the
+                    // spread between the lowest and highest counts, so the plane's own height drops out.
+                    var offPlane = sample.x + (normal.x * (p.x - origin.x) + normal.z * (p.z - origin.z)) / normal.y;
+                    reliefLow = Mathf.Min(reliefLow, offPlane);
+                    reliefHigh = Mathf.Max(reliefHigh, offPlane);
+                }
+                return sample;
+            }
         }
     }
 }

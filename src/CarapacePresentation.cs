@@ -28,8 +28,9 @@ namespace Cinder
         public static bool TryCreate(MachineType type, Transform parent, float targetHeight, out CarapacePresentation presentation)
         {
             presentation = null;
-            // Only tool machines get a presentation; a null type returns false.
-            if (type == null || type.Kind != MachineKind.Tool) return false;
+            // Only tool machines (the crawler body: crawler, cutter, hauler, survey) get a
+            // presentation; a null type returns false.
+            if (type == null || type.Kind != MachineType.Body.Crawler) return false;
             var key = type.ModelKey;
             if (!ModelLibrary.TryInstantiateAuthored(key, parent, targetHeight, SourceHeight, out var host))
                 return false;

@@ -17,7 +17,7 @@ private const float SampleSpacing = 0.5f;
        if(terrain==null||!Finite(scale)||scale<=0f||!Finite(point.x)||!Finite(point.z)) return false;
        // Only the heading's yaw is kept; any pitch or roll in it is discarded.
        var yaw=Quaternion.Euler(0f,heading.eulerAngles.y,0f);
-       System.Func<float,float,float> h=(x,z)=>terrain.SampleAshSurface(point.x+yaw*new Vector3(x*scale,0f,z*scale).x,point.z+yaw*new Vector3(x*scale,0f,z*scale).z);
+       System.Func<float,float,float> h=(x,z)=>terrain.SampleAshSurface(point.x+(yaw*new Vector3(x*scale,0f,z*scale)).x,point.z+(yaw*new Vector3(x*scale,0f,z*scale)).z);
        // Heights are sampled at the four support corners, rotated by yaw only so that pitch and
        // roll in the heading have no effect.
        float Hl=h(-SupportX,SupportFront),Hr=h(SupportX,SupportFront),Tl=h(-SupportX,SupportRear),Tr=h(SupportX,SupportRear);

@@ -115,8 +115,9 @@ namespace Cinder
 
         static readonly List<CompanyRig> _live = new List<CompanyRig>(32);
 
-        /// <summary>Spawn a company machine at <paramref name="xz"/> (snapped to ash surface).</summary>
-        public static CompanyRig Spawn(Transform parent, ITerrain terrain, Vector3 xz, MachineType type, float headingDegrees = 0f)
+        /// <summary>Spawn a company machine at <paramref name="xz"/> (snapped to ash surface). The site
+        /// search keeps <paramref name="spacing"/> metres of extra ground between it and any other machine.</summary>
+        public static CompanyRig Spawn(Transform parent, ITerrain terrain, Vector3 xz, MachineType type, float headingDegrees = 0f, float spacing = 0f)
         {
             if (type == null) throw new ArgumentNullException(nameof(type));
             float sourceScale = type.Size;
@@ -148,9 +149,9 @@ namespace Cinder
                     // area. At n=32 of 128 the radius is 36*0.5 = 18.
                     float radius = 36f * Mathf.Sqrt(n / 128f), angle = n * 2.39996323f;
                     Vector3 candidate = origin + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius;
-                    if (CrawlerSiteOccupied(candidate, scale, footprintScale)) continue;
+                    if (CrawlerSiteOccupied(candidate, scale, footprintScale, spacing)) continue;
                     if (!footprint.TryPose(terrain, candidate, heading, scale, out Vector3 adjusted,
-                                           out Quaternion adjustedRotation, requireClear: false))
+                                           out Quaternion adjustedRotation, lattice: false))
                         continue;
                     xz = adjusted;
                     heading = adjustedRotation;
@@ -169,7 +170,7 @@ namespace Cinder
                     {
                         float radius = 36f * Mathf.Sqrt(n / 32f), angle = n * 2.39996323f;
                         Vector3 candidate = origin + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius;
-                        if (CrawlerSiteOccupied(candidate, scale, footprintScale)) continue;
+                        if (CrawlerSiteOccupied(candidate, scale, footprintScale, spacing)) continue;
                         // Half the footprint's front-to-rear length. The reservation centre moves
                         // forward by the midpoint of Front and Rear, so a footprint that is not
                         // centred on the pivot is still covered.
@@ -190,7 +191,7 @@ namespace Cinder
                             : clearingGround.TryPrepareWorkSite(reservationCenter, reservationRadius);
                         if (!cleared || !footprint.TryPose(terrain, candidate, heading, scale,
                                                            out Vector3 adjusted, out Quaternion adjustedRotation,
-                                                           requireClear: false))
+                                                           lattice: false))
                             continue;
                         xz = adjusted;
                         heading = adjustedRotation;
@@ -223,7 +224,7 @@ namespace Cinder
             float tireRadius = (small ? SmallSinkMargin : RigSinkMargin) * rig._machineScale;
             if (rig._carapace != null
                 && rig._carapace.TryPose(terrain, xz, heading, out Vector3 settledPosition, out Quaternion settledRotation,
-                                         requireClear: false))
+                                         lattice: false))
                 go.transform.SetPositionAndRotation(settledPosition, settledRotation);
             else if (rig._mantle != null)
             {
@@ -232,7 +233,7 @@ namespace Cinder
                 // yet.
                 if (!ClearedMachineFootprint.Mantle.TryPose(terrain, xz, heading, rig._mantle.WorldScale,
                                                             out Vector3 mantleSeat, out Quaternion mantleTilt,
-                                                            requireClear: false))
+                                                            lattice: false))
                 {
                     Destroy(go);
                     return null;
@@ -280,7 +281,7 @@ namespace Cinder
         /// machine's radius is taken from whichever body it built. Consumed machines free their
         /// ground.
         /// </summary>
-        static bool CrawlerSiteOccupied(Vector3 point, float sourceScale, float footprintRadius = 4f)
+        static bool CrawlerSiteOccupied(Vector3 point, float sourceScale, float footprintRadius = 4f, float spacing = 0f)
         {
             foreach (var rig in _live)
             {
@@ -290,7 +291,7 @@ namespace Cinder
                     : rig._mantle != null ? 5.2f * rig._mantle.WorldScale : 7f * rig._machineScale;
                 Vector3 offset = rig.transform.position - point;
                 offset.y = 0f;
-                if (offset.magnitude < footprintRadius * sourceScale + otherRadius) return true;
+                if (offset.magnitude < footprintRadius * sourceScale + otherRadius + spacing) return true;
             }
             return false;
         }
@@ -784,9 +785,9 @@ namespace Cinder
                             if (!(MacPerformanceCapture.LegacyRouteProbes
                                 ? _carapace.TrySweep(_terrain, pos, candidate, transform.rotation,
                                                       candidateOrientation, out Vector3 _, out Quaternion _,
-                                                      requireClear: false, requireFootprintClear: false)
+                                                      startValidated: false, lattice: false)
                                 : _carapace.TryPose(_terrain, candidate, candidateOrientation,
-                                                     out Vector3 _, out Quaternion _, requireClear: true)))
+                                                     out Vector3 _, out Quaternion _, lattice: true)))
                                 continue;
                         }
                         _waypoint = candidate;
@@ -868,10 +869,10 @@ namespace Cinder
                     ? _carapace.TrySweep(_terrain, _checkpointPosition, newPos,
                                          Quaternion.Euler(0f, _checkpointYaw, 0f), newRot,
                                          out seatedPosition, out seatedRotation,
-                                         requireClear: true, requireFootprintClear: true)
+                                         startValidated: true, lattice: true)
                     : _carapace.TrySweep(_terrain, pos, newPos, transform.rotation, newRot,
                                          out seatedPosition, out seatedRotation,
-                                         requireClear: false, requireFootprintClear: false)))
+                                         startValidated: false, lattice: false)))
                 {
                     // On a blocked step, drop the waypoint and checkpoint, then rest 0.75 to 1.5 s
                     // before choosing again.
@@ -897,7 +898,7 @@ namespace Cinder
             transform.SetPositionAndRotation(newPos, newRot);
             // Machines with no carapace move freely and are then pressed onto the surface. The
             // fixed 3.5 and 0.3 values are the small-machine half-length and sink margin.
-            SurfaceAdhesion.Settle(transform, _terrain, 3.5f * _machineScale, 0.3f * _machineScale, small: true);
+            SurfaceAdhesion.Settle(transform, _terrain, 3.5f * _machineScale, 0.3f * _machineScale, alignToSlope: true);
         }
         /// <summary>Work the glass bed nearest the crawler while it is out of the Wyrm's flee range.
         /// GlassBed handles the empty cases internally.

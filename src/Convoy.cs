@@ -162,7 +162,7 @@ namespace Cinder
             GameObject bundled;
             // The library model replaces only the visuals; the box colliders below are added in
             // both branches and keep the fallback box dimensions.
-            if (!ModelLibrary.TryInstantiate("convoy_truck", body.transform, VehicleHeight, out bundled, normalizeSize: true))
+            if (!ModelLibrary.TryInstantiate("convoy_truck", body.transform, VehicleHeight, out bundled))
             {
                 CombineInstance[] parts = new CombineInstance[3];
 

@@ -147,7 +147,7 @@ namespace Cinder
 
             // Per-figure Edible FIRST so its Awake() registers & sizes the collider.
             var selfEdible = go.AddComponent<Edible>();
-            selfEdible.Init(CrewMassYield, CrewWaterYield, CrewRadius, craterImmune: false, spawnMine: false);
+            selfEdible.Init(CrewMassYield, CrewWaterYield, CrewRadius, requiresAirborne: false, plantFood: false);
             selfEdible.VictoryPrey = false;
 
             // CrewFigure.Init reads the Edible's VictoryPrey when registering the sense contact,

@@ -182,7 +182,7 @@ namespace Cinder
             DepthState depth = w.Depth;
             if (depth != lastDepth)
             {
-                if (depth == DepthState.Dived)
+                if (depth == DepthState.Deep)
                     Cue("dived", Witness(sites, SeeRange), 2, StateLife);
                 // Landing back on the surface from the air, after a breach, does not start the
                 // surfaced timer. Any other change of depth cancels a pending one.
@@ -208,7 +208,7 @@ namespace Cinder
             turnSweep = turnSweep * Mathf.Exp(-dt / StateLife)
                       + Mathf.DeltaAngle(lastYaw, yaw);
             lastYaw = yaw;
-            if (Mathf.Abs(turnSweep) > CircleTurn && depth != DepthState.Dived)
+            if (Mathf.Abs(turnSweep) > CircleTurn && depth != DepthState.Deep)
             {
                 turnSweep = 0f;
                 Cue("circling", Witness(sites, CircleRange), 1, StateLife);
@@ -302,7 +302,7 @@ namespace Cinder
                 // is queued for a call that was never made.
                 if (cue != null)
                     CommsDirector.Request(best, "ack", 1, LurkSpeed01, false,
-                                          null, 6f, pendingWith: cue);
+                                          null, 6f, follows: cue);
             }
             else
                 Cue("incoming", best, 2, StateLife, subject: best);
@@ -317,7 +317,7 @@ namespace Cinder
                 if (s == null) continue;
                 float r = Range(s);
 
-                if (s.CanCall && s.Current >= EngagementState.Fighting)
+                if (s.CanCall && s.Current >= CrewSiteVoice.State.Alarm)
                 {
                     if (r < TargetLost)
                     {
@@ -345,7 +345,7 @@ namespace Cinder
                 if (s.WasStruck && !s.aftermathSaid && s.Speaker != null)
                 {
                     // wyrm is never null here, because Tick sets it before calling this watcher.
-                    bool away = wyrm.Depth == DepthState.Dived ||
+                    bool away = wyrm.Depth == DepthState.Deep ||
                                 (r > AftermathRange && Closing(s.Position) < 0f);
                     // The wyrm must stay away for AftermathHold seconds without a break. Any
                     // moment it is not away resets the timer.
@@ -488,7 +488,7 @@ namespace Cinder
                 int n = 0;
                 foreach (CrewSiteVoice s in g)
                 {
-                    if (s.Current != EngagementState.Calm) idle = false;
+                    if (s.Current != CrewSiteVoice.State.Working) idle = false;
                     if (s.Speaker == null) continue;
                     n++;
                     nearest = Mathf.Min(nearest, Range(s));
@@ -562,7 +562,7 @@ namespace Cinder
             }
             if (other != null)
                 CommsDirector.Request(other, "ack", 1, LurkSpeed01, false, null, 6f,
-                                      pendingWith: cue);
+                                      follows: cue);
         }
 
         static CommsDirector.Pending Cue(string cue, CrewSiteVoice site,
@@ -600,12 +600,12 @@ namespace Cinder
             if (wyrm == null) return true;
             switch (cue)
             {
-                // The line still holds while the wyrm is diving or has dived. Surfaced likewise
-                // accepts surfacing.
-                case "dived": return wyrm.Depth == DepthState.Dived ||
-                                     wyrm.Depth == DepthState.Diving;
+                // The line still holds while the wyrm is diving (shallow) or has dived (deep).
+                // Surfaced likewise holds while it is up in the air above the surface.
+                case "dived": return wyrm.Depth == DepthState.Deep ||
+                                     wyrm.Depth == DepthState.Shallow;
                 case "surfaced": return wyrm.Depth == DepthState.Surface ||
-                                        wyrm.Depth == DepthState.Surfacing;
+                                        wyrm.Depth == DepthState.Airborne;
                 case "lurking": return wyrm.Speed01 < .25f;
                 case "receding": return subject == null || Closing(subject.Position) < 1f;
             }

@@ -131,6 +131,13 @@ public sealed class Edible : MonoBehaviour, IWyrmContactReceiver {
 		_colliders = GetComponentsInChildren<Collider>();
 	}
 
+	/// <summary>What a salvaged kit part holds: a Water part yields its amount as water, the
+	/// others (charge, bore, bore chip) yield it as mass.</summary>
+	public enum Kind { Water, Charge, Bore, BoreChip }
+
+	public void Init(Kind kind, float amount, float radius) =>
+		Init(kind == Kind.Water ? 0f : amount, kind == Kind.Water ? amount : 0f, radius);
+
 	private Collider[] _colliders;
 	private Vector3 _swallowStartPos;
 	private Vector3 _swallowStartScale;

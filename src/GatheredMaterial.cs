@@ -7,6 +7,9 @@ namespace Cinder
     {
         Crystal,
         Felt,
-        Brine
+        Brine,
+        /// <summary>No material: a slot with no gathering site behind it. Last, so the three kinds
+        /// keep their values.</summary>
+        None
     }
 }

@@ -73,7 +73,7 @@ namespace Cinder
             BuildThrusters();
             WorldRegistry.Register(transform, RegisterPeriod, RegisterJitter, RegisterLoudness, RegisterTint);
             _edible = gameObject.AddComponent<Edible>();
-            _edible.Init(MassYield, WaterYield, Radius, pulls: true, itemize: false);
+            _edible.Init(MassYield, WaterYield, Radius, requiresAirborne: true, plantFood: false);
         }
 
         public void UnregisterSenseContact()

@@ -58,7 +58,7 @@ namespace Cinder
 
         public static bool TryInstantiate(string key, Transform parent,
                                           float targetHeight, out GameObject instance,
-                                          bool applyFleetWeather = true)
+                                          bool applyFleetWeather = true, bool onlyRenderer = false)
         {
             instance = null;
             var prefab = ResolvePrefab(key);
@@ -67,6 +67,11 @@ namespace Cinder
 
             instance = UnityEngine.Object.Instantiate(prefab, parent, false);
             instance.name = key;
+            // onlyRenderer: the caller brings its own collision, so the model's colliders go at
+            // once, before anything (an Edible's collider snapshot, a physics query) can see them.
+            if (onlyRenderer)
+                foreach (var collider in instance.GetComponentsInChildren<Collider>(true))
+                    UnityEngine.Object.DestroyImmediate(collider);
             RepairBrokenMaterials(instance);
 
             var raw = CombinedRendererBounds(instance);

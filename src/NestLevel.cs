@@ -183,7 +183,7 @@ namespace Cinder {
    for (int i = 0; i < 3; i++) {
     // Bed i is named after GatheredMaterial value i, so the order of Returns follows that enum's
     // order.
-    var bed = GlassBed.Spawn(root.transform, terrain, Returns[i]); bed.name = $"Nest receiver — {(GatheredMaterial)i}";
+    var bed = GlassBed.Spawn(root.transform, terrain, Returns[i], 0f); bed.name = $"Nest receiver — {(GatheredMaterial)i}";
     bed.enabled = false;
    }
    if (NestSurveyCave.Enabled)
@@ -249,7 +249,7 @@ namespace Cinder {
     if (_pressureTime >= incursionDelay &&
      NestSurvey.Unobserved(NestSurvey.SiteXZ, _wyrm, Camera.main)) {
      _warningTime = 10f;
-     _survey = NestSurvey.Build(transform, _terrain);
+     _survey = NestSurvey.Build(transform, _terrain, false, 0);
      RunPersistence.Data.nestSurveyArrived = true; RunPersistence.Save();
      Debug.Log("[Nest] Watershed survey arrived on the brine channel");
     }

@@ -143,7 +143,7 @@ namespace Cinder
             float d = Vector2.Distance(new Vector2(head.x, head.z), SiteXZ);
             if (d < PassageRadius)
             {
-                bool beneath = wyrm.Depth == DepthState.Diving;
+                bool beneath = wyrm.Depth == DepthState.Deep || wyrm.Depth == DepthState.Shallow;
                 // Each passage flag is written once per save, so the note and log appear only the
                 // first time.
                 if (beneath && !data.nestSurveyBeneath)

@@ -35,6 +35,48 @@ namespace Cinder
 
         public static VolumeProfile Profile { get; private set; }
 
+        /// <summary>
+        /// Grades the camera through one global Volume and turns on its post-processing and TAA.
+        /// Profile keeps the overrides others tune in play: ColorAdjustments (the eruption exposure
+        /// pulse), Bloom (the glass-bed kick, found through the Volume) and MotionBlur
+        /// (RealismLook), which starts at zero.
+        /// </summary>
+        public static void Attach(Camera cam)
+        {
+            Profile = ScriptableObject.CreateInstance<VolumeProfile>();
+            var bloom = Profile.Add<Bloom>();
+            bloom.threshold.Override(BloomThreshold);
+            bloom.intensity.Override(BloomIntensity);
+            bloom.scatter.Override(BloomScatter);
+            var color = Profile.Add<ColorAdjustments>();
+            color.postExposure.Override(PostExposure);
+            color.saturation.Override(Saturation);
+            color.contrast.Override(Contrast);
+            var vignette = Profile.Add<Vignette>();
+            vignette.intensity.Override(VignetteIntensity);
+            vignette.smoothness.Override(VignetteSmoothness);
+            var grade = Profile.Add<LiftGammaGain>();
+            grade.lift.Override(LiftNeutralShadows);
+            grade.gain.Override(GainWarmHighlights);
+            Profile.Add<MotionBlur>();
+            cam.gameObject.AddComponent<Volume>().sharedProfile = Profile;
+
+            var data = cam.GetUniversalAdditionalCameraData();
+            data.renderPostProcessing = true;
+            // TAA and MSAA exclude each other: MSAA stays only as the fallback.
+            cam.allowMSAA = UseMsaaFallback;
+            if (UseMsaaFallback) return;
+            data.antialiasing = AntialiasingMode.TemporalAntiAliasing;
+            var taa = data.taaSettings;
+            taa.quality = TaaQuality;
+            taa.baseBlendFactor = TaaBaseBlendFactor;
+            taa.varianceClampScale = TaaVarianceClampScale;
+            taa.jitterScale = TaaJitterScale;
+            taa.mipBias = TaaMipBias;
+            taa.contrastAdaptiveSharpening = TaaSharpening;
+            data.taaSettings = taa;
+        }
+
         public static void SetMotionBlur(float intensity, float clamp, MotionBlurQuality quality)
         {
             // Does nothing until a profile exists and holds a MotionBlur override; each call

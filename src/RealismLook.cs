@@ -4,6 +4,7 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
+using UnityEngine.UI;
 
 namespace Cinder
 {
@@ -552,15 +553,16 @@ namespace Cinder
                     }
                 }
             }
-            else
+            else if (kind != GatheredMaterial.None)
             {
-                // A six-sided oval, or a smooth shell shape for the other kinds.
-                int segments = kind == GatheredMaterial.Clam ? 6 : 24;
+                // A six-sided oval, or a smooth shell shape for the other kinds. None draws only the
+                // backing disc, an empty glyph.
+                int segments = kind == GatheredMaterial.Crystal ? 6 : 24;
 
                 Vector2 Point(int index)
                 {
                     float angle = index * Mathf.PI * 2f / segments;
-                    if (kind == GatheredMaterial.Clam)
+                    if (kind == GatheredMaterial.Crystal)
                     {
                         return new Vector2(Mathf.Sin(angle) * 6f, Mathf.Cos(angle) * 10f);
                     }

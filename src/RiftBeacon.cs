@@ -81,7 +81,7 @@ namespace Cinder
 
             if (terrain != null)
                 SurfaceAdhesion.Settle(go.transform, terrain, footprintRadius: FootprintRadius,
-                    margin: SinkMargin, allowDespawn: false);
+                    sinkMargin: SinkMargin, alignToSlope: false);
 
             // The component is added only after the transform is placed and settled, so Build
             // parents its children to the final pose.
@@ -93,7 +93,7 @@ namespace Cinder
             LandmarkVoice.Attach(go.transform, VoiceBank,
                 minDistance: VoiceMinDistance,
                 maxDistance: VoiceMaxDistance,
-                baseVolume: VoiceVolume);
+                volume: VoiceVolume);
 
             return beacon;
         }

@@ -32,12 +32,12 @@ namespace Cinder
         private enum State { Scan, Track, Fire, Cooldown }
         private State _state = State.Scan; private float _yawDeg, _pitchDeg, _alignedTimer, _traumaTickTimer, _cooldownTimer, _tracerTimer, _muzzleFlashTimer; private int _burstRoundsFired; private float _burstTimer;
 
-        public static RigTurret Spawn(Transform parent, ITerrain terrain, Vector3 rigSiteXZ, int emplacementIndex)
+        public static RigTurret Spawn(Transform parent, ITerrain terrain, Vector3 rigSiteXZ, int emplacementIndex = -1)
         {
             float m = CinderConfig.MachineScale(RunPersistence.Data.generation);
             // Even indices go to +X and odd to -X, so paired emplacements flank the rig site at
-            // the same Z.
-            float side = emplacementIndex % 2 == 0 ? 1f : -1f;
+            // the same Z. A negative index is a lone guard standing on the given point itself.
+            float side = emplacementIndex < 0 ? 0f : emplacementIndex % 2 == 0 ? 1f : -1f;
             float x = rigSiteXZ.x + side * EmplacementOffsetMeters * m;
             // Height is sampled at the turret's own X, not the rig centre; Settle then adjusts it
             // to the footprint.
@@ -51,7 +51,7 @@ namespace Cinder
             // model exists.
             t.Build();
             t._voice = MachineVoice.Attach(go.transform, MachineVoice.Kind.Turret);
-            SurfaceAdhesion.Settle(go.transform, terrain, FootprintRadius, SinkMargin, requireAllInside: false);
+            SurfaceAdhesion.Settle(go.transform, terrain, FootprintRadius, SinkMargin, alignToSlope: false);
             return t;
         }
 

@@ -432,7 +432,7 @@ namespace Cinder
             if (_state == State.Patrol) _state = State.Menace;
             // It only runs at low life from a player it can't bite.
             bool tooSmall =
-                _combatCfg.BandFor(_scale, _player != null ? _player.CombatScale : _scale) == CombatBand.Small;
+                _combatCfg.BandFor(_scale, _player != null ? _player.CombatScale : _scale) == SizeBand.Outmatched;
             // _fleeing is never cleared here. Once set, it keeps playerInTerritory false, so the
             // rival stops engaging.
             if (tooSmall && LifeFraction < _combatCfg.fleeLifeFraction) _fleeing = true;
@@ -446,7 +446,7 @@ namespace Cinder
         {
             // Only one ram window at a time, and none while the ram cooldown runs.
             if (_ramming || _ramCooldown > 0f) return;
-            if (_combatCfg.BandFor(_scale, player.CombatScale) == CombatBand.Small) return;
+            if (_combatCfg.BandFor(_scale, player.CombatScale) == SizeBand.Outmatched) return;
             // Rams only start between 8 m and 30 m. Closer than that, the strike takes over;
             // farther, the charge would not reach.
             if (distHeadToPlayer < RamMinDistance || distHeadToPlayer > RamMaxDistance) return;
@@ -747,7 +747,7 @@ namespace Cinder
                 // trigger it, and a fleeing rival treats the player as outside.
                 playerInTerritory =
                     Vector2.Distance(playerHead2D, _territoryCenter) <= _territoryRadius &&
-                    player.Depth != DepthState.Submerged && !_fleeing;
+                    player.Depth != DepthState.Deep && player.Depth != DepthState.Shallow && !_fleeing;
                 distHeadToPlayer = Vector3.Distance(_position, playerHeadPos);
             }
 
@@ -959,7 +959,7 @@ namespace Cinder
                     if (!_combatCfg.legacyDamageModel && _player != null &&
                         _player.Body != null &&
                         _combatCfg.BandFor(_scale, _player.CombatScale) ==
-                            CombatBand.Small)
+                            SizeBand.Outmatched)
                     {
                         closeTarget = _player.Body.RingCenter(42);
                     }

@@ -147,11 +147,11 @@ namespace Cinder
             // Marked after the increment, so the next scenario is what gets unlocked.
             RunPersistence.MarkScenarioReached(d.scenarioIndex);
             RunPersistence.Save();
-            // Finishing through the level exit returns to attract mode instead of another
-            // evolution choice.
+            // Finishing through the level exit plays straight on into the next level; any other
+            // victory reloads into the level select.
             GameFlow.ReloadTarget = LevelExit.Reached
-                ? GameFlow.State.Attract
-                : GameFlow.State.EvolutionChoice;
+                ? GameFlow.State.Playing
+                : GameFlow.State.LevelSelect;
             // Exit state is cleared after it has chosen the reload target above.
             LevelExit.Reset();
             MusicPlayer.Request("level_win");
@@ -331,7 +331,7 @@ namespace Cinder
             _stage = Stage.Alive;
             // Keeps a target already set by OnEvolutionChosen and defaults only when none was
             // chosen.
-            if (GameFlow.ReloadTarget == GameFlow.State.None)
+            if (GameFlow.ReloadTarget == GameFlow.State.Boot)
                 GameFlow.ReloadTarget = GameFlow.State.Playing;
             var wyrmComponent = _wyrm as Component;
             if (wyrmComponent != null && wyrmComponent.transform.root != null)

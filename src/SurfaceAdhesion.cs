@@ -12,9 +12,10 @@ namespace Cinder
 
         /// <summary>
         /// Only Y changes, which keeps the caller's X and Z; rotation changes only when
-        /// alignToSlope is set.
+        /// alignToSlope is set. With sinkOnly the settled height can lower the transform but never
+        /// raise it.
         /// </summary>
-        public static void Settle(Transform t, ITerrain terrain, float footprintRadius, float sinkMargin, bool alignToSlope)
+        public static void Settle(Transform t, ITerrain terrain, float footprintRadius, float sinkMargin, bool alignToSlope = false, bool sinkOnly = false)
         {
             if (t == null || terrain == null)
             {
@@ -22,7 +23,8 @@ namespace Cinder
             }
 
             Vector3 original = t.position;
-            t.position = new Vector3(original.x, ComputeSettled(terrain, original.x, original.z, footprintRadius, sinkMargin, alignToSlope, t.rotation, out Quaternion settledRotation), original.z);
+            float settledY = ComputeSettled(terrain, original.x, original.z, footprintRadius, sinkMargin, alignToSlope, t.rotation, out Quaternion settledRotation);
+            t.position = new Vector3(original.x, sinkOnly ? Mathf.Min(original.y, settledY) : settledY, original.z);
             if (alignToSlope)
             {
                 t.rotation = settledRotation;

@@ -35,18 +35,20 @@ namespace Cinder
 
         private enum GoalId { Turn, Dive, Leap, Feed, Coil, Crossing, Coil3 }
 
-        // L1 and L2 are two separate ordered goal lists.
-        private static readonly GoalId[] L1Goals = { GoalId.Turn, GoalId.Dive, GoalId.Leap, GoalId.Coil };
-        private static readonly GoalId[] L2Goals = { GoalId.Crossing, GoalId.Feed, GoalId.Coil3 };
+        // L1 and L2 are two separate ordered goal lists. L1 feeds where its trail ends, right after
+        // the first swim; L2 goes from the crossing straight to its beds.
+        private static readonly GoalId[] L1Goals = { GoalId.Turn, GoalId.Feed, GoalId.Dive, GoalId.Leap, GoalId.Coil };
+        private static readonly GoalId[] L2Goals = { GoalId.Crossing, GoalId.Coil3 };
 
+        // Each text opens with its goal's key ("Dive: …"), as the live texts the goals tick do.
         private static readonly Dictionary<GoalId, string> GoalText = new()
         {
-            [GoalId.Turn] = "Turn and swim along the ash",
-            [GoalId.Dive] = $"Dive {DiveDepthMeters:F0} m below the surface — hold Space or Ctrl",
-            [GoalId.Leap] = "Hold Shift at depth; release near the surface to erupt",
-            [GoalId.Feed] = "Find three nearby plants and swim into each — keep moving from wild food to wild food",
-            [GoalId.Coil] = "Circle the glass bed near the surface — hold A or D along its loop",
-            [GoalId.Crossing] = "Reach the far shore",
+            [GoalId.Turn] = "Turn: swim along the ash",
+            [GoalId.Dive] = $"Dive: {DiveDepthMeters:F0} m below the surface — hold Space or Ctrl",
+            [GoalId.Leap] = "Leap: hold Shift at depth; release near the surface to erupt",
+            [GoalId.Feed] = "Feed: find three nearby plants and swim into each — keep moving from wild food to wild food",
+            [GoalId.Coil] = "Coil: circle the glass bed near the surface — hold A or D along its loop",
+            [GoalId.Crossing] = "Cross: reach the far shore",
             [GoalId.Coil3] = "Reach each glass-bed site and bring it to visible growth — complete all three",
         };
 

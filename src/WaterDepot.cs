@@ -110,7 +110,7 @@ namespace Cinder {
                 // Uses the library model when one is available; otherwise falls back to a plain
                 // cylinder with the tank material.
                 if (!ModelLibrary.TryInstantiate("depot_tank", t.transform, TankHeight,
-                        out tankModel, alignToGround: true)) {
+                        out tankModel)) {
                     Mesh cm = PrimitiveMeshFactory.BuildCylinderY(TankRadius, TankHeight, TankSides);
                     t.AddComponent<MeshFilter>().sharedMesh = cm;
                     MeshRenderer mr = t.AddComponent<MeshRenderer>();
@@ -123,7 +123,7 @@ namespace Cinder {
                 col.size = new Vector3(TankRadius * 2f, TankHeight, TankRadius * 2f);
                 Edible e = t.AddComponent<Edible>();
                 e.Init(TankMassYield, TankWaterYield, TankEdibleRadius,
-                    regenerates: false, showWhenConsumed: false);
+                    requiresAirborne: false, plantFood: false);
                 _tankEdibles[i] = e;
                 _tankTransforms[i] = t.transform;
             }

@@ -343,8 +343,8 @@ namespace Cinder
                         bodyScale); break;
                     case RivalWyrm.WildRole.Scarred: RivalWyrm.SpawnScarred(parent, terrain, site, territoryRadius); break;
                     // A large mature background wyrm.
-                    case RivalWyrm.WildRole.Background: RivalWyrm.Spawn(parent, terrain, site, territoryRadius, bodyScale * 0.9f, sandbox: false, background: true); break;
-                    default: RivalWyrm.Spawn(parent, terrain, site, territoryRadius, 1.1f, sandbox: false, background: false); break;
+                    case RivalWyrm.WildRole.Background: RivalWyrm.Spawn(parent, terrain, site, territoryRadius, bodyScale * 0.9f, sandbox: false, tandem: true); break;
+                    default: RivalWyrm.Spawn(parent, terrain, site, territoryRadius, 1.1f, sandbox: false, tandem: false); break;
                 }
             }
         }
@@ -403,7 +403,7 @@ namespace Cinder
                 float angle = ValueNoise.Sample(i * 4.1f + 0.7f, 2.3f,
                     CinderConfig.Seed + HuntFlyerSeedIndexBase + i * 113) * Mathf.PI * 2f;
                 Vector2 site = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * HuntFlyerRingRadius;
-                PatrolFlyer.Spawn(parent, terrain, site, HuntFlyerPatrolRadius, hunter: true);
+                PatrolFlyer.Spawn(parent, terrain, site, HuntFlyerPatrolRadius, hunt: true);
             }
         }
 

@@ -86,7 +86,7 @@ namespace Cinder
             hulkGo.transform.localRotation = Quaternion.Euler(0f, yawFrac * 360f, tiltDeg);
 
             // A library model replaces the whole procedural hulk, including its glowing windows.
-            var wreck = ModelLibrary.TryInstantiate("wreck", hulkGo.transform, HulkHeight, out _, satelliteSafe: true);
+            var wreck = ModelLibrary.TryInstantiate("wreck", hulkGo.transform, HulkHeight, out _, onlyRenderer: true);
             if (!wreck)
             {
                 var mesh = PrimitiveMeshFactory.BuildBox(Vector3.zero, new Vector3(HulkLength, HulkHeight, HulkWidth));

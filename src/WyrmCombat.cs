@@ -111,7 +111,7 @@ namespace Cinder
 
                 // Any wyrm Ashore on either side ends verbs for this pair and resets the engage
                 // timer, so a coil attempt restarts from zero when both return to water.
-                bool inWater = Self.Depth != DepthState.Ashore && other.Self.Depth != DepthState.Ashore;
+                bool inWater = !Ashore(Self) && !Ashore(other.Self);
                 if (!inWater)
                 {
                     // Ashore the predicates fail wholesale: release.
@@ -461,6 +461,9 @@ namespace Cinder
             Debug.Log($"[Combat] {hit.Verb} {Name(Self)} -> {Name(victim.Self)} zone={hit.Zone} ring={hit.Ring} burn={hit.LifeSeconds:0.0}s tear={hit.SegmentsTorn}");
             HitLanded?.Invoke(hit);
         }
+
+        // Ashore: a wyrm crawling where the ash is too thin to swim (a rival never crawls).
+        private static bool Ashore(ICombatant c) => c is WyrmController w && w.Crawling;
 
         private static string Name(ICombatant c)
         {

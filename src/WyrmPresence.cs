@@ -148,7 +148,7 @@ namespace Cinder
             psr.shadowCastingMode = ShadowCastingMode.Off;
             psr.receiveShadows = false;
             // Shared ash particle material.
-            psr.material = AshPartingParticles.BuildParticleMaterial(exhale: false);
+            psr.material = AshPartingParticles.BuildParticleMaterial(irregular: false);
 
             // Fixed seed from the shared config gives repeatable plume randomness.
             _plume.useAutoRandomSeed = false;

@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 namespace Cinder.Demo
 {
@@ -34,6 +35,36 @@ namespace Cinder.Demo
         /// <summary>The camera's position and rotation before shake.</summary>
         Vector3 _basePos;
         Quaternion _baseRot = Quaternion.identity;
+
+        /// <summary>Builds the rig's own camera at the main camera's pose and look, then takes the
+        /// frame: the main camera and its FollowCamera stay disabled until Release. The rig camera
+        /// is not tagged MainCamera, so the main camera keeps its tag for the hand back.</summary>
+        public static DemoCamera Create(Camera mainCam, WyrmController wyrm, ITerrain terrain)
+        {
+            var go = new GameObject("DemoCamera");
+            var rig = go.AddComponent<DemoCamera>();
+            rig.Cam = go.AddComponent<Camera>();
+            rig.Cam.fieldOfView = DefaultFov;
+            rig.Cam.nearClipPlane = DefaultNear;
+            rig.Cam.farClipPlane = DefaultFar;
+            // The game's grade (PostStack's global volume) applies to the demo frame too.
+            rig.Cam.GetUniversalAdditionalCameraData().renderPostProcessing = true;
+            rig._wyrm = wyrm;
+            rig._terrain = terrain;
+            rig._mainCam = mainCam;
+            if (mainCam != null)
+            {
+                go.transform.SetPositionAndRotation(mainCam.transform.position, mainCam.transform.rotation);
+                rig.Cam.clearFlags = mainCam.clearFlags;
+                rig.Cam.backgroundColor = mainCam.backgroundColor;
+                rig._mainFollow = mainCam.GetComponent<FollowCamera>();
+                if (rig._mainFollow != null) rig._mainFollow.enabled = false;
+                mainCam.enabled = false;
+            }
+            rig._basePos = go.transform.position;
+            rig._baseRot = go.transform.rotation;
+            return rig;
+        }
 
         /// <summary>Disables the rig camera and hands control back to the main camera and its
         /// FollowCamera.</summary>

@@ -1,0 +1,201 @@
+// A stand-in for the Unity engine: VideoPlayer and VideoClip. There is no decoder: a player prepares on the frame
+// after Prepare when it has a VideoClip (its clock then runs with the frames and loopPointReached fires at the clip's
+// length); with no clip, or a url (missing file, or a file it cannot decode), errorReceived fires instead and the
+// player never prepares.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine.Video
+{
+    public enum VideoSource { VideoClip = 0, Url = 1 }
+    public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
+    public enum VideoAspectRatio { NoScaling = 0, FitVertically = 1, FitHorizontally = 2, FitInside = 3, FitOutside = 4, Stretch = 5 }
+    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
+    public enum VideoTimeUpdateMode { DSPTime = 0, GameTime = 1, UnscaledGameTime = 2 }
+    public enum VideoTimeReference { Freerun = 0, InternalTime = 1, ExternalTime = 2 }
+
+    public sealed class VideoClip : Object
+    {
+        public VideoClip() { }
+
+        // Set by the stand-in's Resources from the placeholder's description.
+        public double length { get; internal set; }
+        public double frameRate { get; internal set; } = 30.0;
+        public ulong frameCount => (ulong)Math.Max(0.0, Math.Round(length * frameRate));
+        public uint width { get; internal set; } = 1920;
+        public uint height { get; internal set; } = 1080;
+        public string originalPath { get; internal set; } = "";
+        public ushort audioTrackCount { get; internal set; }
+    }
+
+    public sealed class VideoPlayer : Behaviour
+    {
+        public delegate void EventHandler(VideoPlayer source);
+        public delegate void ErrorEventHandler(VideoPlayer source, string message);
+        public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
+        public delegate void TimeEventHandler(VideoPlayer source, double seconds);
+
+        static readonly List<VideoPlayer> s_All = new List<VideoPlayer>();
+        static VideoPlayer() { EngineHooks.Frames.Add(TickAll); }
+
+        VideoClip m_Clip;
+        string m_Url = "";
+        VideoSource m_Source;
+        bool m_Preparing, m_Prepared, m_Playing, m_PlayRequested, m_Started;
+        int m_PrepareFrame;
+        double m_Time;
+        long m_Frame = -1;
+        readonly Dictionary<ushort, float> m_Volumes = new Dictionary<ushort, float>();
+        readonly Dictionary<ushort, bool> m_TracksOn = new Dictionary<ushort, bool>();
+
+        public VideoPlayer() { s_All.Add(this); }
+
+        public event EventHandler prepareCompleted;
+        public event EventHandler loopPointReached;
+        public event EventHandler started;
+        public event ErrorEventHandler errorReceived;
+        public event FrameReadyEventHandler frameReady;
+        public event EventHandler seekCompleted;
+
+        public VideoSource source { get => m_Source; set { if (m_Source != value) { m_Source = value; Unprepare(); } } }
+        public VideoClip clip { get => m_Clip; set { if (m_Clip != value) { m_Clip = value; Unprepare(); } } }
+        public string url { get => m_Url; set { value ??= ""; if (m_Url != value) { m_Url = value; Unprepare(); } } }
+        public bool playOnAwake { get; set; } = true;
+        public bool isLooping { get; set; }
+        public bool skipOnDrop { get; set; } = true;
+        public bool waitForFirstFrame { get; set; } = true;
+        public bool sendFrameReadyEvents { get; set; }
+        public float playbackSpeed { get; set; } = 1f;
+        public VideoRenderMode renderMode { get; set; } = VideoRenderMode.MaterialOverride;
+        public RenderTexture targetTexture { get; set; }
+        public VideoAspectRatio aspectRatio { get; set; } = VideoAspectRatio.FitHorizontally;
+        public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
+        public VideoTimeUpdateMode timeUpdateMode { get; set; } = VideoTimeUpdateMode.GameTime;
+        public VideoTimeReference timeReference { get; set; } = VideoTimeReference.Freerun;
+
+        public bool isPrepared => m_Prepared;
+        public bool isPlaying => m_Playing;
+        public bool isPaused => m_Prepared && !m_Playing;
+        public bool canSetTime => true;
+        public double length => ActiveClip?.length ?? 0.0;
+        public double frameRate => ActiveClip?.frameRate ?? 0.0;
+        public ulong frameCount => ActiveClip?.frameCount ?? 0UL;
+        public uint width => ActiveClip?.width ?? 0U;
+        public uint height => ActiveClip?.height ?? 0U;
+        public ushort audioTrackCount => ActiveClip?.audioTrackCount ?? 0;
+        public ushort controlledAudioTrackCount { get; set; } = 1;
+        public Texture texture => m_Prepared ? targetTexture : null;
+
+        public double time
+        {
+            get => m_Time;
+            set { m_Time = Math.Clamp(value, 0.0, Math.Max(0.0, length)); m_Frame = (long)Math.Floor(m_Time * frameRate); }
+        }
+
+        public long frame
+        {
+            get => m_Frame;
+            set => time = frameRate > 0 ? value / frameRate : 0.0;
+        }
+
+        VideoClip ActiveClip => m_Source == VideoSource.VideoClip && m_Clip != null ? m_Clip : null;
+
+        public void Prepare()
+        {
+            if (m_Prepared || m_Preparing) return;
+            m_Preparing = true;
+            m_PrepareFrame = Time.frameCount;
+        }
+
+        public void Play()
+        {
+            m_PlayRequested = true;
+            if (!m_Prepared) { Prepare(); return; }
+            BeginPlaying();
+        }
+
+        public void Pause()
+        {
+            if (!m_Prepared) Prepare();
+            m_Playing = false;
+            m_PlayRequested = false;
+        }
+
+        public void Stop()
+        {
+            Unprepare();
+            m_PlayRequested = false;
+        }
+
+        public void StepForward() { if (m_Prepared) frame = m_Frame + 1; }
+
+        public void SetDirectAudioVolume(ushort trackIndex, float volume) => m_Volumes[trackIndex] = Mathf.Clamp01(volume);
+        public float GetDirectAudioVolume(ushort trackIndex) => m_Volumes.TryGetValue(trackIndex, out var v) ? v : 1f;
+        public void SetDirectAudioMute(ushort trackIndex, bool mute) { }
+        public void EnableAudioTrack(ushort trackIndex, bool enabled) => m_TracksOn[trackIndex] = enabled;
+        public bool IsAudioTrackEnabled(ushort trackIndex) => !m_TracksOn.TryGetValue(trackIndex, out var on) || on;
+
+        void Unprepare()
+        {
+            m_Preparing = m_Prepared = m_Playing = m_Started = false;
+            m_Time = 0;
+            m_Frame = -1;
+        }
+
+        void BeginPlaying()
+        {
+            m_Playing = true;
+            m_PlayRequested = false;
+            if (!m_Started) { m_Started = true; started?.Invoke(this); }
+        }
+
+        static void TickAll(float dt, float unscaledDt)
+        {
+            s_All.RemoveAll(v => v == null);
+            foreach (var v in s_All.ToArray())
+                if (v.isActiveAndEnabled) v.Tick(dt, unscaledDt);
+        }
+
+        void Tick(float dt, float unscaledDt)
+        {
+            // Preparation completes (or fails) on a frame after the one that asked for it.
+            if (m_Preparing && Time.frameCount > m_PrepareFrame)
+            {
+                m_Preparing = false;
+                string error = PrepareError();
+                if (error != null) { m_PlayRequested = false; errorReceived?.Invoke(this, error); return; }
+                m_Prepared = true;
+                prepareCompleted?.Invoke(this);
+                if (m_PlayRequested && m_Prepared) BeginPlaying();
+                return;
+            }
+            if (!m_Playing) return;
+            double step = timeUpdateMode == VideoTimeUpdateMode.GameTime ? dt : unscaledDt;
+            m_Time += step * playbackSpeed;
+            double len = length;
+            bool reachedEnd = m_Time >= len;
+            if (reachedEnd)
+            {
+                if (isLooping && len > 0) m_Time %= len;
+                else { m_Time = len; m_Playing = false; }
+            }
+            long f = frameRate > 0 ? Math.Min((long)Math.Floor(m_Time * frameRate), Math.Max(0L, (long)frameCount - 1)) : 0;
+            if (f != m_Frame)
+            {
+                m_Frame = f;
+                if (sendFrameReadyEvents) frameReady?.Invoke(this, f);
+            }
+            if (reachedEnd) loopPointReached?.Invoke(this);
+        }
+
+        string PrepareError()
+        {
+            if (m_Source == VideoSource.VideoClip)
+                return m_Clip == null ? "VideoPlayer has no VideoClip to prepare" : null;
+            if (string.IsNullOrEmpty(m_Url)) return "VideoPlayer has no url to prepare";
+            if (!File.Exists(m_Url)) return "Cannot read file " + m_Url;
+            return "The stand-in player cannot decode " + m_Url;
+        }
+    }
+}

@@ -1,0 +1,186 @@
+// A stand-in for the Unity engine: Resources, served from the folder "Resources" beside the build output. A TextAsset
+// is any file at that path stem (its text and bytes); a ScriptableObject is a .json file read onto a new instance;
+// other assets (prefabs, materials, shaders, textures, clips) are blank placeholders of the asked type when a file is
+// there. No file gives null, as in Unity.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public static class Resources
+    {
+        static readonly Dictionary<(string, Type), Object> s_Cache = new Dictionary<(string, Type), Object>();
+        static readonly Dictionary<string, string[]> s_Extensions = new Dictionary<string, string[]>
+        {
+            ["TextAsset"] = new[] { ".txt", ".json", ".bytes", ".csv", ".xml", ".yaml", ".html", ".htm", ".md" },
+            ["GameObject"] = new[] { ".prefab", ".fbx", ".obj", ".glb", ".gltf", ".blend", ".dae" },
+            ["Texture2D"] = new[] { ".png", ".jpg", ".jpeg", ".tga", ".psd", ".exr", ".tif", ".tiff", ".bmp" },
+            ["AudioClip"] = new[] { ".wav", ".ogg", ".mp3", ".aif", ".aiff", ".flac" },
+            ["VideoClip"] = new[] { ".mp4", ".webm", ".mov", ".m4v" },
+            ["Material"] = new[] { ".mat" },
+            ["Shader"] = new[] { ".shader", ".shadergraph" },
+            ["AnimationClip"] = new[] { ".anim" },
+            ["ScriptableObject"] = new[] { ".json", ".asset" },
+        };
+
+        internal static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
+        internal static void Reset() => s_Cache.Clear();
+
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            if (string.IsNullOrEmpty(path)) return null;
+            path = path.Replace('\\', '/').Trim('/');
+            if (s_Cache.TryGetValue((path, systemTypeInstance), out var cached) && cached) return cached;
+            var files = FilesAt(path);
+            string file = Pick(files, systemTypeInstance);
+            if (file == null) return null;
+            var obj = Make(file, systemTypeInstance);
+            if (obj != null) s_Cache[(path, systemTypeInstance)] = obj;
+            return obj;
+        }
+
+        public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
+        public static Object[] LoadAll(string path, Type systemTypeInstance)
+        {
+            path = (path ?? "").Replace('\\', '/').Trim('/');
+            string dir = Path.Combine(Root, path);
+            var result = new List<Object>();
+            if (Directory.Exists(dir))
+            {
+                var exts = ExtensionsFor(systemTypeInstance);
+                foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(x => x, StringComparer.Ordinal))
+                {
+                    if (f.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (exts != null && !exts.Contains(Path.GetExtension(f).ToLowerInvariant())) continue;
+                    string rel = Path.GetRelativePath(Root, f).Replace('\\', '/');
+                    rel = rel.Substring(0, rel.Length - Path.GetExtension(rel).Length);
+                    var o = Load(rel, systemTypeInstance);
+                    if (o != null && !result.Contains(o)) result.Add(o);
+                }
+            }
+            else
+            {
+                var o = Load(path, systemTypeInstance);
+                if (o != null) result.Add(o);
+            }
+            return result.ToArray();
+        }
+
+        public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
+        public static Object GetBuiltinResource(Type type, string path)
+        {
+            if (s_Cache.TryGetValue(("<builtin>/" + path, type), out var cached) && cached) return cached;
+            var obj = Placeholder(type, path, null, 0);
+            if (obj != null) s_Cache[("<builtin>/" + path, type)] = obj;
+            return obj;
+        }
+
+        static string[] FilesAt(string path)
+        {
+            string full = Path.Combine(Root, path);
+            string dir = Path.GetDirectoryName(full);
+            string stem = Path.GetFileName(full);
+            if (!Directory.Exists(dir)) return Array.Empty<string>();
+            var all = Directory.GetFiles(dir).Where(f => !f.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)).OrderBy(f => f, StringComparer.Ordinal);
+            var exact = all.Where(f => Path.GetFileNameWithoutExtension(f) == stem).ToArray();
+            if (exact.Length > 0) return exact;
+            return all.Where(f => string.Equals(Path.GetFileNameWithoutExtension(f), stem, StringComparison.OrdinalIgnoreCase)).ToArray();
+        }
+
+        static string[] ExtensionsFor(Type t)
+        {
+            for (var b = t; b != null && b != typeof(Object); b = b.BaseType)
+                if (s_Extensions.TryGetValue(b.Name, out var e)) return e;
+            return null;
+        }
+
+        static string Pick(string[] files, Type t)
+        {
+            if (files.Length == 0) return null;
+            var exts = ExtensionsFor(t);
+            if (exts != null)
+                foreach (var ext in exts)
+                    foreach (var f in files)
+                        if (string.Equals(Path.GetExtension(f), ext, StringComparison.OrdinalIgnoreCase)) return f;
+            return files[0];
+        }
+
+        static Object Make(string file, Type type)
+        {
+            string stem = Path.GetFileNameWithoutExtension(file);
+            if (type == typeof(Object)) type = typeof(TextAsset);
+            if (typeof(TextAsset).IsAssignableFrom(type))
+                return new TextAsset(File.ReadAllBytes(file)) { name = stem };
+            if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                var so = ScriptableObject.CreateInstance(type);
+                so.name = stem;
+                try { JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so); }
+                catch (Exception e) { Debug.LogWarning("Resources: " + file + " is not JSON for " + type.Name + ": " + e.Message); }
+                return so;
+            }
+            if (type == typeof(GameObject))
+            {
+                var go = new GameObject(stem);
+                go.m_IsAsset = true;
+                return go;
+            }
+            return Placeholder(type, stem, file, 0);
+        }
+
+        // A blank object of a type the other parts of the stand-in declare: its parameterless constructor, or the one
+        // with fewest parameters given plain values (a PNG's own size for a texture).
+        static Object Placeholder(Type type, string name, string file, int depth)
+        {
+            if (type.IsAbstract || depth > 3) return null;
+            var ctors = type.GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .OrderBy(c => c.GetParameters().Length).ToArray();
+            (int w, int h) = PngSize(file);
+            foreach (var c in ctors)
+            {
+                var ps = c.GetParameters();
+                var args = new object[ps.Length];
+                int ints = 0;
+                bool ok = true;
+                for (int i = 0; i < ps.Length && ok; i++)
+                {
+                    var pt = ps[i].ParameterType;
+                    if (ps[i].HasDefaultValue) args[i] = ps[i].DefaultValue;
+                    else if (pt == typeof(int)) args[i] = ints++ == 0 ? w : h;
+                    else if (pt == typeof(string)) args[i] = name;
+                    else if (typeof(Object).IsAssignableFrom(pt)) { args[i] = Placeholder(pt, name, null, depth + 1); ok = args[i] != null; }
+                    else if (pt.IsValueType) args[i] = Activator.CreateInstance(pt);
+                    else ok = false;
+                }
+                if (!ok) continue;
+                try
+                {
+                    var o = (Object)c.Invoke(args);
+                    o.name = name;
+                    return o;
+                }
+                catch (Exception) { }
+            }
+            return null;
+        }
+
+        static (int, int) PngSize(string file)
+        {
+            try
+            {
+                if (file != null && file.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
+                {
+                    var b = new byte[24];
+                    using (var s = File.OpenRead(file)) if (s.Read(b, 0, 24) == 24)
+                        return ((b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19], (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23]);
+                }
+            }
+            catch (IOException) { }
+            return (2, 2);
+        }
+    }
+}
