@@ -58,7 +58,7 @@ namespace Cinder
         const float FinalBowlCrestLift = 14f, FinalBowlDepth = 6f, FinalBowlApron = 3f;
         // ---- mesas (MesaConfig) ----
         const float MesaRingMin = 170f, MesaRingMax = 420f;
-        const float MesaGap = 20f;            // a mesa's foot may run onto a crater's outer apron
+        const float MesaGap = 20f;            // open ash kept between a mesa's foot and its neighbours
         const float MesaApronFraction = 0.45f; // talus foot as a fraction of the full rise
         // ---- region accents (Flora's ground tints) ----
         const float AccentScale = 260f;
@@ -66,7 +66,6 @@ namespace Cinder
         const int PlacementAttempts = 64;
         const int CacheCapacity = 65536;
         const int RecentCellBudget = 3000;     // RecentGroundMesh.Refine's cell budget
-        const int RefineSubdivisions = 16;
 
         static readonly float[] OutcropHeightByScenario = { 42f, 56f, 58f, 0f, 62f };
         static readonly int[] MesaCountByScenario = { 2, 3, 3, 0, 3 };
@@ -94,7 +93,7 @@ namespace Cinder
         LevelOverlay _overlay;
         MesaConfig _mesaConfig;
         Vector2 _hatch;
-        float[] _field;
+        float[] _field, _plain;
         int _fieldSide;
         float _fieldStep;
         Vector2[] _craters = new Vector2[0];
@@ -336,13 +335,12 @@ namespace Cinder
         void Base(float x, float z, out float rock, out float surface)
         {
             if (Lattice(x, z, out int k)) { rock = _baseRock[k]; surface = _baseSurface[k]; return; }
-            bool finite = !float.IsNaN(x) && !float.IsInfinity(x) && !float.IsNaN(z) && !float.IsInfinity(z);
-            if (finite)
-                lock (_cacheLock)
-                    if (_surfaceCache.TryGet(x, z, out surface) && _rockCache.TryGet(x, z, out rock)) return;
+            // A point that is not finite has no ground; callers test the result with their Finite checks.
+            if (float.IsNaN(x) || float.IsInfinity(x) || float.IsNaN(z) || float.IsInfinity(z)) { rock = surface = float.NaN; return; }
+            lock (_cacheLock)
+                if (_surfaceCache.TryGet(x, z, out surface) && _rockCache.TryGet(x, z, out rock)) return;
             Column(x, z, out rock, out surface);
-            if (finite)
-                lock (_cacheLock) { _surfaceCache.Store(x, z, surface); _rockCache.Store(x, z, rock); }
+            lock (_cacheLock) { _surfaceCache.Store(x, z, surface); _rockCache.Store(x, z, rock); }
         }
 
         bool Lattice(float x, float z, out int index)
@@ -374,9 +372,8 @@ namespace Cinder
             }
             else
             {
-                float plain = PlainLevel + DuneAmplitude * 2f *
-                    (ValueNoise.Fbm(x / DuneScale, z / (DuneScale * 0.7f), _seed + 31, 3) - 0.5f);
-                rock = Field(x, z);
+                float plain = Grid(_plain, x, z);
+                rock = Grid(_field, x, z);
                 for (int i = 0; i < _mesas.Length; i++) rock = MesaRock(_mesas[i], x, z, rock);
                 surface = rock + AshOver(plain - rock);
                 if (_sandbox) FinalBowl(x, z, ref rock, ref surface);
@@ -409,7 +406,8 @@ namespace Cinder
             return Mathf.Min(depth, CinderConfig.MaxAshDepth);
         }
 
-        float Field(float x, float z)
+        // Bilinear read of one of the erosion-grid fields.
+        float Grid(float[] field, float x, float z)
         {
             int m = _fieldSide;
             float fx = Mathf.Clamp((x - _origin) / _fieldStep, 0f, m - 1.001f);
@@ -417,12 +415,12 @@ namespace Cinder
             int ix = (int)fx, iz = (int)fz;
             float u = fx - ix, v = fz - iz;
             int k = iz * m + ix;
-            return Mathf.Lerp(Mathf.Lerp(_field[k], _field[k + 1], u), Mathf.Lerp(_field[k + m], _field[k + m + 1], u), v);
+            return Mathf.Lerp(Mathf.Lerp(field[k], field[k + 1], u), Mathf.Lerp(field[k + m], field[k + m + 1], u), v);
         }
 
         // The basin floor before any set piece: deep ash over an undulating floor, ridged outcrops
-        // in some zones, open ground around the hatch, the lakes and the sandbox's final bowl, and the rim
-        // rising to RimHeight at the edges except where the level's exit pass cuts through it.
+        // in some zones, open ground around the hatch, the lakes and the sandbox's final bowl, and
+        // the rim rising to RimHeight at the edges except where the level's exit pass cuts it.
         float FieldValue(float x, float z, float outcropHeight, bool pass)
         {
             float floor = PlainLevel - CinderConfig.MaxAshDepth *
@@ -459,15 +457,24 @@ namespace Cinder
             int m = CinderConfig.ErosionGridVertsPerSide;
             float cell = 2f * _half / (m - 1);
             var field = new float[m * m];
+            var plain = new float[m * m];
             float outcropHeight = OutcropHeightByScenario[Mathf.Clamp(_scenario, 0, OutcropHeightByScenario.Length - 1)];
             bool pass = LevelExit.Configured;
             SampleRows(m, j =>
             {
                 float z = _origin + j * cell;
-                for (int i = 0; i < m; i++) field[j * m + i] = FieldValue(_origin + i * cell, z, outcropHeight, pass);
+                for (int i = 0; i < m; i++)
+                {
+                    float x = _origin + i * cell;
+                    field[j * m + i] = FieldValue(x, z, outcropHeight, pass);
+                    // The ash plain's swell, tens of metres long, reads the same from the grid.
+                    plain[j * m + i] = PlainLevel + DuneAmplitude * 2f *
+                        (ValueNoise.Fbm(x / DuneScale, z / (DuneScale * 0.7f), _seed + 31, 3) - 0.5f);
+                }
             });
             if (erode) Erode(field, m, cell);
             _field = field;
+            _plain = plain;
             _fieldSide = m;
             _fieldStep = cell;
         }

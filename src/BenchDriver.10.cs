@@ -187,6 +187,7 @@ namespace Cinder
                 report.motionExcursion = _motionExcursion;
                 report.carriedExcursion = _carriedExcursion;
                 report.minimumSoleGap = _minimumSoleGap;
+                Directory.CreateDirectory("Proof");
                 // WriteSettlerBounds is called first so the bounds report is written on every run,
                 // and a bounds failure alone fails the gate before the other limits are compared.
                 report.passed =

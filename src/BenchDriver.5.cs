@@ -40,7 +40,10 @@ namespace Cinder
             {
                 Object.DontDestroyOnLoad(go);
                 if (Application.isBatchMode)
+                {
+                    Directory.CreateDirectory("Proof");
                     RunPersistence.UseIsolatedBatchSave(Path.Combine("Proof", "evolution-save-" + Process.GetCurrentProcess().Id + ".json"));
+                }
             }
             if (benchId == "crystal-coil" && Application.isBatchMode)
             {
@@ -72,7 +75,10 @@ namespace Cinder
             {
                 Object.DontDestroyOnLoad(go);
                 if (Application.isBatchMode)
+                {
+                    Directory.CreateDirectory("Proof");
                     RunPersistence.UseIsolatedBatchSave(Path.Combine("Proof", "flow-save-" + Process.GetCurrentProcess().Id + ".json"));
+                }
                 GameFlow.SkipScreens = false;
                 GameFlow.ScreensForcedOn = true;
                 RunPersistence.SuppressWrites = true;

@@ -61,11 +61,20 @@ namespace UnityEngine
                 foreach (var fi in b.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (fi.IsInitOnly || fi.IsDefined(typeof(NonSerializedAttribute), false)) continue;
-                    if (!fi.IsPublic && !fi.IsDefined(typeof(SerializeField), false)) continue;
+                    if (!fi.IsPublic && !fi.IsDefined(typeof(SerializeField), false) && b.Assembly != typeof(Object).Assembly) continue;
                     if (!IsSerializable(fi.FieldType, true)) continue;
                     list.Add(fi);
                 }
             return s_Fields[type] = list.ToArray();
+        }
+
+        // The stand-in's own value types keep private m_ fields (Rect, Vector2Int): written under Unity's names (x, y, width...).
+        static string JsonName(FieldInfo f)
+        {
+            if (f.IsPublic || !f.Name.StartsWith("m_")) return f.Name;
+            var n = f.Name.Substring(2);
+            if (n == "XMin" || n == "YMin") n = n.Substring(0, 1);
+            return char.ToLowerInvariant(n[0]) + n.Substring(1);
         }
 
         static bool IsSerializable(Type t, bool allowCollection)
@@ -91,7 +100,7 @@ namespace UnityEngine
                 if (!first) sb.Append(',');
                 first = false;
                 NewLine(sb, pretty, depth + 1);
-                WriteString(sb, f.Name);
+                WriteString(sb, JsonName(f));
                 sb.Append(pretty ? ": " : ":");
                 WriteValue(sb, f.GetValue(obj), f.FieldType, pretty, depth + 1);
             }
@@ -172,7 +181,7 @@ namespace UnityEngine
             if (e.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON parse error: the root is not an object.");
             foreach (var f in FieldsOf(obj.GetType()))
             {
-                if (!e.TryGetProperty(f.Name, out var p)) continue;
+                if (!e.TryGetProperty(JsonName(f), out var p)) continue;
                 if (typeof(Object).IsAssignableFrom(f.FieldType)) continue;
                 f.SetValue(obj, ReadValue(p, f.FieldType, f.GetValue(obj), depth + 1));
             }

@@ -67,7 +67,8 @@ namespace UnityEngine
                 }
                 Colliders.RemoveRange(n, Colliders.Count - n);
             }
-            foreach (var c in s_Dirty) { c.m_Dirty = false; Unplace(c); if (c) Place(c); }
+            // Making a shape may mark its collider again (a MeshCollider taking its MeshFilter's mesh).
+            for (int i = 0; i < s_Dirty.Count; i++) { var c = s_Dirty[i]; c.m_Dirty = false; Unplace(c); if (c) Place(c); }
             s_Dirty.Clear();
         }
 
