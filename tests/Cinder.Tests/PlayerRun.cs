@@ -14,8 +14,9 @@ namespace Cinder.Tests
         readonly StringBuilder _output = new StringBuilder();
         public readonly string ConfigHome;
 
-        PlayerRun(string configHome, string[] args)
+        PlayerRun(string configHome, string[] args, string playerDir = null)
         {
+            playerDir ??= AppContext.BaseDirectory;
             ConfigHome = configHome ?? Directory.CreateTempSubdirectory("cinder-test-").FullName;
             var info = new ProcessStartInfo("dotnet")
             {
@@ -23,9 +24,9 @@ namespace Cinder.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
-                WorkingDirectory = AppContext.BaseDirectory,
+                WorkingDirectory = playerDir,
             };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "player.dll"));
+            info.ArgumentList.Add(Path.Combine(playerDir, "player.dll"));
             foreach (var a in args) info.ArgumentList.Add(a);
             info.Environment["XDG_CONFIG_HOME"] = ConfigHome;
             _process = new Process { StartInfo = info };
@@ -40,6 +41,9 @@ namespace Cinder.Tests
 
         // A second start of the player on the same saved data.
         public static PlayerRun StartAgain(PlayerRun earlier, params string[] args) => new PlayerRun(earlier.ConfigHome, args);
+
+        // The player built in another folder (e.g. a review build).
+        public static PlayerRun StartFrom(string playerDir, params string[] args) => new PlayerRun(null, args, playerDir);
 
         public string Output { get { lock (_output) return _output.ToString(); } }
 

@@ -1,7 +1,7 @@
 // A stand-in for the Unity engine: Resources, served from the folder "Resources" beside the build output. A TextAsset
 // is any file at that path stem (its text and bytes); a ScriptableObject is a .json file read onto a new instance;
 // other assets (prefabs, materials, shaders, textures, clips) are blank placeholders of the asked type when a file is
-// there. No file gives null, as in Unity.
+// there, except a .obj model, which brings its meshes. No file gives null, as in Unity.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -127,9 +127,52 @@ namespace UnityEngine
             {
                 var go = new GameObject(stem);
                 go.m_IsAsset = true;
+                if (file.EndsWith(".obj", StringComparison.OrdinalIgnoreCase)) ImportObj(go, file);
                 return go;
             }
             return Placeholder(type, stem, file, 0);
+        }
+
+        // A Wavefront .obj model imports as Unity imports one: a child per object ("o" or "g" line) holding a
+        // MeshFilter and a MeshRenderer, x mirrored into Unity's left-handed space. Only v and f lines are read.
+        static void ImportObj(GameObject root, string file)
+        {
+            var points = new List<Vector3>();
+            var parts = new List<(string name, List<int> corners)>();
+            foreach (var line in File.ReadLines(file))
+            {
+                var t = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (t.Length == 0) continue;
+                float F(int i) => float.Parse(t[i], System.Globalization.CultureInfo.InvariantCulture);
+                int Index(int i) { int v = int.Parse(t[i].Split('/')[0], System.Globalization.CultureInfo.InvariantCulture); return v < 0 ? points.Count + v : v - 1; }
+                if (t[0] == "v" && t.Length >= 4) points.Add(new Vector3(-F(1), F(2), F(3)));
+                else if ((t[0] == "o" || t[0] == "g") && t.Length > 1) parts.Add((t[1], new List<int>()));
+                else if (t[0] == "f" && t.Length >= 4)
+                {
+                    if (parts.Count == 0) parts.Add(("default", new List<int>()));
+                    // A polygon is a fan from its first corner; the mirror reverses the winding.
+                    for (int k = 3; k < t.Length; k++) parts[parts.Count - 1].corners.AddRange(new[] { Index(1), Index(k), Index(k - 1) });
+                }
+            }
+            foreach (var (name, corners) in parts)
+            {
+                if (corners.Count == 0) continue;
+                var map = new Dictionary<int, int>();
+                var vertices = new List<Vector3>();
+                var triangles = new int[corners.Count];
+                for (int i = 0; i < corners.Count; i++)
+                {
+                    if (!map.TryGetValue(corners[i], out var j)) { map[corners[i]] = j = vertices.Count; vertices.Add(points[corners[i]]); }
+                    triangles[i] = j;
+                }
+                var mesh = new Mesh { name = name, vertices = vertices.ToArray(), triangles = triangles };
+                mesh.RecalculateNormals();
+                mesh.RecalculateBounds();
+                var part = new GameObject(name) { m_IsAsset = true };
+                part.transform.SetParent(root.transform, false);
+                part.AddComponent<MeshFilter>().sharedMesh = mesh;
+                part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Default-Material" };
+            }
         }
 
         // A blank object of a type the other parts of the stand-in declare: its parameterless constructor, or the one
