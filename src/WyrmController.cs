@@ -908,12 +908,15 @@ namespace Cinder
         void UpdateSwim(float dt)
         {
             bool alive = LifeRemaining01 > 0f;
+            // The final generation's terminal crawl still takes throttle and steering: the spent
+            // wyrm has to crawl to the spring, the one contact its senses still show.
+            bool controllable = alive || TerminalCrawlActive;
             bool ridden = Ridden && _terminalState == TerminalState.None;
             bool scripted = Scripted.HasValue;
             ScriptedControls controls = Scripted.GetValueOrDefault();
 
             // Throttle
-            if (alive)
+            if (controllable)
             {
                 if (ridden)
                 {
@@ -974,7 +977,7 @@ namespace Cinder
             if (Crawling || TerminalCrawlActive)
                 maxSpeed = Mathf.Min(maxSpeed, 16f * CrawlSpeedCapFraction);
 
-            bool reversing = alive && !ridden && !Surging && (scripted
+            bool reversing = controllable && !ridden && !Surging && (scripted
                 ? controls.Reverse
                 : Input.GetKey(KeyCode.S) || Input.GetKey(KeyCode.DownArrow));
             // Reverse first brakes to zero and only backs up at 35% of max speed once the throttle
@@ -994,7 +997,7 @@ namespace Cinder
             // Steering
             float turnRate = 55f * CinderConfig.StageTurnScale[GrowthStage] * TraitEffects.TurnRateScale *
                 SegmentTurnScale * (1f - 0.6f * speed01);
-            if (alive)
+            if (controllable)
             {
                 if (ridden)
                 {
@@ -1016,7 +1019,7 @@ namespace Cinder
             }
             Vector3 forwardFlat = YawToForward(_yaw);
 
-            bool manualSteer = alive && !ridden && (scripted
+            bool manualSteer = controllable && !ridden && (scripted
                 ? controls.Steer != 0f
                 : Input.GetKey(KeyCode.A) || Input.GetKey(KeyCode.LeftArrow) ||
                   Input.GetKey(KeyCode.D) || Input.GetKey(KeyCode.RightArrow));
