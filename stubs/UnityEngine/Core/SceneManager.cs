@@ -34,6 +34,7 @@ namespace UnityEngine.SceneManagement
             s_Active = new Scene { m_Handle = 1, m_Name = FirstSceneName };
             s_NextHandle = 2;
             s_Pending = null;
+            sceneLoaded = null;   // as in a new process: a later Boot's start-up methods subscribe again
         }
 
         internal static void FireSceneLoaded()
