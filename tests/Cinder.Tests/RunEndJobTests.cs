@@ -13,15 +13,15 @@ namespace Cinder.Tests
     // print nothing, so a key that only a panel answers is typed until the game moves on, and the save shows what it did.
     public class RunEndJobTests
     {
-        static string SavePath(PlayerRun run) => Path.Combine(run.ConfigHome, "CINDER", "CINDER", "cinder-save.json");
+        internal static string SavePath(PlayerRun run) => Path.Combine(run.ConfigHome, "CINDER", "CINDER", "cinder-save.json");
 
-        static JsonElement Save(PlayerRun run) => JsonDocument.Parse(File.ReadAllText(SavePath(run))).RootElement;
+        internal static JsonElement Save(PlayerRun run) => JsonDocument.Parse(File.ReadAllText(SavePath(run))).RootElement;
 
-        static void Expect(PlayerRun run, string text, int seconds = 60) => Assert.True(run.WaitFor(text, seconds), run.Tail());
+        internal static void Expect(PlayerRun run, string text, int seconds = 60) => Assert.True(run.WaitFor(text, seconds), run.Tail());
 
         // A first launch writes the player's own save; it is then replaced by a save from further into the game, in the
         // form the game writes (keys left out load with their defaults).
-        static PlayerRun WithSave(string json)
+        internal static PlayerRun WithSave(string json)
         {
             var run = PlayerRun.Start("-batchmode");
             Expect(run, "[Flow] Trailer -> Menu");
@@ -32,7 +32,7 @@ namespace Cinder.Tests
         }
 
         // Types the keys in turn, a pause apart, until the text shows or the time is up.
-        static void TypeUntil(PlayerRun run, string text, int seconds, int pauseMs, params string[] keys)
+        internal static void TypeUntil(PlayerRun run, string text, int seconds, int pauseMs, params string[] keys)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             for (int i = 0; !run.Output.Contains(text) && DateTime.UtcNow < until; i++)

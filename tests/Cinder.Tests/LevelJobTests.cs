@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Threading;
+using Xunit;
+using static Cinder.Tests.RunEndJobTests;
+
+namespace Cinder.Tests
+{
+    // Jobs 6-11: each level continued from a save and played with keys on standard input. What the level does shows in
+    // its own log lines and in the save it writes. Job 10, the sandbox's life clock, seed and next generation, is in
+    // RunEndJobTests, and its spring and ending in RunEndRuleTests.
+    public class LevelJobTests
+    {
+        static PlayerRun Continue(string json)
+        {
+            using var first = WithSave(json);
+            var run = PlayerRun.StartAgain(first, "-batchmode");
+            Expect(run, "[Flow] Boot -> Menu");
+            run.Send("Return");                                   // Continue
+            Expect(run, "[Flow] Loading -> Playing", 120);
+            return run;
+        }
+
+        static void SaveUntil(PlayerRun run, string text, int seconds)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!File.ReadAllText(SavePath(run)).Contains(text) && DateTime.UtcNow < until) Thread.Sleep(200);
+            Assert.True(File.ReadAllText(SavePath(run)).Contains(text), run.Tail());
+        }
+
+        static void Quit(PlayerRun run)
+        {
+            run.Send("quit");
+            Assert.Equal(0, run.WaitExit());
+        }
+
+        // Jobs 6 and 11: level 1 resumed at its dive goal; Space holds the wyrm down until the dive counts, then E erupts
+        // it out of the ash into the leap; each goal saves its checkpoint.
+        [Fact]
+        public void LevelOneDiveAndLeapUnderTheKeysSaveTheirGoals()
+        {
+            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":0,\"introSeen\":true,\"highestScenarioReached\":0," +
+                "\"checkpointScenario\":0,\"checkpointGoals\":2,\"checkpointX\":80,\"checkpointZ\":60,\"checkpointYaw\":0}");
+            run.Send("hold W");
+            run.Send("hold Space");
+            SaveUntil(run, "\"checkpointGoals\":3,", 90);
+            run.Send("release Space");
+            TypeUntil(run, "[Crash] landing", 60, 1500, "E");
+            SaveUntil(run, "\"checkpointGoals\":4,", 30);
+            Quit(run);
+        }
+
+        // Job 7: level 2 starts at its hatch; swimming ahead crosses the basin to the far shore, the first goal, which
+        // saves level 2's checkpoint.
+        [Fact]
+        public void LevelTwoCrossingSavesItsCheckpoint()
+        {
+            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":1,\"introSeen\":true,\"highestScenarioReached\":1}");
+            run.Send("hold W");
+            SaveUntil(run, "\"checkpointScenario\":1,\"checkpointGoals\":1,", 240);
+            Quit(run);
+        }
+
+        // Job 8: level 3's settlements are manned: a wyrm that swims and erupts through the basin is seen by a crew.
+        [Fact]
+        public void LevelThreeCrewSeesTheWyrmComing()
+        {
+            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":2,\"introSeen\":true,\"highestScenarioReached\":2}");
+            run.Send("hold W");
+            TypeUntil(run, "event=wyrm-approach site=CrewSite", 300, 1500, "E", "R");
+            Quit(run);
+        }
+
+        // Job 9: level 4 builds the nest region; swimming on at the surface (Shift) from the hatch finds the cave, which
+        // is saved.
+        [Fact]
+        public void LevelFourFindsTheCaveAndSavesIt()
+        {
+            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":3,\"introSeen\":true,\"highestScenarioReached\":3}");
+            Assert.Contains("[Nest] Authored home, three routes", run.Output);
+            run.Send("hold W");
+            run.Send("hold LeftShift");
+            Expect(run, "[Nest] Cave discovered", 180);
+            SaveUntil(run, "\"nestDiscovered\":true", 30);
+            Quit(run);
+        }
+    }
+}
