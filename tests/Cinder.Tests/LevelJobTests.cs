@@ -61,13 +61,17 @@ namespace Cinder.Tests
             Quit(run);
         }
 
-        // Job 8: level 3's settlements are manned: a wyrm that swims and erupts through the basin is seen by a crew.
+        // Job 8: level 3's rigs are manned: the wyrm turns left from the hatch towards the nearest rig, 150 m off, swims
+        // and erupts on, and its crew sees it coming.
         [Fact]
         public void LevelThreeCrewSeesTheWyrmComing()
         {
             using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":2,\"introSeen\":true,\"highestScenarioReached\":2}");
             run.Send("hold W");
-            TypeUntil(run, "event=wyrm-approach site=CrewSite", 300, 1500, "E", "R");
+            run.Send("hold A");
+            Thread.Sleep(1200);
+            run.Send("release A");
+            TypeUntil(run, "event=wyrm-approach site=CrewSite", 400, 1500, "E", "R");
             Quit(run);
         }
 
