@@ -747,7 +747,7 @@ namespace Cinder
                 // trigger it, and a fleeing rival treats the player as outside.
                 playerInTerritory =
                     Vector2.Distance(playerHead2D, _territoryCenter) <= _territoryRadius &&
-                    player.Depth != DepthState.Deep && player.Depth != DepthState.Shallow && !_fleeing;
+                    player.Depth != DepthState.Deep && !_fleeing;
                 distHeadToPlayer = Vector3.Distance(_position, playerHeadPos);
             }
 
