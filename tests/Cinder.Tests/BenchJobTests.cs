@@ -26,8 +26,7 @@ namespace Cinder.Tests
             using var run = Bench("wyrm-combat", 300, "-cinderCombatSurface");
             Assert.True(run.WaitFor("[Bench] wyrm-combat PASS exchange complete", 300), run.Tail());
             Assert.Contains("[Combat] Ram BenchTarget -> Wyrm zone=", run.Output);
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
+            Assert.Equal(0, run.Quit());
         }
 
         [Fact]

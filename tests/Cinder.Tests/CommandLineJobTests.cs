@@ -12,18 +12,6 @@ namespace Cinder.Tests
     {
         static string TempDir(string name) => Directory.CreateTempSubdirectory("cinder-" + name + "-").FullName;
 
-        static string SavePath(PlayerRun run) => Path.Combine(run.ConfigHome, "CINDER", "CINDER", "cinder-save.json");
-
-        // A first launch (trailer, then menu) writes the player's own save, as a user's machine has one.
-        static PlayerRun FirstLaunch()
-        {
-            var run = PlayerRun.Start("-batchmode");
-            Assert.True(run.WaitFor("[Flow] Trailer -> Menu"), run.Tail());
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
-            return run;
-        }
-
         // Job 18: a timed frame check at the menu logs every 5 s, saves screenshots, writes budget.json and quits.
         [Fact]
         public void FrameCheckLogsShotsAndBudgetThenQuits()
@@ -45,16 +33,16 @@ namespace Cinder.Tests
         [Fact]
         public void DemoBeatPlaysItsTrackAndRestoresTheSave()
         {
-            using var first = FirstLaunch();
-            string before = File.ReadAllText(SavePath(first));
+            using var first = PlayerRun.FirstLaunch();
+            string before = File.ReadAllText(first.SavePath);
             using var run = PlayerRun.StartAgain(first, "-batchmode", "-cinderDemoBeat", "gen1",
                 "-cinderFrameCheck", TempDir("demo"), "-cinderFrameSeconds", "16");
             Assert.Equal(0, run.WaitExit(300));
             Assert.Contains("[Demo] launch beat=gen1 scenario=4 gen=1 stage=0", run.Output);
             Assert.Contains("[Demo] track done gen1", run.Output);
             Assert.Contains("[SaveStash] operator save restored", run.Output);
-            Assert.Equal(before, File.ReadAllText(SavePath(first)));
-            Assert.False(File.Exists(SavePath(first) + ".playshot-stash"));
+            Assert.Equal(before, File.ReadAllText(first.SavePath));
+            Assert.False(File.Exists(first.SavePath + ".playshot-stash"));
         }
 
         // Job 20: the particle probe builds no world, writes a PNG per phase and exits with its verdict.
@@ -97,15 +85,15 @@ namespace Cinder.Tests
         [Fact]
         public void LowWaterReviewBuildsTheValleyOnATemporarySave()
         {
-            using var first = FirstLaunch();
-            string before = File.ReadAllText(SavePath(first));
+            using var first = PlayerRun.FirstLaunch();
+            string before = File.ReadAllText(first.SavePath);
             using var run = PlayerRun.StartAgain(first, "-batchmode", "-cinderLowWaterReview",
                 "-cinderFrameCheck", TempDir("lowwater"), "-cinderFrameSeconds", "3");
             Assert.Equal(0, run.WaitExit(300));
             Assert.Contains("[Flow] screens bypassed", run.Output);
             Assert.Contains("[Terrain] scenario 3 (low-water valley)", run.Output);
             Assert.Contains("[Persistence] write suppressed", run.Output);
-            Assert.Equal(before, File.ReadAllText(SavePath(first)));
+            Assert.Equal(before, File.ReadAllText(first.SavePath));
         }
 
         // Job 23: the living environment adds its wind-borne ash, spores and lava-life effects; the legacy nest builds the old cave.
@@ -145,8 +133,7 @@ namespace Cinder.Tests
             Assert.True(run.WaitFor("[ReviewPlayer] elapsed=5.0 "), run.Tail());
             Assert.Contains("[ReviewPlayer] start background=", run.Output);
             Assert.Matches(@"\[ReviewPlayer\] elapsed=0\.0 frame=1 .* flow=", run.Output);
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
+            Assert.Equal(0, run.Quit());
         }
 
         static string RepoRoot()

@@ -13,7 +13,6 @@ namespace Cinder.Tests
     // Jobs 2-5, 12 and 13: the screens, driven from the player with keys on standard input.
     public class FlowJobTests
     {
-        static string SavePath(PlayerRun run) => Path.Combine(run.ConfigHome, "CINDER", "CINDER", "cinder-save.json");
         static string PrefsPath(PlayerRun run) => Path.Combine(run.ConfigHome, "CINDER", "CINDER", "cinder-preferences.json");
 
         // The screens print nothing on a highlight move, so keys are spaced to land in frames of their own.
@@ -24,17 +23,14 @@ namespace Cinder.Tests
 
         static void Expect(PlayerRun run, string text, int seconds = 15) => Assert.True(run.WaitFor(text, seconds), run.Tail());
 
-        // A first launch (trailer, menu, quit); the save it writes is then set to a run that reached a scenario.
+        // A first launch, whose save is then set to a run that reached a scenario.
         static PlayerRun FirstLaunch(int scenarioIndex = 0, int highestReached = 0)
         {
-            var run = PlayerRun.Start("-batchmode");
-            Expect(run, "[Flow] Trailer -> Menu", 60);
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
-            string save = File.ReadAllText(SavePath(run))
+            var run = PlayerRun.FirstLaunch();
+            string save = File.ReadAllText(run.SavePath)
                 .Replace("\"scenarioIndex\":0", "\"scenarioIndex\":" + scenarioIndex)
                 .Replace("\"highestScenarioReached\":0", "\"highestScenarioReached\":" + highestReached);
-            File.WriteAllText(SavePath(run), save);
+            File.WriteAllText(run.SavePath, save);
             return run;
         }
 
@@ -45,14 +41,12 @@ namespace Cinder.Tests
             using var first = PlayerRun.Start("-batchmode");
             Expect(first, "[Flow] Trailer -> Menu", 60);
             Assert.Contains("[Flow] intro unavailable; continuing without a film", first.Output);
-            first.Send("quit");
-            Assert.Equal(0, first.WaitExit());
-            Assert.Contains("\"introSeen\":true", File.ReadAllText(SavePath(first)));
+            Assert.Equal(0, first.Quit());
+            Assert.Contains("\"introSeen\":true", File.ReadAllText(first.SavePath));
 
             using var again = PlayerRun.StartAgain(first, "-batchmode");
             Expect(again, "[Flow] Boot -> Menu", 60);
-            again.Send("quit");
-            Assert.Equal(0, again.WaitExit());
+            Assert.Equal(0, again.Quit());
             Assert.DoesNotContain("-> Trailer", again.Output);
         }
 
@@ -89,7 +83,7 @@ namespace Cinder.Tests
                 Expect(run, "[Flow] start level scenarioIndex=0");
                 run.Send("quit");
                 Assert.Equal(0, run.WaitExit(120));
-                Assert.Contains("\"highestScenarioReached\":0", File.ReadAllText(SavePath(run)));
+                Assert.Contains("\"highestScenarioReached\":0", File.ReadAllText(run.SavePath));
             }
         }
 
@@ -110,7 +104,7 @@ namespace Cinder.Tests
             run.Send("Return\nquit");
             Assert.Equal(0, run.WaitExit(120));
             Assert.Contains("[Flow] start level scenarioIndex=0", run.Output);
-            string save = File.ReadAllText(SavePath(run));
+            string save = File.ReadAllText(run.SavePath);
             Assert.Contains("\"scenarioIndex\":0", save);
             Assert.Contains("\"highestScenarioReached\":1", save);
         }
@@ -123,8 +117,7 @@ namespace Cinder.Tests
             Expect(run, "[Flow] Trailer -> Menu", 60);
             Keys(run, "Return");
             Expect(run, "[Flow] Loading -> Playing", 180);
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
+            Assert.Equal(0, run.Quit());
             string o = run.Output;
             int start = o.IndexOf("[Flow] start level scenarioIndex=0"), loading = o.IndexOf("[Flow] Menu -> Loading"),
                 built = o.IndexOf("[Flow] world build completed"), playing = o.IndexOf("[Flow] Loading -> Playing");

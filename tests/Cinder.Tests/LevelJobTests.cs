@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Threading;
 using Xunit;
 using static Cinder.Tests.RunEndJobTests;
@@ -11,29 +9,6 @@ namespace Cinder.Tests
     // RunEndJobTests, and its spring and ending in RunEndRuleTests.
     public class LevelJobTests
     {
-        static PlayerRun Continue(string json)
-        {
-            using var first = WithSave(json);
-            var run = PlayerRun.StartAgain(first, "-batchmode");
-            Expect(run, "[Flow] Boot -> Menu");
-            run.Send("Return");                                   // Continue
-            Expect(run, "[Flow] Loading -> Playing", 120);
-            return run;
-        }
-
-        static void SaveUntil(PlayerRun run, string text, int seconds)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!File.ReadAllText(SavePath(run)).Contains(text) && DateTime.UtcNow < until) Thread.Sleep(200);
-            Assert.True(File.ReadAllText(SavePath(run)).Contains(text), run.Tail());
-        }
-
-        static void Quit(PlayerRun run)
-        {
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
-        }
-
         // Jobs 6 and 11: level 1 resumed at its dive goal; Space holds the wyrm down until the dive counts, then E erupts
         // it out of the ash into the leap; each goal saves its checkpoint.
         [Fact]
@@ -47,7 +22,7 @@ namespace Cinder.Tests
             run.Send("release Space");
             TypeUntil(run, "[Crash] landing", 60, 1500, "E");
             SaveUntil(run, "\"checkpointGoals\":4,", 30);
-            Quit(run);
+            Assert.Equal(0, run.Quit());
         }
 
         // Job 7: level 2 starts at its hatch; swimming ahead crosses the basin to the far shore, the first goal, which
@@ -58,7 +33,7 @@ namespace Cinder.Tests
             using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":1,\"introSeen\":true,\"highestScenarioReached\":1}");
             run.Send("hold W");
             SaveUntil(run, "\"checkpointScenario\":1,\"checkpointGoals\":1,", 240);
-            Quit(run);
+            Assert.Equal(0, run.Quit());
         }
 
         // Job 8: level 3's rigs are manned: the wyrm turns left from the hatch towards the nearest rig, 150 m off, swims
@@ -72,7 +47,7 @@ namespace Cinder.Tests
             Thread.Sleep(1200);
             run.Send("release A");
             TypeUntil(run, "event=wyrm-approach site=CrewSite", 400, 1500, "E", "R");
-            Quit(run);
+            Assert.Equal(0, run.Quit());
         }
 
         // Job 9: level 4 builds the nest region; swimming on at the surface (Shift) from the hatch finds the cave, which
@@ -86,7 +61,7 @@ namespace Cinder.Tests
             run.Send("hold LeftShift");
             Expect(run, "[Nest] Cave discovered", 180);
             SaveUntil(run, "\"nestDiscovered\":true", 30);
-            Quit(run);
+            Assert.Equal(0, run.Quit());
         }
     }
 }

@@ -45,6 +45,16 @@ namespace Cinder.Tests
         // The player built in another folder (e.g. a review build).
         public static PlayerRun StartFrom(string playerDir, params string[] args) => new PlayerRun(null, args, playerDir);
 
+        // A first launch (trailer, then menu, then `quit`): it writes the player's own save, as a user's machine has one.
+        public static PlayerRun FirstLaunch()
+        {
+            var run = Start("-batchmode");
+            if (!run.WaitFor("[Flow] Trailer -> Menu", 60) || run.Quit() != 0) throw new InvalidOperationException("first launch failed:\n" + run.Tail());
+            return run;
+        }
+
+        public string SavePath => Path.Combine(ConfigHome, "CINDER", "CINDER", "cinder-save.json");
+
         public string Output { get { lock (_output) return _output.ToString(); } }
 
         public void Send(string line)
@@ -71,6 +81,12 @@ namespace Cinder.Tests
             if (!_process.WaitForExit(seconds * 1000)) { _process.Kill(true); throw new TimeoutException("player still running:\n" + Tail()); }
             _process.WaitForExit();
             return _process.ExitCode;
+        }
+
+        public int Quit()
+        {
+            Send("quit");
+            return WaitExit();
         }
 
         public string Tail(int chars = 4000)

@@ -13,22 +13,29 @@ namespace Cinder.Tests
     // print nothing, so a key that only a panel answers is typed until the game moves on, and the save shows what it did.
     public class RunEndJobTests
     {
-        internal static string SavePath(PlayerRun run) => Path.Combine(run.ConfigHome, "CINDER", "CINDER", "cinder-save.json");
-
-        internal static JsonElement Save(PlayerRun run) => JsonDocument.Parse(File.ReadAllText(SavePath(run))).RootElement;
+        internal static JsonElement Save(PlayerRun run) => JsonDocument.Parse(File.ReadAllText(run.SavePath)).RootElement;
 
         internal static void Expect(PlayerRun run, string text, int seconds = 60) => Assert.True(run.WaitFor(text, seconds), run.Tail());
 
         // A first launch writes the player's own save; it is then replaced by a save from further into the game, in the
-        // form the game writes (keys left out load with their defaults).
-        internal static PlayerRun WithSave(string json)
+        // form the game writes (keys left out load with their defaults), and the next start's menu Continues it into play.
+        internal static PlayerRun Continue(string json)
         {
-            var run = PlayerRun.Start("-batchmode");
-            Expect(run, "[Flow] Trailer -> Menu");
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
-            File.WriteAllText(SavePath(run), json);
+            using var first = PlayerRun.FirstLaunch();
+            File.WriteAllText(first.SavePath, json);
+            var run = PlayerRun.StartAgain(first, "-batchmode");
+            Expect(run, "[Flow] Boot -> Menu");
+            run.Send("Return");                                   // Continue
+            Expect(run, "[Flow] Loading -> Playing", 120);
             return run;
+        }
+
+        // Waits until the save holds the text.
+        internal static void SaveUntil(PlayerRun run, string text, int seconds)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!File.ReadAllText(run.SavePath).Contains(text) && DateTime.UtcNow < until) Thread.Sleep(200);
+            Assert.True(File.ReadAllText(run.SavePath).Contains(text), run.Tail());
         }
 
         // Types the keys in turn, a pause apart, until the text shows or the time is up.
@@ -50,19 +57,14 @@ namespace Cinder.Tests
         [Fact]
         public void VictoryOffersTheEvolutionChoiceAndBodyOpensTheNextScenario()
         {
-            using var first = WithSave("{\"campaignVersion\":1,\"scenarioIndex\":0,\"introSeen\":true,\"highestScenarioReached\":0," +
+            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":0,\"introSeen\":true,\"highestScenarioReached\":0," +
                 "\"checkpointScenario\":0,\"checkpointGoals\":4,\"checkpointX\":80,\"checkpointZ\":60,\"checkpointYaw\":0}");
-            using var run = PlayerRun.StartAgain(first, "-batchmode");
-            Expect(run, "[Flow] Boot -> Menu");
-            run.Send("Return");                                   // Continue
-            Expect(run, "[TeachingChecklist] resumed at checkpoint goal 4", 120);
-            Expect(run, "[Flow] Loading -> Playing");
+            Assert.Contains("[TeachingChecklist] resumed at checkpoint goal 4", run.Output);
             for (int i = 0; i < 40; i++) { run.Send("W"); Thread.Sleep(60); }   // throttle to about half
             run.Send("hold D");
             TypeUntil(run, "[Flow] Playing -> LevelSelect", 150, 1000, "Alpha1");
             Assert.Contains("[Music] slot=level_win", run.Output);
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
+            Assert.Equal(0, run.Quit());
 
             var save = Save(run);
             Assert.Equal(1, save.GetProperty("scenarioIndex").GetInt32());
@@ -84,8 +86,7 @@ namespace Cinder.Tests
             // Alive, E only erupts, and the held reverse cancels it.
             TypeUntil(run, "[Flow] Playing -> Loading", 180, 2000, "E");
             Expect(run, "[Flow] Loading -> Playing");
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
+            Assert.Equal(0, run.Quit());
 
             Assert.Equal(2, Count(run.Output, "[Flow] start level scenarioIndex=0"));
             var save = Save(run);
@@ -100,17 +101,12 @@ namespace Cinder.Tests
         [Fact]
         public void DeathInTheSandboxSeedsThenOffersTheLegacyTreeThenTheNextLife()
         {
-            using var first = WithSave("{\"campaignVersion\":1,\"scenarioIndex\":4,\"generation\":1,\"introSeen\":true," +
+            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":4,\"generation\":1,\"introSeen\":true," +
                 "\"highestScenarioReached\":4,\"bankedWater\":100,\"waterPools\":[{\"x\":0,\"z\":-80,\"radius\":28}]}");
-            using var run = PlayerRun.StartAgain(first, "-batchmode");
-            Expect(run, "[Flow] Boot -> Menu");
-            run.Send("Return");                                   // Continue — The Endless Ash
-            Expect(run, "[Flow] Loading -> Playing", 120);
             run.Send("hold S");
             TypeUntil(run, "[Flow] Playing -> Loading", 240, 700, "E", "Space");
             Expect(run, "[Flow] Loading -> Playing");
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
+            Assert.Equal(0, run.Quit());
 
             Assert.Equal(2, Count(run.Output, "[Flow] start level scenarioIndex=4"));
             var save = Save(run);
@@ -130,10 +126,8 @@ namespace Cinder.Tests
             foreach (var k in new[] { "W", "A", "S", "D", "E" }) { first.Send(k); Thread.Sleep(300); }   // the controls card
             first.Send("hold LeftShift");                         // up to the surface, where the card ends
             first.Send("hold W");                                 // swim along the ash: the first goal
-            var until = DateTime.UtcNow.AddSeconds(120);
-            while (!File.ReadAllText(SavePath(first)).Contains("\"checkpointScenario\":0,") && DateTime.UtcNow < until) Thread.Sleep(200);
-            first.Send("quit");
-            Assert.Equal(0, first.WaitExit());
+            SaveUntil(first, "\"checkpointScenario\":0,", 120);
+            Assert.Equal(0, first.Quit());
             var save = Save(first);
             Assert.Equal(0, save.GetProperty("checkpointScenario").GetInt32());
             int goal = save.GetProperty("checkpointGoals").GetInt32();
@@ -143,8 +137,7 @@ namespace Cinder.Tests
             Expect(again, "[Flow] Boot -> Menu");
             again.Send("Return");                                 // Continue
             Expect(again, "[TeachingChecklist] resumed at checkpoint goal " + goal, 120);
-            again.Send("quit");
-            Assert.Equal(0, again.WaitExit());
+            Assert.Equal(0, again.Quit());
         }
     }
 

@@ -13,8 +13,7 @@ namespace Cinder.Tests
             using var run = PlayerRun.Start("-batchmode");
             Assert.True(run.WaitFor("[Flow] Boot -> Trailer"), run.Tail());
             Assert.True(run.WaitFor("[Flow] Trailer -> Menu"), run.Tail());
-            run.Send("quit");
-            Assert.Equal(0, run.WaitExit());
+            Assert.Equal(0, run.Quit());
         }
     }
 }
