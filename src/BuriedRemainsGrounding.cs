@@ -186,7 +186,6 @@ namespace Cinder
                     {
                         var gap = point.y - Sample(point).x;
                         groups[i].MinGap = Mathf.Min(groups[i].MinGap, gap);
-                        groups[i].MaxGap = Mathf.Max(groups[i].MaxGap, gap);
                         continue;
                     }
                     // Relief is judged once, when every vertex has been sampled.

@@ -14,7 +14,7 @@ namespace Cinder
         public static IReadOnlyList<MetalLake> Live => _live;
         static readonly List<MetalLake> _live = new List<MetalLake>(8);
 
-        public const float Radius = 37.5f;
+        const float Radius = 37.5f;
         const float ShoreWidth = 6f;
         const float MeltBelowOrigin = 1.5f;
         const float MeltMinAboveFloor = 0.4f;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace Cinder
 {
@@ -9,7 +8,7 @@ namespace Cinder
     /// from home to the sources, the discovery canyon, the Company haul road and around the lake;
     /// mountains rise between them (Relief: metres of rock above the ash plain of NestLevel.Surface,
     /// the canyon ridges of NestApproach included), and the ascents climb them on ramps.
-    /// Build dresses the region with its habitat, mountain scrub and the road bed.
+    /// Build dresses the region with its habitat and mountain scrub.
     /// </summary>
     public static class NestRegionEnvironment
     {
@@ -32,7 +31,7 @@ namespace Cinder
 
         /// <summary>The three walking routes: home to the mineral and felt, on to the lake, and the
         /// shortcut from the lake back to the felt.</summary>
-        public static readonly Vector2[][] Routes =
+        static readonly Vector2[][] Routes =
         {
             new[] { new Vector2(-300f, -215f), new Vector2(-300f, -200f), new Vector2(-245f, -140f),
                 new Vector2(-245f, -50f), new Vector2(-150f, -60f), new Vector2(-60f, 10f), new Vector2(30f, 100f) },
@@ -78,7 +77,6 @@ namespace Cinder
         const int ReliefSeed = 40431;
         const float OpenClear = 40f, OpenFull = 160f;
         const float AscentCore = 12f, AscentFull = 40f;
-        const float RoadHalfWidth = 6f;
 
         /// <summary>Shortest distance from p to the polyline.</summary>
         public static float Distance(Vector2 p, Vector2[] polyline)
@@ -223,7 +221,7 @@ namespace Cinder
             return shape * (0.65f + 0.5f * ValueNoise.Ridged(x / 150f, z / 150f, ReliefSeed, 4));
         }
 
-        /// <summary>Dresses the region: sheltered habitat, mountain scrub and the haul road bed.</summary>
+        /// <summary>Dresses the region: sheltered habitat and mountain scrub.</summary>
         public static void Build(Transform parent, ITerrain terrain)
         {
             var root = new GameObject("Nest region environment");
@@ -231,62 +229,16 @@ namespace Cinder
             var owner = root.AddComponent<Owner>();
             NestHabitat.Build(root.transform, terrain);
             owner.Materials.Add(Flora.ScatterMountainScrub(root.transform, terrain));
-            BuildRoadBed(root.transform, terrain, owner);
             Debug.Log($"[NestEnvironment] Region built: {Routes.Length} routes, haul road of {HaulRoute.Length} points, {Ascents.Length} ascents, lake {LakeRadii.x * 2f:0}×{LakeRadii.y * 2f:0} m");
-        }
-
-        // A compacted strip along the haul road, laid a few centimetres over the ash.
-        static void BuildRoadBed(Transform parent, ITerrain terrain, Owner owner)
-        {
-            var vertices = new List<Vector3>(); var uvs = new List<Vector2>(); var triangles = new List<int>();
-            float walked = 0f;
-            for (int i = 0; i < HaulRoute.Length - 1; i++)
-            {
-                Vector2 a = HaulRoute[i], b = HaulRoute[i + 1];
-                Vector2 along = (b - a).normalized, side = new Vector2(-along.y, along.x) * RoadHalfWidth;
-                int steps = Mathf.Max(1, Mathf.CeilToInt(Vector2.Distance(a, b) / 4f));
-                for (int s = 0; s <= steps; s++)
-                {
-                    // Each segment starts a fresh strip so its corners never fold over the last.
-                    Vector2 c = Vector2.Lerp(a, b, s / (float)steps);
-                    float v = (walked + Vector2.Distance(a, c)) / 12f;
-                    for (int k = 0; k < 2; k++)
-                    {
-                        Vector2 edge = k == 0 ? c - side : c + side;
-                        vertices.Add(new Vector3(edge.x, terrain.SampleAshSurface(edge.x, edge.y) + 0.05f, edge.y));
-                        uvs.Add(new Vector2(k, v));
-                    }
-                    if (s == 0) continue;
-                    // Wound so the strip faces up.
-                    int n = vertices.Count;
-                    triangles.Add(n - 4); triangles.Add(n - 3); triangles.Add(n - 2);
-                    triangles.Add(n - 3); triangles.Add(n - 1); triangles.Add(n - 2);
-                }
-                walked += Vector2.Distance(a, b);
-            }
-            var mesh = new Mesh { name = "Haul road bed", indexFormat = IndexFormat.UInt32 };
-            mesh.SetVertices(vertices); mesh.SetUVs(0, uvs); mesh.SetTriangles(triangles, 0);
-            mesh.RecalculateNormals(); mesh.RecalculateBounds();
-            var material = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Compacted haul road", color = new Color(0.19f, 0.18f, 0.17f) };
-            material.SetFloat("_Smoothness", 0.12f);
-            owner.Meshes.Add(mesh); owner.Materials.Add(material);
-            var go = new GameObject("Haul road");
-            go.transform.SetParent(parent, false);
-            go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var renderer = go.AddComponent<MeshRenderer>();
-            renderer.sharedMaterial = material;
-            renderer.shadowCastingMode = ShadowCastingMode.Off;
         }
 
         // Frees what Build made with the region.
         sealed class Owner : MonoBehaviour
         {
-            public readonly List<Mesh> Meshes = new List<Mesh>();
             public readonly List<Material> Materials = new List<Material>();
 
             void OnDestroy()
             {
-                foreach (var mesh in Meshes) if (mesh != null) Destroy(mesh);
                 foreach (var material in Materials) if (material != null) Destroy(material);
             }
         }

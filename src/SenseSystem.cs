@@ -27,7 +27,7 @@ namespace Cinder
         static readonly WorldRegistry.Contact[] _nearest = new WorldRegistry.Contact[16];
 
         /// <summary>Range after the level's and the legacy tree's scaling.</summary>
-        public static float Range => BaseRange * ScenarioDirector.Active.SenseRangeScale * TraitEffects.SenseRangeScale;
+        static float Range => BaseRange * ScenarioDirector.Active.SenseRangeScale * TraitEffects.SenseRangeScale;
 
         /// <summary>Fills results nearest first and returns how many were written.</summary>
         public static int Tick(WyrmController wyrm, float time, SenseReading[] results)

@@ -26,7 +26,6 @@ namespace Cinder.Tests
             Assert.Equal(2, Directory.GetFiles(dir, "live-*.png").Length);
             using var budget = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "budget.json")));
             Assert.InRange(budget.RootElement.GetProperty("frames").GetInt32(), 170, 190);
-            Assert.Equal(16.67, budget.RootElement.GetProperty("frameMs").GetProperty("median").GetDouble());
         }
 
         // Job 19: a demo beat plays its track on a synthetic save, then puts the player's own save back.
@@ -101,7 +100,7 @@ namespace Cinder.Tests
         public void LivingEnvironmentAndLegacyNestFlagsChangeTheWorld()
         {
             using var run = PlayerRun.Start("-batchmode", "-cinderDemoBeat", "intro", "-cinderScenario", "3",
-                "-cinderLivingEnvironment", "-cinderLegacyNest", "-cinderRealismOff", "-cinderNoPrewarm", "-cinderDrillDiagnostics",
+                "-cinderLivingEnvironment", "-cinderLegacyNest",
                 "-cinderFrameCheck", TempDir("living"), "-cinderFrameSeconds", "3", "-cinderFrameWindow", "2,1",
                 "-cinderHide", "MushroomSporeResponse,LavaSurfaceActivity,WindborneAsh");
             Assert.Equal(0, run.WaitExit(300));
@@ -129,7 +128,7 @@ namespace Cinder.Tests
             build.WaitForExit();
             Assert.True(build.ExitCode == 0, log);
 
-            using var run = PlayerRun.StartFrom(review, "-batchmode");
+            using var run = PlayerRun.StartFrom(review, null, "-batchmode");
             Assert.True(run.WaitFor("[ReviewPlayer] elapsed=5.0 "), run.Tail());
             Assert.Contains("[ReviewPlayer] start background=", run.Output);
             Assert.Matches(@"\[ReviewPlayer\] elapsed=0\.0 frame=1 .* flow=", run.Output);

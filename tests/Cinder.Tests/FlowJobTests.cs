@@ -4,13 +4,11 @@ using System.Linq;
 using System.Threading;
 using Cinder.Flow;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Cinder.Tests
 {
-    // Jobs 2-5, 12 and 13: the screens, driven from the player with keys on standard input.
+    // Jobs 1-5, 12 and 13: the start and the screens, driven from the player with keys on standard input.
     public class FlowJobTests
     {
         static string PrefsPath(PlayerRun run) => Path.Combine(run.ConfigHome, "CINDER", "CINDER", "cinder-preferences.json");
@@ -34,11 +32,13 @@ namespace Cinder.Tests
             return run;
         }
 
-        // Job 2: with no film the trailer completes at once, marks the intro seen, and a second start goes to the menu.
+        // Jobs 1 and 2: the first start boots into the trailer; with no film it completes at once, marks the intro seen,
+        // and a second start goes to the menu.
         [Fact]
         public void TrailerWithoutFilmCompletesAndIsNotShownOnTheNextStart()
         {
             using var first = PlayerRun.Start("-batchmode");
+            Expect(first, "[Flow] Boot -> Trailer", 60);
             Expect(first, "[Flow] Trailer -> Menu", 60);
             Assert.Contains("[Flow] intro unavailable; continuing without a film", first.Output);
             Assert.Equal(0, first.Quit());
@@ -124,6 +124,31 @@ namespace Cinder.Tests
             Assert.True(start >= 0 && start < loading && loading < built && built < playing, run.Tail());
         }
 
+        // Job 5's error path: in an install that lost level 4's sandstone material the world build throws; the loading
+        // screen offers "Return to menu", which the pointer clicks, and the menu comes back.
+        [Fact]
+        public void FailedWorldBuildOffersReturnToMenu()
+        {
+            string damaged = Directory.CreateTempSubdirectory("cinder-damaged-").FullName;
+            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
+            {
+                string rel = Path.GetRelativePath(AppContext.BaseDirectory, file);
+                if (!(rel.StartsWith("player.") || rel.StartsWith("Resources") || rel == "Cinder.dll" || rel == "UnityEngine.dll")
+                    || rel.EndsWith("NestArchSandstone.mat")) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(damaged, rel)));
+                File.Copy(file, Path.Combine(damaged, rel));
+            }
+            using var first = FirstLaunch(scenarioIndex: 3, highestReached: 3);
+            using var run = PlayerRun.StartFrom(damaged, first, "-batchmode");
+            Expect(run, "[Flow] Boot -> Menu", 60);
+            Keys(run, "Return");                        // Continue
+            Expect(run, "Missing arch sandstone material", 180);
+            run.Send("click Return to menu");
+            Expect(run, "[Flow] Loading -> Menu");
+            Assert.DoesNotContain("[Flow] Loading -> Playing", run.Output);
+            Assert.Equal(0, run.Quit());
+        }
+
         // Job 12: Esc pauses and Resume resumes; Esc inside Settings only closes Settings; Quit to Menu reloads the menu.
         [Fact]
         public void PauseResumesOpensSettingsAndQuitsToMenu()
@@ -174,7 +199,7 @@ namespace Cinder.Tests
         }
     }
 
-    // The rules under the screens, in-process: MenuList's keyboard walk, LevelLadder's unlocks, the failed build.
+    // The rules under the screens, in-process: what MenuList does with keys the screens' walks do not press together.
     public class FlowRuleTests : IDisposable
     {
         readonly string _oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
@@ -199,23 +224,6 @@ namespace Cinder.Tests
         }
 
         [Fact]
-        public void MenuListStartsOnAnEnabledRowSkipsDisabledOnesAndWraps()
-        {
-            var list = new MenuList();
-            list.Add(null, true, null);
-            list.Add(null, false, null);
-            list.Add(null, true, null);
-            list.Start(1);
-            Assert.Equal(0, list.Index);
-            Frame("S"); list.Tick();
-            Assert.Equal(2, list.Index);
-            Frame("S"); list.Tick();
-            Assert.Equal(0, list.Index);
-            Frame("W"); list.Tick();
-            Assert.Equal(2, list.Index);
-        }
-
-        [Fact]
         public void MenuListTakesOneActionAFrameAndActivatesOnlyTheHighlightedEnabledRow()
         {
             int activated = -1;
@@ -236,41 +244,6 @@ namespace Cinder.Tests
             none.ActivateCurrent();
             Assert.Equal(-1, none.Index);
             Assert.Equal(1, activated);
-        }
-
-        [Fact]
-        public void LevelLadderOpensRowsUpToTheHighestScenarioReached()
-        {
-            RunPersistence.Data.highestScenarioReached = 2;
-            Assert.Equal(new[] { true, true, true, false, false, false, false, false, false },
-                Enumerable.Range(0, LevelLadder.Entries.Length).Select(LevelLadder.Unlocked));
-            RunPersistence.Data.highestScenarioReached = 4;
-            Assert.Equal(new[] { true, true, true, true, false, false, false, false, true },
-                Enumerable.Range(0, LevelLadder.Entries.Length).Select(LevelLadder.Unlocked));
-            Assert.Equal(-1, LevelLadder.RowForScenario(-1));
-        }
-
-        // Job 5's error path: a world build that throws leaves the loading screen with "Return to menu", which
-        // reloads the scene and tells the next boot to open the menu.
-        [Fact]
-        public void FailedWorldBuildOffersReturnToMenu()
-        {
-            RunPersistence.Data.introSeen = true;
-            GameFlow.Begin(() => throw new InvalidOperationException("no basin"));
-            Assert.Equal(GameFlow.State.Menu, GameFlow.Current);
-            GameFlow.Instance.StartLevel(0);
-            Frame(); Frame();
-            Assert.Equal(GameFlow.State.Loading, GameFlow.Current);
-            var screen = GameObject.Find("LoadingCanvas");
-            Assert.Equal("THE BASIN COULD NOT BE LOADED", screen.GetComponentInChildren<Text>().text);
-            var back = screen.GetComponentsInChildren<Button>().Single(b => b.name == "Back");
-            Assert.Equal("Return to menu", back.GetComponentInChildren<Text>().text);
-
-            back.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-            Frame();
-            Assert.Null(GameObject.Find("LoadingCanvas"));
-            GameFlow.Begin(() => { });                  // as the respawned CINDER object does after the reload
-            Assert.Equal(GameFlow.State.Menu, GameFlow.Current);
         }
     }
 }

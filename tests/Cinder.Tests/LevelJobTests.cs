@@ -37,14 +37,15 @@ namespace Cinder.Tests
         }
 
         // Job 8: level 3's rigs are manned: the wyrm turns left from the hatch towards the nearest rig, 150 m off, swims
-        // and erupts on, and its crew sees it coming.
+        // and erupts on, and its crew sees it coming. The player is paced, so the turn is the same on a fast machine and
+        // on a loaded one (held from 1.2 s to 3.6 s, it reaches the crew within seconds).
         [Fact]
         public void LevelThreeCrewSeesTheWyrmComing()
         {
-            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":2,\"introSeen\":true,\"highestScenarioReached\":2}");
+            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":2,\"introSeen\":true,\"highestScenarioReached\":2}", paced: true);
             run.Send("hold W");
             run.Send("hold A");
-            Thread.Sleep(1200);
+            Thread.Sleep(2400);
             run.Send("release A");
             TypeUntil(run, "event=wyrm-approach site=CrewSite", 400, 1500, "E", "R");
             Assert.Equal(0, run.Quit());

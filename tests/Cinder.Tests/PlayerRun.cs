@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Cinder.Tests
 {
@@ -42,8 +45,8 @@ namespace Cinder.Tests
         // A second start of the player on the same saved data.
         public static PlayerRun StartAgain(PlayerRun earlier, params string[] args) => new PlayerRun(earlier.ConfigHome, args);
 
-        // The player built in another folder (e.g. a review build).
-        public static PlayerRun StartFrom(string playerDir, params string[] args) => new PlayerRun(null, args, playerDir);
+        // The player built in another folder (e.g. a review build), on its own saved data or on an earlier run's.
+        public static PlayerRun StartFrom(string playerDir, PlayerRun earlier, params string[] args) => new PlayerRun(earlier?.ConfigHome, args, playerDir);
 
         // A first launch (trailer, then menu, then `quit`): it writes the player's own save, as a user's machine has one.
         public static PlayerRun FirstLaunch()

@@ -19,11 +19,12 @@ namespace Cinder.Tests
 
         // A first launch writes the player's own save; it is then replaced by a save from further into the game, in the
         // form the game writes (keys left out load with their defaults), and the next start's menu Continues it into play.
-        internal static PlayerRun Continue(string json)
+        // A paced player runs its frames on real time, so a key held for a while is held for as many frames.
+        internal static PlayerRun Continue(string json, bool paced = false)
         {
             using var first = PlayerRun.FirstLaunch();
             File.WriteAllText(first.SavePath, json);
-            var run = PlayerRun.StartAgain(first, "-batchmode");
+            var run = PlayerRun.StartAgain(first, paced ? new string[0] : new[] { "-batchmode" });
             Expect(run, "[Flow] Boot -> Menu");
             run.Send("Return");                                   // Continue
             Expect(run, "[Flow] Loading -> Playing", 120);

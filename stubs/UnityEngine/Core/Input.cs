@@ -1,7 +1,8 @@
 // A stand-in for the Unity engine: Input, the keyboard stand-in. Standard input is read one line at a time on a
 // background thread; at the start of each frame the lines that came in apply: a KeyCode name taps that key (GetKeyDown
 // this frame, GetKey until the next frame), `hold K` / `release K` keep it down / let it go, `quit` ends the player.
-// There is no mouse: Mouse0..Mouse6 can be typed like keys.
+// There is no mouse: Mouse0..Mouse6 can be typed like keys, and `click <label>` is the pointer's left click on the
+// active button whose text reads the label.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -71,6 +72,7 @@ namespace UnityEngine
                     continue;
                 }
                 if (parts.Length == 1 && Parse(parts[0], out var key)) { s_Taps.Add(key); continue; }
+                if (parts.Length > 1 && parts[0] == "click") { EventSystems.EventSystem.Click(line.Substring(5).Trim()); continue; }
                 Debug.LogWarning("Input: not a key: " + line);
             }
             s_Pressed.UnionWith(s_Held);

@@ -1,5 +1,6 @@
 // A stand-in for the Unity engine: the EventSystems part of Unity UI (UIBehaviour, EventSystem, input module,
-// event data, EventTrigger and the handler interfaces). There is no pointer: events arrive when code calls the handlers.
+// event data, EventTrigger and the handler interfaces). There is no pointer device: events arrive when code calls the
+// handlers, or from the keyboard stand-in's `click <label>` line.
 using System.Collections.Generic;
 using UnityEngine.Events;
 
@@ -82,6 +83,19 @@ namespace UnityEngine.EventSystems
         public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject => m_Selected;
         public bool alreadySelecting { get; private set; }
+
+        // The pointer stand-in: a left click on the active button whose text reads the label.
+        internal static void Click(string label)
+        {
+            foreach (var button in FindObjectsByType<UI.Button>(FindObjectsSortMode.InstanceID))
+            {
+                var text = button.GetComponentInChildren<UI.Text>();
+                if (text == null || text.text != label) continue;
+                button.OnPointerClick(new PointerEventData(current) { button = PointerEventData.InputButton.Left });
+                return;
+            }
+            Debug.LogWarning("Input: no button reads " + label);
+        }
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
 
