@@ -22,18 +22,11 @@ namespace UnityEngine
         static readonly List<string> s_Names = new List<string>();
         internal static readonly PropertyTable s_Globals = new PropertyTable();
 
-        // The properties Unity's URP shaders declare; a shader the stand-in does not know has only those set on a material.
-        static readonly string[] s_UrpCommon = { "_BaseMap", "_BaseColor", "_Cutoff", "_Surface", "_Blend", "_AlphaClip", "_SrcBlend", "_DstBlend",
-            "_SrcBlendAlpha", "_DstBlendAlpha", "_ZWrite", "_Cull", "_AlphaToMask", "_QueueOffset", "_MainTex", "_Color" };
-        static readonly string[] s_UrpLit = { "_Smoothness", "_SmoothnessTextureChannel", "_Metallic", "_MetallicGlossMap", "_SpecColor",
-            "_SpecGlossMap", "_SpecularHighlights", "_EnvironmentReflections", "_BumpScale", "_BumpMap", "_Parallax", "_ParallaxMap",
-            "_OcclusionStrength", "_OcclusionMap", "_EmissionColor", "_EmissionMap", "_DetailMask", "_DetailAlbedoMapScale", "_DetailAlbedoMap",
-            "_DetailNormalMapScale", "_DetailNormalMap", "_ClearCoatMask", "_ClearCoatSmoothness", "_WorkflowMode", "_ReceiveShadows",
-            "_BlendModePreserveSpecular", "_GlossMapScale", "_Glossiness", "_GlossyReflections" };
-        static readonly string[] s_UrpUnlit = { "_BlendOp", "_SampleGI" };
-        static readonly string[] s_UrpParticles = { "_BlendOp", "_BumpMap", "_EmissionColor", "_EmissionMap", "_SoftParticlesNearFadeDistance",
-            "_SoftParticlesFarFadeDistance", "_CameraNearFadeDistance", "_CameraFarFadeDistance", "_DistortionBlend", "_DistortionStrength",
-            "_ColorMode", "_BaseColorAddSubDiff", "_FlipbookBlending", "_SoftParticlesEnabled", "_CameraFadingEnabled", "_DistortionEnabled" };
+        // The properties of Unity's URP shaders that the game asks about; a shader the stand-in does not know has only those set on a material.
+        static readonly string[] s_UrpCommon = { "_BaseMap", "_BaseColor", "_Cutoff", "_Surface", "_Blend", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_MainTex" };
+        static readonly string[] s_UrpLit = { "_Smoothness", "_Metallic", "_BumpScale", "_BumpMap", "_OcclusionStrength", "_OcclusionMap",
+            "_EmissionColor", "_EmissionMap" };
+        static readonly string[] s_UrpParticles = { "_BumpMap", "_EmissionColor", "_EmissionMap" };
 
         internal readonly HashSet<int> m_Declared = new HashSet<int>();
 
@@ -44,7 +37,6 @@ namespace UnityEngine
             Declare(s_UrpCommon);
             if (shaderName.EndsWith("/Lit", StringComparison.Ordinal) || shaderName.EndsWith("/Simple Lit", StringComparison.Ordinal)) Declare(s_UrpLit);
             else if (shaderName.Contains("/Particles/")) Declare(s_UrpParticles);
-            else Declare(s_UrpUnlit);
         }
 
         void Declare(string[] names) { foreach (var n in names) m_Declared.Add(PropertyToID(n)); }
