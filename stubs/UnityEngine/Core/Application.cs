@@ -37,9 +37,9 @@ namespace UnityEngine
             RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer :
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
 
-        // Build settings: the player assembly's Company and Product.
+        // Build settings: the player assembly's Company and Product; without them, Unity's default company and the player's name.
         public static string companyName => EnginePlayer.CompanyName ?? (s_Company ??= EntryAttribute<AssemblyCompanyAttribute>()?.Company ?? "DefaultCompany");
-        public static string productName => EnginePlayer.ProductName ?? (s_Product ??= EntryAttribute<AssemblyProductAttribute>()?.Product ?? "CINDER");
+        public static string productName => EnginePlayer.ProductName ?? (s_Product ??= EntryAttribute<AssemblyProductAttribute>()?.Product ?? Assembly.GetEntryAssembly()?.GetName().Name ?? "Player");
 
         static T EntryAttribute<T>() where T : Attribute
         {
