@@ -18,43 +18,22 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        public delegate void PCMReaderCallback(float[] data);
-        public delegate void PCMSetPositionCallback(int position);
-
         float[] m_Data = Array.Empty<float>();
         int m_Samples, m_Channels = 1, m_Frequency = 44100;
         AudioDataLoadState m_LoadState = AudioDataLoadState.Loaded;
 
         public AudioClip() { }
 
-        public int samples => m_Samples;
-        public int channels => m_Channels;
-        public int frequency => m_Frequency;
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
         public AudioDataLoadState loadState => m_LoadState;
-        public bool preloadAudioData { get; set; } = true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => Create(name, lengthSamples, channels, frequency, stream, null, null);
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream,
-            PCMReaderCallback pcmreadercallback)
-            => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream,
-            PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {
             if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
             if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
             if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
             var clip = new AudioClip { name = name, m_Samples = lengthSamples, m_Channels = channels, m_Frequency = frequency };
             clip.m_Data = new float[lengthSamples * channels];
-            // A streamed clip reads its samples from the callback, as Unity asks it when the clip is made.
-            if (pcmreadercallback != null)
-            {
-                pcmsetpositioncallback?.Invoke(0);
-                pcmreadercallback(clip.m_Data);
-            }
             return clip;
         }
 
@@ -67,16 +46,7 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || m_Data.Length == 0 || offsetSamples < 0 || offsetSamples >= m_Samples) return false;
-            int start = offsetSamples * m_Channels;
-            for (int i = 0; i < data.Length; i++) data[i] = m_Data[(start + i) % m_Data.Length];
-            return true;
-        }
-
         public bool LoadAudioData() { m_LoadState = AudioDataLoadState.Loaded; return true; }
-        public bool UnloadAudioData() { m_LoadState = AudioDataLoadState.Unloaded; return true; }
     }
 
     public sealed class AudioListener : Behaviour
@@ -88,9 +58,6 @@ namespace UnityEngine
     public static class AudioSettings
     {
         public static int outputSampleRate { get; set; } = 48000;
-        // The audio clock: seconds of output since start-up, following the player loop's unscaled clock.
-        public static double dspTime => Time.realtimeSinceStartupAsDouble;
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = 1024; numBuffers = 4; }
     }
 
     public sealed class AudioSource : Behaviour
@@ -124,11 +91,7 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
         public int priority { get; set; } = 128;
-        public float panStereo { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
-        public bool bypassEffects { get; set; }
         public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
 
         public bool isPlaying => (m_Playing && !m_Paused) || m_OneShots.Count > 0;
 
@@ -136,12 +99,6 @@ namespace UnityEngine
         {
             get => (float)m_Time;
             set => m_Time = Math.Clamp((double)value, 0.0, m_Clip != null ? m_Clip.length : 0.0);
-        }
-
-        public int timeSamples
-        {
-            get => m_Clip != null ? (int)(m_Time * m_Clip.frequency) : 0;
-            set => time = m_Clip != null && m_Clip.frequency > 0 ? (float)value / m_Clip.frequency : 0f;
         }
 
         // Play restarts a playing source; a source that was stopped starts from `time` (0 after Stop).
@@ -160,10 +117,6 @@ namespace UnityEngine
             if (m_Playing) m_Delay = Math.Max(0f, delay);
         }
 
-        public void PlayScheduled(double time) => PlayDelayed((float)(time - AudioSettings.dspTime));
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
@@ -178,11 +131,6 @@ namespace UnityEngine
             m_Delay = 0;
             m_OneShots.Clear();
         }
-
-        public void Pause() { if (m_Playing) m_Paused = true; }
-        public void UnPause() { m_Paused = false; }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
 
         // A temporary object plays the clip in 3D and is destroyed when the clip ends.
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
@@ -225,13 +173,11 @@ namespace UnityEngine
     public sealed class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
     }
 
     public sealed class AudioHighPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
-        public float highpassResonanceQ { get; set; } = 1f;
     }
 
     public sealed class AudioDistortionFilter : Behaviour
@@ -243,9 +189,6 @@ namespace UnityEngine
     {
         public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.User;
         public float dryLevel { get; set; }
-        public float room { get; set; }
-        public float roomHF { get; set; }
-        public float decayTime { get; set; } = 1f;
         public float reflectionsLevel { get; set; } = -10000f;
         public float reverbLevel { get; set; }
     }

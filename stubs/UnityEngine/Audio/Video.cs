@@ -1,7 +1,7 @@
 // A stand-in for the Unity engine: VideoPlayer and VideoClip. There is no decoder: a player prepares on the frame
 // after Prepare when it has a VideoClip (its clock then runs with the frames and loopPointReached fires at the clip's
-// length); with no clip, or a url (missing file, or a file it cannot decode), errorReceived fires instead and the
-// player never prepares.
+// length, which is 0 for the stand-in's placeholder films); with no clip, or a url (missing file, or a file it cannot
+// decode), errorReceived fires instead and the player never prepares.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,20 +13,18 @@ namespace UnityEngine.Video
     public enum VideoAspectRatio { NoScaling = 0, FitVertically = 1, FitHorizontally = 2, FitInside = 3, FitOutside = 4, Stretch = 5 }
     public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
     public enum VideoTimeUpdateMode { DSPTime = 0, GameTime = 1, UnscaledGameTime = 2 }
-    public enum VideoTimeReference { Freerun = 0, InternalTime = 1, ExternalTime = 2 }
 
     public sealed class VideoClip : Object
     {
         public VideoClip() { }
 
-        // Set by the stand-in's Resources from the placeholder's description.
-        public double length { get; internal set; }
-        public double frameRate { get; internal set; } = 30.0;
+        // The stand-in's Resources gives a placeholder film: it has no length (and no frames), nor audio tracks.
+        public double length { get; }
+        public double frameRate { get; } = 30.0;
         public ulong frameCount => (ulong)Math.Max(0.0, Math.Round(length * frameRate));
-        public uint width { get; internal set; } = 1920;
-        public uint height { get; internal set; } = 1080;
-        public string originalPath { get; internal set; } = "";
-        public ushort audioTrackCount { get; internal set; }
+        public uint width { get; } = 1920;
+        public uint height { get; } = 1080;
+        public ushort audioTrackCount { get; }
     }
 
     public sealed class VideoPlayer : Behaviour
@@ -34,7 +32,6 @@ namespace UnityEngine.Video
         public delegate void EventHandler(VideoPlayer source);
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
         public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
-        public delegate void TimeEventHandler(VideoPlayer source, double seconds);
 
         static readonly List<VideoPlayer> s_All = new List<VideoPlayer>();
         static VideoPlayer() { EngineHooks.Frames.Add(TickAll); }
@@ -42,21 +39,17 @@ namespace UnityEngine.Video
         VideoClip m_Clip;
         string m_Url = "";
         VideoSource m_Source;
-        bool m_Preparing, m_Prepared, m_Playing, m_PlayRequested, m_Started;
+        bool m_Preparing, m_Prepared, m_Playing, m_PlayRequested;
         int m_PrepareFrame;
         double m_Time;
         long m_Frame = -1;
-        readonly Dictionary<ushort, float> m_Volumes = new Dictionary<ushort, float>();
-        readonly Dictionary<ushort, bool> m_TracksOn = new Dictionary<ushort, bool>();
 
         public VideoPlayer() { s_All.Add(this); }
 
         public event EventHandler prepareCompleted;
         public event EventHandler loopPointReached;
-        public event EventHandler started;
         public event ErrorEventHandler errorReceived;
         public event FrameReadyEventHandler frameReady;
-        public event EventHandler seekCompleted;
 
         public VideoSource source { get => m_Source; set { if (m_Source != value) { m_Source = value; Unprepare(); } } }
         public VideoClip clip { get => m_Clip; set { if (m_Clip != value) { m_Clip = value; Unprepare(); } } }
@@ -64,7 +57,6 @@ namespace UnityEngine.Video
         public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
         public bool skipOnDrop { get; set; } = true;
-        public bool waitForFirstFrame { get; set; } = true;
         public bool sendFrameReadyEvents { get; set; }
         public float playbackSpeed { get; set; } = 1f;
         public VideoRenderMode renderMode { get; set; } = VideoRenderMode.MaterialOverride;
@@ -72,20 +64,13 @@ namespace UnityEngine.Video
         public VideoAspectRatio aspectRatio { get; set; } = VideoAspectRatio.FitHorizontally;
         public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
         public VideoTimeUpdateMode timeUpdateMode { get; set; } = VideoTimeUpdateMode.GameTime;
-        public VideoTimeReference timeReference { get; set; } = VideoTimeReference.Freerun;
 
         public bool isPrepared => m_Prepared;
         public bool isPlaying => m_Playing;
-        public bool isPaused => m_Prepared && !m_Playing;
-        public bool canSetTime => true;
         public double length => ActiveClip?.length ?? 0.0;
         public double frameRate => ActiveClip?.frameRate ?? 0.0;
         public ulong frameCount => ActiveClip?.frameCount ?? 0UL;
-        public uint width => ActiveClip?.width ?? 0U;
-        public uint height => ActiveClip?.height ?? 0U;
         public ushort audioTrackCount => ActiveClip?.audioTrackCount ?? 0;
-        public ushort controlledAudioTrackCount { get; set; } = 1;
-        public Texture texture => m_Prepared ? targetTexture : null;
 
         public double time
         {
@@ -128,17 +113,11 @@ namespace UnityEngine.Video
             m_PlayRequested = false;
         }
 
-        public void StepForward() { if (m_Prepared) frame = m_Frame + 1; }
-
-        public void SetDirectAudioVolume(ushort trackIndex, float volume) => m_Volumes[trackIndex] = Mathf.Clamp01(volume);
-        public float GetDirectAudioVolume(ushort trackIndex) => m_Volumes.TryGetValue(trackIndex, out var v) ? v : 1f;
-        public void SetDirectAudioMute(ushort trackIndex, bool mute) { }
-        public void EnableAudioTrack(ushort trackIndex, bool enabled) => m_TracksOn[trackIndex] = enabled;
-        public bool IsAudioTrackEnabled(ushort trackIndex) => !m_TracksOn.TryGetValue(trackIndex, out var on) || on;
+        public void SetDirectAudioVolume(ushort trackIndex, float volume) { }
 
         void Unprepare()
         {
-            m_Preparing = m_Prepared = m_Playing = m_Started = false;
+            m_Preparing = m_Prepared = m_Playing = false;
             m_Time = 0;
             m_Frame = -1;
         }
@@ -147,7 +126,6 @@ namespace UnityEngine.Video
         {
             m_Playing = true;
             m_PlayRequested = false;
-            if (!m_Started) { m_Started = true; started?.Invoke(this); }
         }
 
         static void TickAll(float dt, float unscaledDt)
