@@ -7,20 +7,6 @@ namespace UnityEngine
         public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) =>
             CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
 
-        public static Plane[] CalculateFrustumPlanes(Camera camera)
-        {
-            var planes = new Plane[6];
-            CalculateFrustumPlanes(camera, planes);
-            return planes;
-        }
-
-        public static Plane[] CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix)
-        {
-            var planes = new Plane[6];
-            CalculateFrustumPlanes(worldToProjectionMatrix, planes);
-            return planes;
-        }
-
         // Left, right, bottom, top, near, far; normals point into the frustum. Each plane is a sum or
         // difference of the clip matrix's last row and one of its other rows (-w <= x, y, z <= w).
         public static void CalculateFrustumPlanes(Matrix4x4 m, Plane[] planes)
