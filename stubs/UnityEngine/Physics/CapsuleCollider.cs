@@ -3,14 +3,10 @@ namespace UnityEngine
 {
     public sealed class CapsuleCollider : Collider
     {
+        // The game sets none of these: a capsule keeps Unity's default shape (CreatePrimitive's capsule and cylinder).
         Vector3 m_Center;
         float m_Radius = 0.5f, m_Height = 2f;
         int m_Direction = 1;
-
-        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
-        public float radius { get => m_Radius; set { m_Radius = value; ShapeChanged(); } }
-        public float height { get => m_Height; set { m_Height = value; ShapeChanged(); } }
-        public int direction { get => m_Direction; set { m_Direction = value; ShapeChanged(); } }
 
         internal override bool MakeShape(in Pose pose, out WorldShape shape)
         {

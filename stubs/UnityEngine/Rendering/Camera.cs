@@ -1,4 +1,4 @@
-// A stand-in for the Unity engine: Camera (projection and view matrices, point conversions, Camera.main) and the
+// A stand-in for the Unity engine: Camera (projection and view matrices, world-to-viewport points, Camera.main) and the
 // stand-in renderer: once a frame, after LateUpdate, every enabled camera "renders" in depth order, which raises
 // RenderPipelineManager.beginCameraRendering / endCameraRendering for it. Nothing is drawn.
 using System;
@@ -34,7 +34,6 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
         public CameraType cameraType { get; set; } = CameraType.Game;
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
@@ -42,7 +41,6 @@ namespace UnityEngine
         public int pixelWidth => Math.Max(1, (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width));
         public int pixelHeight => Math.Max(1, (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height));
         public float aspect { get => m_Aspect ?? (float)pixelWidth / pixelHeight; set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = null;
 
         // OpenGL-style clip space, as Unity reports projectionMatrix.
         public Matrix4x4 projectionMatrix
@@ -56,7 +54,6 @@ namespace UnityEngine
             }
             set => m_Projection = value;
         }
-        public void ResetProjectionMatrix() => m_Projection = null;
 
         // Camera space looks down -z (the transform's forward flipped), without the transform's scale.
         public Matrix4x4 worldToCameraMatrix
@@ -64,46 +61,14 @@ namespace UnityEngine
             get => m_WorldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
             set => m_WorldToCamera = value;
         }
-        public void ResetWorldToCameraMatrix() => m_WorldToCamera = null;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
-        // ---- point conversions: viewport (0..1 from the bottom left), screen pixels; z is the distance along the view ----
+        // ---- point conversion: viewport (0..1 from the bottom left); z is the distance along the view ----
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             var v = worldToCameraMatrix.MultiplyPoint3x4(position);
             var clip = projectionMatrix * new Vector4(v.x, v.y, v.z, 1f);
             float w = Mathf.Abs(clip.w) < 1e-20f ? 1e-20f : clip.w;
             return new Vector3((clip.x / w + 1f) * 0.5f, (clip.y / w + 1f) * 0.5f, -v.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var vp = WorldToViewportPoint(position);
-            return new Vector3(vp.x * pixelWidth, vp.y * pixelHeight, vp.z);
-        }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            // The point at view distance z on the ray through the viewport point.
-            var inv = (projectionMatrix * worldToCameraMatrix).inverse;
-            var near = Unproject(inv, position.x, position.y, -1f);
-            var far = Unproject(inv, position.x, position.y, 1f);
-            var dir = (far - near).normalized;
-            var fwd = transform.forward;
-            float along = Vector3.Dot(near - transform.position, fwd);
-            float cos = Vector3.Dot(dir, fwd);
-            return near + dir * ((position.z - along) / (Mathf.Abs(cos) < 1e-6f ? 1e-6f : cos));
-        }
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            var inv = (projectionMatrix * worldToCameraMatrix).inverse;
-            var near = Unproject(inv, position.x, position.y, -1f);
-            var far = Unproject(inv, position.x, position.y, 1f);
-            return new Ray(near, (far - near).normalized);
-        }
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, 0f));
-        static Vector3 Unproject(Matrix4x4 inv, float vx, float vy, float ndcZ)
-        {
-            var p = inv * new Vector4(vx * 2f - 1f, vy * 2f - 1f, ndcZ, 1f);
-            return new Vector3(p.x, p.y, p.z) / p.w;
         }
 
         // ---- the cameras ----
@@ -115,7 +80,7 @@ namespace UnityEngine
             {
                 Prune();
                 foreach (var c in s_All)
-                    if (c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c;
+                    if (c.isActiveAndEnabled && c.gameObject.CompareTag("MainCamera")) return c;
                 return null;
             }
         }
@@ -128,7 +93,6 @@ namespace UnityEngine
                 return s_All.FindAll(c => c.isActiveAndEnabled).ToArray();
             }
         }
-        public static int allCamerasCount => allCameras.Length;
 
         // Renders this camera now (the game's manual captures): the render events fire for it.
         public void Render() => RenderPipelineManager.RenderCamera(this);
@@ -196,12 +160,7 @@ namespace UnityEngine.Rendering
         public struct StandardRequest
         {
             public RenderTexture destination { get; set; }
-            public int mipLevel { get; set; }
-            public CubemapFace face { get; set; }
-            public int slice { get; set; }
         }
-
-        public static bool SupportsRenderRequest<RequestData>(Camera camera, RequestData data) => camera != null;
 
         // The camera renders into the request's target: its render events fire; the target stays blank.
         public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data)
@@ -218,9 +177,4 @@ namespace UnityEngine.Rendering
         // The build's pipeline: URP, as the project ships.
         public static RenderPipelineAsset currentRenderPipeline => Universal.UniversalRenderPipeline.asset;
     }
-}
-
-namespace UnityEngine
-{
-    public enum CubemapFace { Unknown = -1, PositiveX = 0, NegativeX = 1, PositiveY = 2, NegativeY = 3, PositiveZ = 4, NegativeZ = 5 }
 }

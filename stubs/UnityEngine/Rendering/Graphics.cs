@@ -37,7 +37,6 @@ namespace UnityEngine
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));
             if (rparams.material == null) throw new ArgumentNullException("rparams.material");
         }
-        public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1)
         {
             if (mat == null) throw new ArgumentNullException(nameof(mat));
@@ -55,15 +54,8 @@ namespace UnityEngine.Rendering
     public struct AsyncGPUReadbackRequest
     {
         internal byte[] m_Data;
-        internal int m_Width, m_Height, m_Depth;
 
-        public bool done => true;
         public bool hasError => m_Data == null;
-        public int width => m_Width;
-        public int height => m_Height;
-        public int depth => m_Depth;
-        public int layerCount => 1;
-        public void WaitForCompletion() { }
 
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
@@ -104,7 +96,6 @@ namespace UnityEngine.Rendering
                 r.m_Data = new byte[n * black.Length];
                 for (int i = 0; i < n; i++) Buffer.BlockCopy(black, 0, r.m_Data, i * black.Length, black.Length);
             }
-            r.m_Width = width; r.m_Height = height; r.m_Depth = depth;
             if (callback != null) s_Pending.Add(() => callback(r));
             return r;
         }

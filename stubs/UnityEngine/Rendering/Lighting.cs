@@ -64,30 +64,18 @@ namespace UnityEngine
         // Starts a render and returns its id; the stand-in's render is finished at once.
         public int RenderProbe() => RenderProbe(null);
         public int RenderProbe(RenderTexture targetTexture) => ++s_NextRender;
-        public bool IsFinishedRendering(int renderId) => true;
     }
 
+    // Nothing is drawn, so no level of detail is ever chosen: the levels are not kept.
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
-        public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-            fadeTransitionWidth = 0f;
-        }
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { }
     }
 
     public sealed class LODGroup : Component
     {
-        LOD[] m_LODs = new LOD[0];
-
         public float size { get; set; } = 1f;
-        public void SetLODs(LOD[] lods) => m_LODs = lods == null ? new LOD[0] : (LOD[])lods.Clone();
-        public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
+        public void SetLODs(LOD[] lods) { }
     }
 
     public static class DynamicGI

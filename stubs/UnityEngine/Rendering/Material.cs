@@ -49,7 +49,6 @@ namespace UnityEngine
         }
 
         public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
 
         public static int PropertyToID(string name)
         {
@@ -57,34 +56,19 @@ namespace UnityEngine
             if (!s_Ids.TryGetValue(name, out int id)) { id = s_Names.Count + 1; s_Ids[name] = id; s_Names.Add(name); }
             return id;
         }
-        internal static string IdToName(int id) => id >= 1 && id <= s_Names.Count ? s_Names[id - 1] : null;
 
         public static void SetGlobalFloat(string name, float value) => s_Globals.Set(PropertyToID(name), value);
         public static void SetGlobalFloat(int nameID, float value) => s_Globals.Set(nameID, value);
-        public static void SetGlobalInt(string name, int value) => s_Globals.Set(PropertyToID(name), (float)value);
-        public static void SetGlobalInt(int nameID, int value) => s_Globals.Set(nameID, (float)value);
         public static void SetGlobalColor(string name, Color value) => s_Globals.Set(PropertyToID(name), (Vector4)value);
         public static void SetGlobalColor(int nameID, Color value) => s_Globals.Set(nameID, (Vector4)value);
         public static void SetGlobalVector(string name, Vector4 value) => s_Globals.Set(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals.Set(nameID, value);
         public static void SetGlobalTexture(string name, Texture value) => s_Globals.Set(PropertyToID(name), value);
         public static void SetGlobalTexture(int nameID, Texture value) => s_Globals.Set(nameID, value);
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) => s_Globals.Set(PropertyToID(name), value);
         public static void SetGlobalVectorArray(string name, Vector4[] values) => s_Globals.Set(PropertyToID(name), (Vector4[])values.Clone());
-        public static void SetGlobalVectorArray(int nameID, Vector4[] values) => s_Globals.Set(nameID, (Vector4[])values.Clone());
-        public static void SetGlobalFloatArray(string name, float[] values) => s_Globals.Set(PropertyToID(name), (float[])values.Clone());
 
-        public static float GetGlobalFloat(string name) => s_Globals.Get<float>(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => s_Globals.Get<float>(nameID);
-        public static int GetGlobalInt(string name) => (int)s_Globals.Get<float>(PropertyToID(name));
         public static Color GetGlobalColor(string name) => s_Globals.Get<Vector4>(PropertyToID(name));
-        public static Color GetGlobalColor(int nameID) => s_Globals.Get<Vector4>(nameID);
         public static Vector4 GetGlobalVector(string name) => s_Globals.Get<Vector4>(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => s_Globals.Get<Vector4>(nameID);
-        public static Texture GetGlobalTexture(string name) => s_Globals.Get<Texture>(PropertyToID(name));
-        public static Texture GetGlobalTexture(int nameID) => s_Globals.Get<Texture>(nameID);
-        public static Matrix4x4 GetGlobalMatrix(string name) => s_Globals.Get<Matrix4x4>(PropertyToID(name));
-        public static Vector4[] GetGlobalVectorArray(string name) => s_Globals.Get<Vector4[]>(PropertyToID(name));
     }
 
     // Values by property id: floats (ints are kept as floats, as Unity does), vectors (colours too), textures, matrices, arrays.
@@ -171,27 +155,17 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => m_Props.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Props.Set(nameID, value);
-        public void SetInt(string name, int value) => m_Props.Set(Shader.PropertyToID(name), (float)value);
-        public void SetInt(int nameID, int value) => m_Props.Set(nameID, (float)value);
         public void SetColor(string name, Color value) => m_Props.Set(Shader.PropertyToID(name), (Vector4)value);
         public void SetColor(int nameID, Color value) => m_Props.Set(nameID, (Vector4)value);
         public void SetVector(string name, Vector4 value) => m_Props.Set(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => m_Props.Set(nameID, value);
         public void SetTexture(string name, Texture value) => m_Props.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Props.Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => m_Props.Set(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => m_Props.Set(nameID, value);
 
         public float GetFloat(string name) => m_Props.Get<float>(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => m_Props.Get<float>(nameID);
-        public int GetInt(string name) => (int)GetFloat(name);
         public Color GetColor(string name) => m_Props.Get<Vector4>(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => m_Props.Get<Vector4>(nameID);
         public Vector4 GetVector(string name) => m_Props.Get<Vector4>(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_Props.Get<Vector4>(nameID);
         public Texture GetTexture(string name) => m_Props.Get<Texture>(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => m_Props.Get<Texture>(nameID);
-        public Matrix4x4 GetMatrix(string name) => m_Props.Get<Matrix4x4>(Shader.PropertyToID(name));
 
         // Scale and offset live in the texture's _ST vector (scale xy, offset zw), as in Unity.
         Vector4 GetST(string name) => m_Props.m_Values.TryGetValue(Shader.PropertyToID(name + "_ST"), out var v) ? (Vector4)v : new Vector4(1f, 1f, 0f, 0f);
@@ -209,29 +183,11 @@ namespace UnityEngine
         public void Clear() => m_Props.Clear();
 
         public void SetFloat(string name, float value) => m_Props.Set(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => m_Props.Set(nameID, value);
         public void SetInt(string name, int value) => m_Props.Set(Shader.PropertyToID(name), (float)value);
-        public void SetInt(int nameID, int value) => m_Props.Set(nameID, (float)value);
         public void SetColor(string name, Color value) => m_Props.Set(Shader.PropertyToID(name), (Vector4)value);
         public void SetColor(int nameID, Color value) => m_Props.Set(nameID, (Vector4)value);
         public void SetVector(string name, Vector4 value) => m_Props.Set(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => m_Props.Set(nameID, value);
-        public void SetTexture(string name, Texture value) => m_Props.Set(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => m_Props.Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => m_Props.Set(Shader.PropertyToID(name), value);
         public void SetVectorArray(string name, Vector4[] values) => m_Props.Set(Shader.PropertyToID(name), (Vector4[])values.Clone());
-        public void SetVectorArray(int nameID, Vector4[] values) => m_Props.Set(nameID, (Vector4[])values.Clone());
-        public void SetFloatArray(string name, float[] values) => m_Props.Set(Shader.PropertyToID(name), (float[])values.Clone());
-
-        public float GetFloat(string name) => m_Props.Get<float>(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => m_Props.Get<float>(nameID);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public Color GetColor(string name) => m_Props.Get<Vector4>(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => m_Props.Get<Vector4>(nameID);
-        public Vector4 GetVector(string name) => m_Props.Get<Vector4>(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_Props.Get<Vector4>(nameID);
-        public Texture GetTexture(string name) => m_Props.Get<Texture>(Shader.PropertyToID(name));
-        public Vector4[] GetVectorArray(string name) => m_Props.Get<Vector4[]>(Shader.PropertyToID(name));
-        public bool HasProperty(string name) => m_Props.Has(Shader.PropertyToID(name));
     }
 }

@@ -25,7 +25,7 @@ namespace UnityEngine
                 case PrimitiveType.Sphere: { var c = go.AddComponent<SphereCollider>(); c.center = Vector3.zero; c.radius = 0.5f; break; }
                 // Unity's cylinder gets a capsule collider, like the capsule.
                 case PrimitiveType.Capsule:
-                case PrimitiveType.Cylinder: { var c = go.AddComponent<CapsuleCollider>(); c.center = Vector3.zero; c.radius = 0.5f; c.height = 2f; c.direction = 1; break; }
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
                 default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
             }
             return go;

@@ -15,30 +15,7 @@ namespace UnityEngine
 {
     public sealed class MeshFilter : Component
     {
-        Mesh m_Mesh;
-        bool m_Owned;
-
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Owned = false; } }
-
-        // As in Unity: the first read of .mesh gives this filter its own copy of a shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null) return null;
-                if (!m_Owned)
-                {
-                    var copy = Instantiate(m_Mesh);
-                    copy.name = m_Mesh.name + " Instance";
-                    m_Mesh = copy;
-                    m_Owned = true;
-                }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Owned = true; }
-        }
-
-        protected internal override void OnCloned() => m_Owned = false;
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
@@ -71,7 +48,6 @@ namespace UnityEngine
         internal virtual Matrix4x4 BoundsMatrix => transform.localToWorldMatrix;
 
         public Bounds localBounds { get => m_LocalBounds ?? GeometryBounds; set => m_LocalBounds = value; }
-        public void ResetLocalBounds() => m_LocalBounds = null;
 
         // The local box's eight corners through the local-to-world matrix, boxed again in world space.
         public virtual Bounds bounds => Transformed(localBounds, BoundsMatrix);
@@ -102,11 +78,6 @@ namespace UnityEngine
         {
             get => m_Materials.Length > 0 ? Instance(0) : null;
             set => sharedMaterial = value;
-        }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < m_Materials.Length; i++) Instance(i); return (Material[])m_Materials.Clone(); }
-            set => sharedMaterials = value;
         }
 
         Material Instance(int i)
@@ -154,7 +125,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         Transform[] m_Bones = new Transform[0];
-        float[] m_BlendWeights = new float[0];
 
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = value == null ? new Transform[0] : (Transform[])value.Clone(); }
@@ -165,45 +135,15 @@ namespace UnityEngine
         // Unity places a skinned renderer's box on its root bone.
         internal override Matrix4x4 BoundsMatrix => (rootBone != null ? rootBone : transform).localToWorldMatrix;
 
-        public float GetBlendShapeWeight(int index) => index >= 0 && index < m_BlendWeights.Length ? m_BlendWeights[index] : 0f;
-        public void SetBlendShapeWeight(int index, float value)
-        {
-            if (index < 0) return;
-            if (index >= m_BlendWeights.Length) Array.Resize(ref m_BlendWeights, index + 1);
-            m_BlendWeights[index] = value;
-        }
+        // A mesh here has no blend shapes (Mesh): there is no weight to keep.
+        public void SetBlendShapeWeight(int index, float value) { }
 
-        // The current pose into mesh: each vertex through its bones (bone * bindpose) and back into the renderer's
-        // space; with useScale the renderer's scale stays in the result (only its position and rotation are undone).
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
+        // The current pose into mesh: a mesh here has no bone weights (Mesh), so the pose is the shared mesh as it is.
         public void BakeMesh(Mesh mesh, bool useScale)
         {
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));
-            var src = sharedMesh;
-            if (src == null) { mesh.Clear(); return; }
-            mesh.CopyFrom(src);
-            var counts = src.GetBonesPerVertex();
-            var weights = src.GetAllBoneWeights();
-            var bind = src.bindposes;
-            var verts = src.vertices;
-            if (counts.Length != verts.Length || m_Bones.Length == 0) return;
-            var t = transform;
-            var back = (useScale ? Matrix4x4.TRS(t.position, t.rotation, Vector3.one) : t.localToWorldMatrix).inverse;
-            var skinned = new Vector3[verts.Length];
-            int at = 0;
-            for (int v = 0; v < verts.Length; v++)
-            {
-                var world = Vector3.zero;
-                for (int k = 0; k < counts[v]; k++, at++)
-                {
-                    var w = weights[at];
-                    if (w.boneIndex >= m_Bones.Length || m_Bones[w.boneIndex] == null || w.boneIndex >= bind.Length) continue;
-                    world += w.weight * m_Bones[w.boneIndex].localToWorldMatrix.MultiplyPoint3x4(bind[w.boneIndex].MultiplyPoint3x4(verts[v]));
-                }
-                skinned[v] = back.MultiplyPoint3x4(world);
-            }
-            mesh.vertices = skinned;
-            mesh.RecalculateBounds();
+            if (sharedMesh == null) mesh.Clear();
+            else mesh.CopyFrom(sharedMesh);
         }
     }
 
@@ -235,7 +175,6 @@ namespace UnityEngine
             if (index < 0 || index >= m_Positions.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
             m_Positions[index] = position;
         }
-        public Vector3 GetPosition(int index) => m_Positions[index];
 
         // The points boxed and grown by half the widest width; in world space when useWorldSpace is on.
         Bounds PointsBox()

@@ -37,7 +37,6 @@ namespace UnityEngine
         bool m_Readable = true;
 
         public TextureFormat format { get; }
-        public bool isReadable => m_Readable;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -80,14 +79,11 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y) => Pixels()[Index(x, y)];
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
             Pixels()[y * m_Width + x] = color;
         }
-        public Color[] GetPixels() => (Color[])Pixels().Clone();
-        public Color32[] GetPixels32() => Array.ConvertAll(Pixels(), c => (Color32)c);
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
         public void SetPixels(Color[] colors, int miplevel)
         {
@@ -132,8 +128,6 @@ namespace UnityEngine
                 }
         }
 
-        public void LoadRawTextureData(byte[] data) => SetPixelData(data, 0);
-
         // The stand-in renderer draws nothing: the frame (screen or RenderTexture.active) is opaque black.
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
@@ -168,49 +162,36 @@ namespace UnityEngine
 
     public sealed class Texture3D : Texture
     {
-        byte[] m_Data;
-        public int depth { get; }
-        public TextureFormat format { get; }
-
         public Texture3D(int width, int height, int depth, TextureFormat textureFormat, bool mipChain)
         {
-            m_Width = width; m_Height = height; this.depth = depth; format = textureFormat;
+            m_Width = width; m_Height = height;
             m_MipCount = MipsFor(Math.Max(width, depth), height, mipChain);
         }
 
-        // The volume is kept as the raw bytes given (no reader needs colours back).
-        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
-        {
-            if (mipLevel != 0) return;
-            m_Data = MemoryMarshal.AsBytes(new ReadOnlySpan<T>(data)).Slice(sourceDataStartIndex * Marshal.SizeOf<T>()).ToArray();
-        }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) m_Data = null; }
+        // Nothing reads a volume back: the data given is not kept.
+        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
 
     public class RenderTexture : Texture
     {
         internal static readonly Color BlankFrame = new Color(0f, 0f, 0f, 1f);
-        bool m_Created;
 
         public static RenderTexture active { get; set; }
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            m_Width = width; m_Height = height; this.depth = depth; this.format = format;
+            m_Width = width; m_Height = height;
         }
 
         public override int width { get => m_Width; set => m_Width = value; }
         public override int height { get => m_Height; set => m_Height = value; }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get => m_MipCount > 1; set => m_MipCount = MipsFor(m_Width, m_Height, value); }
         public bool autoGenerateMips { get; set; } = true;
-        public bool Create() { m_Created = true; return true; }
-        public bool IsCreated() => m_Created;
-        public void Release() => m_Created = false;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     // PNG with 8-bit RGB or RGBA samples, rows from the top (Unity's y = 0 is the bottom row), zlib data, CRC-32 per chunk.
