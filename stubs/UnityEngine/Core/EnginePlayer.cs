@@ -24,7 +24,6 @@ namespace UnityEngine
         internal static bool s_QuitRequested;
         internal static int s_ExitCode;
         internal static string[] s_Args = Array.Empty<string>();
-        internal static Assembly s_Game;
         static bool s_Booted;
 
         // Overrides for Application.companyName/productName (null: the entry assembly's AssemblyCompany/AssemblyProduct).
@@ -59,7 +58,6 @@ namespace UnityEngine
         {
             if (s_Booted) Reset();
             s_Booted = true;
-            s_Game = game;
             s_Args = args ?? Array.Empty<string>();
             var methods = new List<(RuntimeInitializeLoadType, MethodInfo)>();
             if (game != null)
@@ -149,10 +147,6 @@ namespace UnityEngine
 
         /// <summary>Types a line on the stand-in keyboard, as a line on standard input does (a KeyCode name, hold K, release K, quit).</summary>
         public static void Feed(string line) => Input.Enqueue(line);
-
-        /// <summary>Set when Application.Quit was called (or `quit` typed); the exit code given.</summary>
-        public static bool QuitRequested => s_QuitRequested;
-        public static int ExitCode => s_ExitCode;
 
         // OnApplicationQuit, then every object is destroyed (OnDisable, OnDestroy), as when the Unity player closes.
         internal static void Shutdown()

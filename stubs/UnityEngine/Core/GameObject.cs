@@ -34,8 +34,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_Components[0];
-        public GameObject gameObject => this;
-        public Scene scene => m_DontDestroy ? SceneManager.DontDestroyScene : SceneManager.GetActiveScene();
 
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
@@ -84,7 +82,7 @@ namespace UnityEngine
                 foreach (var c in m_Components)
                     if (c.GetType() == componentType) return null;
             foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
+                foreach (var req in new[] { rc.m_Type0, rc.m_Type1 })
                     if (req != null && !req.IsAbstract && GetComponent(req) == null) AddComponent(req);
             var comp = Lifecycle.Create(componentType, this);
             m_Components.Add(comp);
@@ -134,7 +132,6 @@ namespace UnityEngine
             var r = FindInChildren(transform, typeof(T), includeInactive);
             return r == null ? default : (T)(object)r;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => FindInChildren(transform, type, includeInactive);
         static Component FindInChildren(Transform t, Type type, bool includeInactive)
         {
             var go = t.m_GameObject;
@@ -164,7 +161,6 @@ namespace UnityEngine
             foreach (var child in t.m_Children) CollectInChildren(child, includeInactive, results);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = transform; t != null; t = t.m_Parent)
@@ -175,7 +171,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -188,9 +183,6 @@ namespace UnityEngine
         }
 
         // ---- messages ----
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             if (m_Destroyed || !activeInHierarchy) return;
@@ -237,12 +229,6 @@ namespace UnityEngine
 
     public class MissingReferenceException : Exception
     {
-        public MissingReferenceException() { }
         public MissingReferenceException(string message) : base(message) { }
-    }
-    public class UnassignedReferenceException : Exception
-    {
-        public UnassignedReferenceException() { }
-        public UnassignedReferenceException(string message) : base(message) { }
     }
 }

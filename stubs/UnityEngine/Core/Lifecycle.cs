@@ -99,7 +99,7 @@ namespace UnityEngine
             for (var b = t; b != null && !r; b = b.BaseType)
                 if (b.FullName == "UnityEngine.Canvas" || b.FullName == "UnityEngine.UI.Graphic") r = true;
             foreach (RequireComponent rc in t.GetCustomAttributes(typeof(RequireComponent), true))
-                if (rc.m_Type0 == typeof(RectTransform) || rc.m_Type1 == typeof(RectTransform) || rc.m_Type2 == typeof(RectTransform)) r = true;
+                if (rc.m_Type0 == typeof(RectTransform) || rc.m_Type1 == typeof(RectTransform)) r = true;
             return s_NeedsRect[t] = r;
         }
 

@@ -94,7 +94,6 @@ namespace UnityEngine
             => (T)Instantiate((Object)original, parent, worldPositionStays);
 
         public static Object Instantiate(Object original) => Clone(original, null, true);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
             => Clone(original, parent, instantiateInWorldSpace);
 

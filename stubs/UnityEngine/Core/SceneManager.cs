@@ -10,7 +10,6 @@ namespace UnityEngine.SceneManagement
 
     public struct Scene
     {
-        internal int m_Handle;
         internal string m_Name;
         public string name => m_Name;
     }
@@ -18,10 +17,8 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         internal const string FirstSceneName = "Main";
-        static Scene s_Active = new Scene { m_Handle = 1, m_Name = FirstSceneName };
-        static int s_NextHandle = 2;
+        static Scene s_Active = new Scene { m_Name = FirstSceneName };
         static string s_Pending;
-        internal static readonly Scene DontDestroyScene = new Scene { m_Handle = -1, m_Name = "DontDestroyOnLoad" };
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
@@ -31,8 +28,7 @@ namespace UnityEngine.SceneManagement
 
         internal static void Reset()
         {
-            s_Active = new Scene { m_Handle = 1, m_Name = FirstSceneName };
-            s_NextHandle = 2;
+            s_Active = new Scene { m_Name = FirstSceneName };
             s_Pending = null;
             sceneLoaded = null;   // as in a new process: a later Boot's start-up methods subscribe again
         }
@@ -56,7 +52,7 @@ namespace UnityEngine.SceneManagement
             foreach (var go in Object.Registry.GameObjects.ToArray())
                 if (!go.m_Destroyed && !go.m_IsAsset && !go.m_DontDestroy && go.transform.m_Parent == null)
                     Object.DestroyImmediate(go);
-            s_Active = new Scene { m_Handle = s_NextHandle++, m_Name = name };
+            s_Active = new Scene { m_Name = name };
             FireSceneLoaded();
         }
     }

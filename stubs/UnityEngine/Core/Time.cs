@@ -7,12 +7,13 @@ namespace UnityEngine
         internal const double FrameSeconds = 1.0 / 60.0;
         internal static double s_Time, s_UnscaledTime, s_FixedTime, s_DeltaTime, s_UnscaledDeltaTime;
         internal static bool s_InFixedStep;
-        static float s_TimeScale = 1f, s_FixedDelta = 0.02f, s_MaxDelta = 1f / 3f;
+        static float s_TimeScale = 1f, s_FixedDelta = 0.02f;
+        const float MaxDelta = 1f / 3f;   // Unity's default maximumDeltaTime: the most a frame adds to the scaled clock
 
         internal static void Reset()
         {
             s_Time = s_UnscaledTime = s_FixedTime = s_DeltaTime = s_UnscaledDeltaTime = 0;
-            s_InFixedStep = false; s_TimeScale = 1f; s_FixedDelta = 0.02f; s_MaxDelta = 1f / 3f;
+            s_InFixedStep = false; s_TimeScale = 1f; s_FixedDelta = 0.02f;
             frameCount = 0; captureFramerate = 0;
         }
 
@@ -23,7 +24,7 @@ namespace UnityEngine
             frameCount++;
             s_UnscaledDeltaTime = dt;
             s_UnscaledTime += dt;
-            s_DeltaTime = System.Math.Min(dt, s_MaxDelta) * s_TimeScale;
+            s_DeltaTime = System.Math.Min(dt, MaxDelta) * s_TimeScale;
             s_Time += s_DeltaTime;
         }
 
@@ -31,11 +32,9 @@ namespace UnityEngine
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble => s_InFixedStep ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixedStep ? s_FixedDelta : (float)s_DeltaTime;
-        public static float unscaledTime => (float)s_UnscaledTime;
         public static float unscaledDeltaTime => (float)s_UnscaledDeltaTime;
         public static float fixedTime => (float)s_FixedTime;
         public static float fixedDeltaTime { get => s_FixedDelta; set => s_FixedDelta = System.Math.Max(0.0001f, value); }
-        public static float maximumDeltaTime { get => s_MaxDelta; set => s_MaxDelta = value; }
         public static float timeScale
         {
             get => s_TimeScale;
