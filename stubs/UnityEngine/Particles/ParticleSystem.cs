@@ -23,32 +23,18 @@ namespace UnityEngine
         {
             ParticleSystemCurveMode m_Mode;
             float m_ConstantMin, m_ConstantMax, m_CurveMultiplier;
-            AnimationCurve m_CurveMin, m_CurveMax;
+            AnimationCurve m_CurveMax;
 
             public MinMaxCurve(float constant) : this() { m_Mode = ParticleSystemCurveMode.Constant; m_ConstantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { m_Mode = ParticleSystemCurveMode.TwoConstants; m_ConstantMin = min; m_ConstantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { m_Mode = ParticleSystemCurveMode.Curve; m_CurveMultiplier = multiplier; m_CurveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
-            { m_Mode = ParticleSystemCurveMode.TwoCurves; m_CurveMultiplier = multiplier; m_CurveMin = min; m_CurveMax = max; }
 
-            public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
-            public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
-            public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
-            public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-            public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
-            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor)
             {
                 switch (m_Mode)
                 {
                     case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(m_ConstantMin, m_ConstantMax, lerpFactor);
                     case ParticleSystemCurveMode.Curve: return m_CurveMax != null ? m_CurveMax.Evaluate(time) * m_CurveMultiplier : 0f;
-                    case ParticleSystemCurveMode.TwoCurves:
-                        return Mathf.Lerp(m_CurveMin != null ? m_CurveMin.Evaluate(time) : 0f, m_CurveMax != null ? m_CurveMax.Evaluate(time) : 0f, lerpFactor) * m_CurveMultiplier;
                     default: return m_ConstantMax;
                 }
             }
@@ -60,22 +46,12 @@ namespace UnityEngine
         {
             ParticleSystemGradientMode m_Mode;
             Color m_ColorMin, m_ColorMax;
-            Gradient m_GradientMin, m_GradientMax;
+            Gradient m_GradientMax;
 
             public MinMaxGradient(Color color) : this() { m_Mode = ParticleSystemGradientMode.Color; m_ColorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { m_Mode = ParticleSystemGradientMode.TwoColors; m_ColorMin = min; m_ColorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { m_Mode = ParticleSystemGradientMode.Gradient; m_GradientMax = gradient; }
-            public MinMaxGradient(Gradient min, Gradient max) : this() { m_Mode = ParticleSystemGradientMode.TwoGradients; m_GradientMin = min; m_GradientMax = max; }
 
-            public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
-            public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-            public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
-            public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-            public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
-            public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
-
-            public Color Evaluate(float time) => Evaluate(time, 1f);
             public Color Evaluate(float time, float lerpFactor)
             {
                 switch (m_Mode)
@@ -83,8 +59,6 @@ namespace UnityEngine
                     case ParticleSystemGradientMode.TwoColors: return Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor);
                     case ParticleSystemGradientMode.Gradient:
                     case ParticleSystemGradientMode.RandomColor: return m_GradientMax != null ? m_GradientMax.Evaluate(time) : Color.white;
-                    case ParticleSystemGradientMode.TwoGradients:
-                        return Color.Lerp(m_GradientMin != null ? m_GradientMin.Evaluate(time) : Color.white, m_GradientMax != null ? m_GradientMax.Evaluate(time) : Color.white, lerpFactor);
                     default: return m_ColorMax;
                 }
             }
@@ -101,7 +75,6 @@ namespace UnityEngine
             public float startLifetime { get; set; }
             public float startSize { get; set; }
             public Color32 startColor { get; set; }
-            public Vector3 rotation3D { get; set; }
             public uint randomSeed { get; set; }
         }
 
@@ -118,11 +91,6 @@ namespace UnityEngine
             public float startSize { get => m_StartSize ?? 0f; set => m_StartSize = value; }
             public Color32 startColor { get => m_StartColor ?? new Color32(255, 255, 255, 255); set => m_StartColor = value; }
             public bool applyShapeToPosition { get; set; }
-            public void ResetPosition() => m_Position = null;
-            public void ResetVelocity() => m_Velocity = null;
-            public void ResetStartLifetime() => m_StartLifetime = null;
-            public void ResetStartSize() => m_StartSize = null;
-            public void ResetStartColor() => m_StartColor = null;
 
             internal Vector3? Position => m_Position;
             internal Vector3? Velocity => m_Velocity;
@@ -140,16 +108,15 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
             public ParticleSystemEmitterVelocityMode emitterVelocityMode = ParticleSystemEmitterVelocityMode.Rigidbody;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, gravityModifier = 0f,
-                startRotation = 0f, startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f, startDelay = 0f;
+                startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f;
             public MinMaxGradient startColor = Color.white;
-            public float simulationSpeed = 1f;
         }
-        sealed class EmissionData : ModuleData { public bool enabled = true; public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f; }
+        sealed class EmissionData : ModuleData { public bool enabled = true; public MinMaxCurve rateOverTime = 10f; }
         sealed class ShapeData : ModuleData
         {
             public bool enabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f;
-            public Vector3 position, rotation, scale = Vector3.one;
+            public float angle = 25f, radius = 1f, radiusThickness = 1f;
+            public Vector3 rotation, scale = Vector3.one;
         }
         sealed class ColorData : ModuleData { public bool enabled; public MinMaxGradient color = Color.white; }
         sealed class SizeData : ModuleData { public bool enabled; public MinMaxCurve size = new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f)); }
@@ -182,19 +149,15 @@ namespace UnityEngine
             public MinMaxCurve gravityModifier { get => d.gravityModifier; set => d.gravityModifier = value; }
             public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
             public bool startRotation3D { get => d.startRotation3D; set => d.startRotation3D = value; }
-            public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
             public MinMaxCurve startRotationX { get => d.startRotationX; set => d.startRotationX = value; }
             public MinMaxCurve startRotationY { get => d.startRotationY; set => d.startRotationY = value; }
             public MinMaxCurve startRotationZ { get => d.startRotationZ; set => d.startRotationZ = value; }
-            public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value; }
-            public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
         }
         public struct EmissionModule
         {
             readonly ParticleSystem s; internal EmissionModule(ParticleSystem s) { this.s = s; }
             public bool enabled { get => s.m_Emission.enabled; set => s.m_Emission.enabled = value; }
             public MinMaxCurve rateOverTime { get => s.m_Emission.rateOverTime; set => s.m_Emission.rateOverTime = value; }
-            public MinMaxCurve rateOverDistance { get => s.m_Emission.rateOverDistance; set => s.m_Emission.rateOverDistance = value; }
         }
         public struct ShapeModule
         {
@@ -205,8 +168,6 @@ namespace UnityEngine
             public float angle { get => d.angle; set => d.angle = value; }
             public float radius { get => d.radius; set => d.radius = value; }
             public float radiusThickness { get => d.radiusThickness; set => d.radiusThickness = value; }
-            public float arc { get => d.arc; set => d.arc = value; }
-            public Vector3 position { get => d.position; set => d.position = value; }
             public Vector3 rotation { get => d.rotation; set => d.rotation = value; }
             public Vector3 scale { get => d.scale; set => d.scale = value; }
         }
@@ -293,7 +254,6 @@ namespace UnityEngine
         float Rand() => (float)Rng.NextDouble();
 
         public int particleCount => m_Particles.Count;
-        public float time { get => m_Time; set => m_Time = Mathf.Max(0f, value); }
         public bool isPlaying => m_State == State.Playing && (m_Emitting || m_Particles.Count > 0);
         public bool isEmitting => m_State == State.Playing && m_Emitting;
         public bool isPaused => m_State == State.Paused;
@@ -311,11 +271,6 @@ namespace UnityEngine
             }
         }
 
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (var ps in Targets(withChildren)) if (ps.m_State == State.Playing) ps.m_State = State.Paused; }
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var ps in Targets(withChildren))
@@ -333,9 +288,6 @@ namespace UnityEngine
         public void Clear(bool withChildren) { foreach (var ps in Targets(withChildren)) ps.m_Particles.Clear(); }
 
         // Fast-forwards by t seconds, then leaves the system paused, as Unity does.
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
         {
             foreach (var ps in Targets(withChildren))
@@ -397,7 +349,7 @@ namespace UnityEngine
                     case ParticleSystemShapeType.ConeVolume:
                     case ParticleSystemShapeType.Circle:
                     {
-                        float a = Rand() * sh.arc * Mathf.Deg2Rad, r = sh.radius * Mathf.Lerp(1f, Mathf.Sqrt(Rand()), sh.radiusThickness);
+                        float a = Rand() * 360f * Mathf.Deg2Rad, r = sh.radius * Mathf.Lerp(1f, Mathf.Sqrt(Rand()), sh.radiusThickness);
                         var ring = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
                         offset = ring * r;
                         // A cone's particles lean out by the angle in proportion to how far out they start.
@@ -407,7 +359,7 @@ namespace UnityEngine
                     }
                 }
                 var shapeRot = Quaternion.Euler(sh.rotation);
-                offset = shapeRot * offset + sh.position;
+                offset = shapeRot * offset;
                 dir = shapeRot * dir;
             }
             var v = dir * m_Main.startSpeed.Evaluate(t, Rand());
@@ -428,7 +380,6 @@ namespace UnityEngine
 
         // ---- particles ----
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
-        public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
         public int GetParticles(Particle[] particles, int size, int offset)
         {
             int n = Math.Max(0, Math.Min(Math.Min(size, particles.Length), m_Particles.Count - offset));
@@ -437,7 +388,6 @@ namespace UnityEngine
         }
 
         // The system's particles become the first size given; any whose lifetime is up are removed, as Unity does.
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length, 0);
         public void SetParticles(Particle[] particles, int size) => SetParticles(particles, size, 0);
         public void SetParticles(Particle[] particles, int size, int offset)
         {
@@ -453,7 +403,7 @@ namespace UnityEngine
         {
             s_Live.RemoveAll(ps => ps == null);
             foreach (var ps in s_Live.ToArray())
-                if (ps != null && ps.m_State == State.Playing && ps.gameObject.activeInHierarchy) ps.Advance(dt * ps.m_Main.simulationSpeed);
+                if (ps != null && ps.m_State == State.Playing && ps.gameObject.activeInHierarchy) ps.Advance(dt);
         }
 
         void Advance(float dt)

@@ -18,12 +18,7 @@ namespace UnityEngine
 
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
 
         // A root canvas has no enabled canvas above it.
         public bool isRootCanvas
@@ -35,19 +30,6 @@ namespace UnityEngine
                 return true;
             }
         }
-
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                for (var t = transform.parent; t != null; t = t.parent)
-                    foreach (var c in t.GetComponents<Canvas>()) if (c.enabled) root = c;
-                return root;
-            }
-        }
-
-        public static void ForceUpdateCanvases() => CanvasUpdateLoop.Run();
 
         // A screen-space root canvas covers the screen: its size is the screen divided by its scale factor,
         // it is scaled by that factor and centred on the screen, as Unity drives it.
@@ -75,13 +57,9 @@ namespace UnityEngine
         public bool ignoreParentGroups { get; set; }
     }
 
-    public sealed class CanvasRenderer : Component
-    {
-        public bool cull { get; set; }
-        public int absoluteDepth => -1;
-    }
+    public sealed class CanvasRenderer : Component { }
 
-    // Runs once a frame from the player loop (EngineHooks.Frames), or on demand through Canvas.ForceUpdateCanvases.
+    // Runs once a frame from the player loop (EngineHooks.Frames).
     internal static class CanvasUpdateLoop
     {
         static CanvasUpdateLoop() { EngineHooks.Frames.Add((dt, unscaledDt) => Run()); }
@@ -109,7 +87,6 @@ namespace UnityEngine.UI
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
         public float matchWidthOrHeight { get; set; }
@@ -134,10 +111,5 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(Canvas))]
-    public class GraphicRaycaster : UIBehaviour
-    {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; } = BlockingObjects.None;
-    }
+    public class GraphicRaycaster : UIBehaviour { }
 }

@@ -16,9 +16,6 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         public Font() { }
-        public Font(string name) { this.name = name; }
-        public bool dynamic => true;
-        public int fontSize => 16;
     }
 }
 
@@ -33,9 +30,7 @@ namespace UnityEngine.UI
         TextAnchor m_Alignment;
         HorizontalWrapMode m_HorizontalOverflow;
         VerticalWrapMode m_VerticalOverflow;
-        float m_LineSpacing = 1f;
         bool m_RichText = true;
-        bool m_BestFit;
 
         public virtual string text
         {
@@ -48,12 +43,7 @@ namespace UnityEngine.UI
         public TextAnchor alignment { get => m_Alignment; set { m_Alignment = value; SetVerticesDirty(); } }
         public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set { m_HorizontalOverflow = value; SetVerticesDirty(); } }
         public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set { m_VerticalOverflow = value; SetVerticesDirty(); } }
-        public float lineSpacing { get => m_LineSpacing; set { m_LineSpacing = value; SetVerticesDirty(); } }
         public bool supportRichText { get => m_RichText; set { m_RichText = value; SetVerticesDirty(); } }
-        public bool resizeTextForBestFit { get => m_BestFit; set { m_BestFit = value; SetVerticesDirty(); } }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
-        public bool alignByGeometry { get; set; }
 
         // No glyphs are laid out without a font renderer.
         protected override void OnPopulateMesh(VertexHelper toFill) => toFill.Clear();
@@ -69,22 +59,16 @@ namespace UnityEngine.UI
         public Sprite sprite { get => m_Sprite; set { m_Sprite = value; SetAllDirty(); } }
         public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
     }
 
     public class RawImage : MaskableGraphic
     {
         Texture m_Texture;
-        Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
 
         public Texture texture { get => m_Texture; set { m_Texture = value; SetMaterialDirty(); } }
-        public Rect uvRect { get => m_UVRect; set { m_UVRect = value; SetVerticesDirty(); } }
     }
 
-    public abstract class BaseMeshEffect : UIBehaviour
-    {
-        public Graphic graphic => GetComponent<Graphic>();
-    }
+    public abstract class BaseMeshEffect : UIBehaviour { }
 
     public class Shadow : BaseMeshEffect
     {
