@@ -1,7 +1,8 @@
 // A stand-in for the Unity engine: Resources, served from the folder "Resources" beside the build output. A TextAsset
 // is any file at that path stem (its text and bytes); a ScriptableObject is a .json file read onto a new instance;
 // other assets (prefabs, materials, shaders, textures, clips) are blank placeholders of the asked type when a file is
-// there, except a .obj model, which brings its meshes. No file gives null, as in Unity.
+// there, except a .obj model, which brings its meshes, and a .gltf model, which brings its nodes and their lights.
+// No file gives null, as in Unity.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -128,17 +129,20 @@ namespace UnityEngine
                 var go = new GameObject(stem);
                 go.m_IsAsset = true;
                 if (file.EndsWith(".obj", StringComparison.OrdinalIgnoreCase)) ImportObj(go, file);
+                if (file.EndsWith(".gltf", StringComparison.OrdinalIgnoreCase)) ImportGltf(go, file);
                 return go;
             }
             return Placeholder(type, stem, file, 0);
         }
 
         // A Wavefront .obj model imports as Unity imports one: a child per object ("o" or "g" line) holding a
-        // MeshFilter and a MeshRenderer, x mirrored into Unity's left-handed space. Only v and f lines are read.
+        // MeshFilter and a MeshRenderer, x mirrored into Unity's left-handed space, its material named after
+        // the part's "usemtl" line. Only v, f and usemtl lines are read.
         static void ImportObj(GameObject root, string file)
         {
             var points = new List<Vector3>();
             var parts = new List<(string name, List<int> corners)>();
+            var materials = new Dictionary<int, string>();
             foreach (var line in File.ReadLines(file))
             {
                 var t = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
@@ -147,6 +151,11 @@ namespace UnityEngine
                 int Index(int i) { int v = int.Parse(t[i].Split('/')[0], System.Globalization.CultureInfo.InvariantCulture); return v < 0 ? points.Count + v : v - 1; }
                 if (t[0] == "v" && t.Length >= 4) points.Add(new Vector3(-F(1), F(2), F(3)));
                 else if ((t[0] == "o" || t[0] == "g") && t.Length > 1) parts.Add((t[1], new List<int>()));
+                else if (t[0] == "usemtl" && t.Length > 1)
+                {
+                    if (parts.Count == 0) parts.Add(("default", new List<int>()));
+                    materials[parts.Count - 1] = string.Join(" ", t.Skip(1));
+                }
                 else if (t[0] == "f" && t.Length >= 4)
                 {
                     if (parts.Count == 0) parts.Add(("default", new List<int>()));
@@ -154,8 +163,9 @@ namespace UnityEngine
                     for (int k = 3; k < t.Length; k++) parts[parts.Count - 1].corners.AddRange(new[] { Index(1), Index(k), Index(k - 1) });
                 }
             }
-            foreach (var (name, corners) in parts)
+            for (int n = 0; n < parts.Count; n++)
             {
+                var (name, corners) = parts[n];
                 if (corners.Count == 0) continue;
                 var map = new Dictionary<int, int>();
                 var vertices = new List<Vector3>();
@@ -171,7 +181,25 @@ namespace UnityEngine
                 var part = new GameObject(name) { m_IsAsset = true };
                 part.transform.SetParent(root.transform, false);
                 part.AddComponent<MeshFilter>().sharedMesh = mesh;
-                part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Default-Material" };
+                part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = materials.TryGetValue(n, out var material) ? material : "Default-Material" };
+            }
+        }
+
+        // A glTF model imports a child per node (named after it, or "Node-<index>"), with a Light where the node carries a
+        // KHR_lights_punctual light. The hierarchy is flattened; meshes are not read.
+        static void ImportGltf(GameObject root, string file)
+        {
+            using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(file));
+            var gltf = doc.RootElement;
+            if (!gltf.TryGetProperty("nodes", out var nodes)) return;
+            for (int i = 0; i < nodes.GetArrayLength(); i++)
+            {
+                var node = nodes[i];
+                var part = new GameObject(node.TryGetProperty("name", out var name) ? name.GetString() : "Node-" + i) { m_IsAsset = true };
+                part.transform.SetParent(root.transform, false);
+                if (!node.TryGetProperty("extensions", out var ext) || !ext.TryGetProperty("KHR_lights_punctual", out var use)) continue;
+                string type = gltf.GetProperty("extensions").GetProperty("KHR_lights_punctual").GetProperty("lights")[use.GetProperty("light").GetInt32()].GetProperty("type").GetString();
+                part.AddComponent<Light>().type = type == "spot" ? LightType.Spot : type == "directional" ? LightType.Directional : LightType.Point;
             }
         }
 
