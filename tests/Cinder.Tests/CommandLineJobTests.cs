@@ -81,7 +81,8 @@ namespace Cinder.Tests
             Assert.True(phases[4].GetProperty("travelMetres").GetDouble() > 10);
         }
 
-        // Job 22: the low-water review builds the valley on a temporary level-4 save; the player's own save is left alone.
+        // Job 22: the low-water review builds the valley and its colony on a temporary level-4 save and is ready; with
+        // -lowWaterEndingOnly it starts at its ending checkpoint. The player's own save is left alone.
         [Fact]
         public void LowWaterReviewBuildsTheValleyOnATemporarySave()
         {
@@ -93,6 +94,13 @@ namespace Cinder.Tests
             Assert.Contains("[Flow] screens bypassed", run.Output);
             Assert.Contains("[Terrain] scenario 3 (low-water valley)", run.Output);
             Assert.Contains("[Persistence] write suppressed", run.Output);
+            Assert.Contains("[LowWaterLogistics] 5 open vehicle bays; 8 stored vehicles", run.Output);
+            Assert.Contains("[LowWater] MACRO READY", run.Output);
+            using var ending = PlayerRun.StartAgain(first, "-batchmode", "-cinderLowWaterReview", "-lowWaterEndingOnly",
+                "-cinderFrameCheck", TempDir("lowwater-ending"), "-cinderFrameSeconds", "3");
+            Assert.Equal(0, ending.WaitExit(300));
+            Assert.Contains("[LowWater] ENDING CHECKPOINT", ending.Output);
+            Assert.Contains("[LowWater] MACRO READY", ending.Output);
             Assert.Equal(before, File.ReadAllText(first.SavePath));
         }
 
