@@ -10,37 +10,15 @@ namespace UnityEngine.EventSystems
     {
         protected UIBehaviour() { }
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
 
     public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
-    public abstract class AbstractEventData
+    public class BaseEventData
     {
-        protected bool m_Used;
-        public virtual bool used => m_Used;
-        public virtual void Use() { m_Used = true; }
-        public virtual void Reset() { m_Used = false; }
-    }
-
-    public class BaseEventData : AbstractEventData
-    {
-        readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public GameObject selectedObject
-        {
-            get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem != null) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
@@ -49,20 +27,13 @@ namespace UnityEngine.EventSystems
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
-        public int clickCount { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerEnter { get; set; }
     }
 
     public class EventSystem : UIBehaviour
     {
         // Every event system made, oldest first; the current one is the first that is still enabled (as in
-        // Unity, where each one joins the list when enabled), unless one was set explicitly.
+        // Unity, where each one joins the list when enabled).
         static readonly List<EventSystem> s_All = new List<EventSystem>();
-        static EventSystem s_Preferred;
-
-        GameObject m_Selected;
 
         public EventSystem() { s_All.Add(this); }
 
@@ -70,19 +41,13 @@ namespace UnityEngine.EventSystems
         {
             get
             {
-                if (s_Preferred != null && s_Preferred.isActiveAndEnabled) return s_Preferred;
                 s_All.RemoveAll(e => e == null);
                 foreach (var e in s_All) if (e.isActiveAndEnabled) return e;
                 return null;
             }
-            set => s_Preferred = value;
         }
 
         public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
-        public GameObject firstSelectedGameObject { get; set; }
-        public GameObject currentSelectedGameObject => m_Selected;
-        public bool alreadySelecting { get; private set; }
 
         // The pointer stand-in: a left click on the active button whose text reads the label.
         internal static void Click(string label)
@@ -96,33 +61,10 @@ namespace UnityEngine.EventSystems
             }
             Debug.LogWarning("Input: no button reads " + label);
         }
-
-        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
-
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
-        {
-            if (alreadySelecting || selected == m_Selected) return;
-            alreadySelecting = true;
-            try
-            {
-                if (m_Selected != null)
-                    foreach (var h in m_Selected.GetComponents<IDeselectHandler>()) h.OnDeselect(pointer);
-                m_Selected = selected;
-                if (m_Selected != null)
-                    foreach (var h in m_Selected.GetComponents<ISelectHandler>()) h.OnSelect(pointer);
-            }
-            finally { alreadySelecting = false; }
-        }
     }
 
     // Reads no device: the stand-in has no pointer, and keyboard menus read Input themselves.
-    public class StandaloneInputModule : UIBehaviour
-    {
-        public string horizontalAxis { get; set; } = "Horizontal";
-        public string verticalAxis { get; set; } = "Vertical";
-        public string submitButton { get; set; } = "Submit";
-        public string cancelButton { get; set; } = "Cancel";
-    }
+    public class StandaloneInputModule : UIBehaviour { }
 
     public enum EventTriggerType
     {
@@ -131,8 +73,8 @@ namespace UnityEngine.EventSystems
         BeginDrag = 13, EndDrag = 14, Submit = 15, Cancel = 16
     }
 
-    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler,
-        IPointerUpHandler, IPointerClickHandler, ISelectHandler, IDeselectHandler, ISubmitHandler, ICancelHandler
+    // Holds the entries the game adds; with no pointer, nothing raises them.
+    public class EventTrigger : MonoBehaviour
     {
         public class TriggerEvent : UnityEvent<BaseEventData> { }
 
@@ -149,23 +91,5 @@ namespace UnityEngine.EventSystems
             get => m_Delegates ??= new List<Entry>();
             set => m_Delegates = value;
         }
-
-        void Execute(EventTriggerType id, BaseEventData eventData)
-        {
-            if (m_Delegates == null) return;
-            // A copy, so a callback that edits the list does not break the walk.
-            foreach (var entry in m_Delegates.ToArray())
-                if (entry.eventID == id && entry.callback != null) entry.callback.Invoke(eventData);
-        }
-
-        public virtual void OnPointerEnter(PointerEventData eventData) => Execute(EventTriggerType.PointerEnter, eventData);
-        public virtual void OnPointerExit(PointerEventData eventData) => Execute(EventTriggerType.PointerExit, eventData);
-        public virtual void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
-        public virtual void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
-        public virtual void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
-        public virtual void OnSelect(BaseEventData eventData) => Execute(EventTriggerType.Select, eventData);
-        public virtual void OnDeselect(BaseEventData eventData) => Execute(EventTriggerType.Deselect, eventData);
-        public virtual void OnSubmit(BaseEventData eventData) => Execute(EventTriggerType.Submit, eventData);
-        public virtual void OnCancel(BaseEventData eventData) => Execute(EventTriggerType.Cancel, eventData);
     }
 }
