@@ -56,7 +56,10 @@ namespace UnityEngine.EventSystems
             {
                 var text = button.GetComponentInChildren<UI.Text>();
                 if (text == null || text.text != label) continue;
-                button.OnPointerClick(new PointerEventData(current) { button = PointerEventData.InputButton.Left });
+                // The pointer enters the button before it clicks.
+                var data = new PointerEventData(current) { button = PointerEventData.InputButton.Left };
+                foreach (var trigger in button.GetComponents<EventTrigger>()) trigger.Raise(EventTriggerType.PointerEnter, data);
+                button.OnPointerClick(data);
                 return;
             }
             Debug.LogWarning("Input: no button reads " + label);
@@ -73,7 +76,7 @@ namespace UnityEngine.EventSystems
         BeginDrag = 13, EndDrag = 14, Submit = 15, Cancel = 16
     }
 
-    // Holds the entries the game adds; with no pointer, nothing raises them.
+    // Holds the entries the game adds; the pointer stand-in raises their PointerEnter before it clicks.
     public class EventTrigger : MonoBehaviour
     {
         public class TriggerEvent : UnityEvent<BaseEventData> { }
@@ -90,6 +93,11 @@ namespace UnityEngine.EventSystems
         {
             get => m_Delegates ??= new List<Entry>();
             set => m_Delegates = value;
+        }
+
+        internal void Raise(EventTriggerType id, BaseEventData data)
+        {
+            foreach (var entry in triggers) if (entry.eventID == id) entry.callback.Invoke(data);
         }
     }
 }
