@@ -1,4 +1,3 @@
-using System.Threading;
 using Xunit;
 using static Cinder.Tests.RunEndJobTests;
 
@@ -36,18 +35,16 @@ namespace Cinder.Tests
             Assert.Equal(0, run.Quit());
         }
 
-        // Job 8: level 3's rigs are manned: the wyrm turns left from the hatch towards the nearest rig, 150 m off, swims
-        // and erupts on, and its crew sees it coming. The player is paced, so the turn is the same on a fast machine and
-        // on a loaded one (held from 1.2 s to 3.6 s, it reaches the crew within seconds).
+        // Job 8: level 3 plays its first contact from its overlay: the machines, shelters and crew are placed, the overlook
+        // gives way to the survey beat, and the survey machine's crew sees the wyrm swimming at it from the hatch.
         [Fact]
         public void LevelThreeCrewSeesTheWyrmComing()
         {
-            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":2,\"introSeen\":true,\"highestScenarioReached\":2}", paced: true);
+            using var run = Continue("{\"campaignVersion\":1,\"scenarioIndex\":2,\"introSeen\":true,\"highestScenarioReached\":2}");
+            Assert.Contains("[FirstContact] Population ready", run.Output);
             run.Send("hold W");
-            run.Send("hold A");
-            Thread.Sleep(2400);
-            run.Send("release A");
-            TypeUntil(run, "event=wyrm-approach site=CrewSite", 400, 1500, "E", "R");
+            Expect(run, "[FirstContact] Beat Survey");
+            Expect(run, "event=wyrm-approach site=CrewSite");
             Assert.Equal(0, run.Quit());
         }
 

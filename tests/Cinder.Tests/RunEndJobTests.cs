@@ -24,7 +24,7 @@ namespace Cinder.Tests
         {
             using var first = PlayerRun.FirstLaunch();
             File.WriteAllText(first.SavePath, json);
-            var run = PlayerRun.StartAgain(first, paced ? new string[0] : new[] { "-batchmode" });
+            var run = PlayerRun.StartAgain(first, "-batchmode");
             Expect(run, "[Flow] Boot -> Menu");
             run.Send("Return");                                   // Continue
             Expect(run, "[Flow] Loading -> Playing", 120);
