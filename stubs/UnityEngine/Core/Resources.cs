@@ -1,7 +1,7 @@
 // A stand-in for the Unity engine: Resources, served from the folder "Resources" beside the build output. A TextAsset
 // is any file at that path stem (its text and bytes); a ScriptableObject is a .json file read onto a new instance;
 // other assets (prefabs, materials, shaders, textures, clips) are blank placeholders of the asked type when a file is
-// there, except a .obj model, which brings its meshes, and a .gltf model, which brings its nodes and their lights.
+// there, except a .obj model, which brings its meshes, and a .gltf model, which brings its nodes, their meshes and their lights.
 // No file gives null, as in Unity.
 using System;
 using System.Collections.Generic;
@@ -185,22 +185,47 @@ namespace UnityEngine
             }
         }
 
-        // A glTF model imports a child per node (named after it, or "Node-<index>"), with a Light where the node carries a
-        // KHR_lights_punctual light. The hierarchy is flattened; meshes are not read.
+        // A glTF model imports a child per node (named after it, or "Node-<index>") under its parent node, at its translation
+        // and rotation (x mirrored, as for a .obj), with a Light where the node carries a KHR_lights_punctual light, and a
+        // MeshFilter and a MeshRenderer where it carries a mesh: the first primitive's POSITION floats, from a buffer
+        // embedded as base64, read as unindexed triangles.
         static void ImportGltf(GameObject root, string file)
         {
             using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(file));
             var gltf = doc.RootElement;
             if (!gltf.TryGetProperty("nodes", out var nodes)) return;
+            var made = new Transform[nodes.GetArrayLength()];
             for (int i = 0; i < nodes.GetArrayLength(); i++)
             {
                 var node = nodes[i];
                 var part = new GameObject(node.TryGetProperty("name", out var name) ? name.GetString() : "Node-" + i) { m_IsAsset = true };
                 part.transform.SetParent(root.transform, false);
+                made[i] = part.transform;
+                if (node.TryGetProperty("translation", out var t)) part.transform.localPosition = new Vector3(-t[0].GetSingle(), t[1].GetSingle(), t[2].GetSingle());
+                if (node.TryGetProperty("rotation", out var r)) part.transform.localRotation = new Quaternion(r[0].GetSingle(), -r[1].GetSingle(), -r[2].GetSingle(), r[3].GetSingle());
+                if (node.TryGetProperty("mesh", out var m))
+                {
+                    var accessor = gltf.GetProperty("accessors")[gltf.GetProperty("meshes")[m.GetInt32()].GetProperty("primitives")[0].GetProperty("attributes").GetProperty("POSITION").GetInt32()];
+                    var view = gltf.GetProperty("bufferViews")[accessor.GetProperty("bufferView").GetInt32()];
+                    string uri = gltf.GetProperty("buffers")[view.GetProperty("buffer").GetInt32()].GetProperty("uri").GetString();
+                    var bytes = Convert.FromBase64String(uri.Substring(uri.IndexOf(',') + 1));
+                    int start = (view.TryGetProperty("byteOffset", out var viewOffset) ? viewOffset.GetInt32() : 0) + (accessor.TryGetProperty("byteOffset", out var offset) ? offset.GetInt32() : 0);
+                    var vertices = new Vector3[accessor.GetProperty("count").GetInt32()];
+                    for (int v = 0; v < vertices.Length; v++) vertices[v] = new Vector3(-BitConverter.ToSingle(bytes, start + 12 * v), BitConverter.ToSingle(bytes, start + 12 * v + 4), BitConverter.ToSingle(bytes, start + 12 * v + 8));
+                    // The mirror reverses the winding.
+                    var mesh = new Mesh { name = part.name, vertices = vertices, triangles = Enumerable.Range(0, vertices.Length).Select(k => k - k % 3 + (3 - k % 3) % 3).ToArray() };
+                    mesh.RecalculateNormals();
+                    mesh.RecalculateBounds();
+                    part.AddComponent<MeshFilter>().sharedMesh = mesh;
+                    part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Default-Material" };
+                }
                 if (!node.TryGetProperty("extensions", out var ext) || !ext.TryGetProperty("KHR_lights_punctual", out var use)) continue;
                 string type = gltf.GetProperty("extensions").GetProperty("KHR_lights_punctual").GetProperty("lights")[use.GetProperty("light").GetInt32()].GetProperty("type").GetString();
                 part.AddComponent<Light>().type = type == "spot" ? LightType.Spot : type == "directional" ? LightType.Directional : LightType.Point;
             }
+            for (int i = 0; i < made.Length; i++)
+                if (nodes[i].TryGetProperty("children", out var children))
+                    foreach (var child in children.EnumerateArray()) made[child.GetInt32()].SetParent(made[i], false);
         }
 
         // A blank object of a type the other parts of the stand-in declare: its parameterless constructor, or the one
