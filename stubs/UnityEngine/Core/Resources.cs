@@ -175,14 +175,20 @@ namespace UnityEngine
                     if (!map.TryGetValue(corners[i], out var j)) { map[corners[i]] = j = vertices.Count; vertices.Add(points[corners[i]]); }
                     triangles[i] = j;
                 }
-                var mesh = new Mesh { name = name, vertices = vertices.ToArray(), triangles = triangles };
-                mesh.RecalculateNormals();
-                mesh.RecalculateBounds();
                 var part = new GameObject(name) { m_IsAsset = true };
                 part.transform.SetParent(root.transform, false);
-                part.AddComponent<MeshFilter>().sharedMesh = mesh;
-                part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = materials.TryGetValue(n, out var material) ? material : "Default-Material" };
+                AddMesh(part, vertices.ToArray(), triangles, materials.TryGetValue(n, out var material) ? material : "Default-Material");
             }
+        }
+
+        // A part's imported mesh, drawn with a material of the given name.
+        static void AddMesh(GameObject part, Vector3[] vertices, int[] triangles, string material)
+        {
+            var mesh = new Mesh { name = part.name, vertices = vertices, triangles = triangles };
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            part.AddComponent<MeshFilter>().sharedMesh = mesh;
+            part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = material };
         }
 
         // A glTF model imports a child per node (named after it, or "Node-<index>") under its parent node, at its translation
@@ -213,11 +219,7 @@ namespace UnityEngine
                     var vertices = new Vector3[accessor.GetProperty("count").GetInt32()];
                     for (int v = 0; v < vertices.Length; v++) vertices[v] = new Vector3(-BitConverter.ToSingle(bytes, start + 12 * v), BitConverter.ToSingle(bytes, start + 12 * v + 4), BitConverter.ToSingle(bytes, start + 12 * v + 8));
                     // The mirror reverses the winding.
-                    var mesh = new Mesh { name = part.name, vertices = vertices, triangles = Enumerable.Range(0, vertices.Length).Select(k => k - k % 3 + (3 - k % 3) % 3).ToArray() };
-                    mesh.RecalculateNormals();
-                    mesh.RecalculateBounds();
-                    part.AddComponent<MeshFilter>().sharedMesh = mesh;
-                    part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Default-Material" };
+                    AddMesh(part, vertices, Enumerable.Range(0, vertices.Length).Select(k => k - k % 3 + (3 - k % 3) % 3).ToArray(), "Default-Material");
                 }
                 if (!node.TryGetProperty("extensions", out var ext) || !ext.TryGetProperty("KHR_lights_punctual", out var use)) continue;
                 string type = gltf.GetProperty("extensions").GetProperty("KHR_lights_punctual").GetProperty("lights")[use.GetProperty("light").GetInt32()].GetProperty("type").GetString();
