@@ -41,7 +41,8 @@ namespace Cinder
 
             foreach (var truck in trucks.Take<CarapacePresentation>(2))
             {
-                if (Place(root, terrain, truck.transform.position, RecentGroundDisturbance.Shape.Tracks, truck.WorldScale, truck.transform.rotation)) placed++;
+                // A mark takes scales up to 5; from generation 2 a truck is larger than that.
+                if (Place(root, terrain, truck.transform.position, RecentGroundDisturbance.Shape.Tracks, Mathf.Min(truck.WorldScale, 5f), truck.transform.rotation)) placed++;
             }
 
             if (shelter != null && Place(root, terrain, shelter.transform.position, RecentGroundDisturbance.Shape.Scrape, 1f, shelter.transform.rotation)) placed++;

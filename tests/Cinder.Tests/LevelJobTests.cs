@@ -48,6 +48,19 @@ namespace Cinder.Tests
             Assert.Equal(0, run.Quit());
         }
 
+        // Level 3 from generation 3 on, where a machine is 1.6 times its first size: the first contact still poses all
+        // eight machines and all five ground marks.
+        [Fact]
+        public void LevelThreeBuildsAtTheLargestMachineSize()
+        {
+            using var run = PlayerRun.Start("-batchmode", "-cinderDemoBeat", "gen2", "-cinderScenario", "2", "-cinderGeneration", "3");
+            Expect(run, "[FirstContact] Beat Survey");
+            Assert.Contains("[FirstContact] Population ready", run.Output);
+            Assert.DoesNotContain("[Company machine]", run.Output);
+            Assert.DoesNotContain("[L3 art]", run.Output);
+            Assert.Equal(0, run.Quit());
+        }
+
         // Job 9: level 4 builds the nest region; swimming on at the surface (Shift) from the hatch finds the cave, which
         // is saved.
         [Fact]

@@ -19,8 +19,7 @@ namespace Cinder.Tests
 
         // A first launch writes the player's own save; it is then replaced by a save from further into the game, in the
         // form the game writes (keys left out load with their defaults), and the next start's menu Continues it into play.
-        // A paced player runs its frames on real time, so a key held for a while is held for as many frames.
-        internal static PlayerRun Continue(string json, bool paced = false)
+        internal static PlayerRun Continue(string json)
         {
             using var first = PlayerRun.FirstLaunch();
             File.WriteAllText(first.SavePath, json);
