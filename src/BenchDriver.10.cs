@@ -80,7 +80,7 @@ namespace Cinder
                         // BakeMesh gives the deformed pose; a new mesh per renderer is destroyed
                         // right after sampling so sampling does not leak meshes.
                         var mesh = new Mesh();
-                        r.BakeMesh(mesh, true);
+                        r.BakeMesh(mesh, false);
                         foreach (var vertex in mesh.vertices)
                         {
                             var world = r.transform.TransformPoint(vertex);

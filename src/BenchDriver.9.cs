@@ -691,9 +691,9 @@ namespace Cinder
                 foreach (var renderer in _settlerRoot.GetComponentsInChildren<SkinnedMeshRenderer>())
                 {
                     var reference = renderer.bounds;
-                    // useScale true bakes with the renderer's scale, so the local vertices map to
-                    // world space through TransformPoint.
-                    renderer.BakeMesh(baked, true);
+                    // useScale false bakes without the renderer's scale, so TransformPoint applies
+                    // it once when mapping the local vertices to world space.
+                    renderer.BakeMesh(baked, false);
                     var vertices = baked.vertices;
                     _settlerBounds.rendererSamples++;
                     _settlerBounds.vertexSamples += vertices.Length;

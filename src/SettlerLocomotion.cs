@@ -82,7 +82,7 @@ namespace Cinder
                 {
                     if (renderer.name != "WorkSole_" + suffix) continue;
                     Mesh baked = new Mesh();
-                    renderer.BakeMesh(baked, true);
+                    renderer.BakeMesh(baked, false);
                     foreach (Vector3 vertex in baked.vertices) points.Add(foot.InverseTransformPoint(renderer.transform.TransformPoint(vertex)));
                     Destroy(baked);
                 }
