@@ -68,9 +68,9 @@ namespace Cinder
             // Soft shadows when the quality level allows shadows, and none otherwise.
             sun.shadows = QualitySettings.shadows != ShadowQuality.Disable
                 ? LightShadows.Soft : LightShadows.None;
-            (sunObject.GetComponent<UniversalAdditionalLightData>()
-                ?? sunObject.AddComponent<UniversalAdditionalLightData>())
-                .usePipelineSettings = false;
+            var lightData = sunObject.GetComponent<UniversalAdditionalLightData>();
+            if (lightData == null) lightData = sunObject.AddComponent<UniversalAdditionalLightData>();
+            lightData.usePipelineSettings = false;
             sun.shadowBias = 2.5f;
             sun.shadowNormalBias = 1.8f;
             Debug.Log($"[Cinder] sun shadow bias read-back: depth={sun.shadowBias:0.###} " +

@@ -60,7 +60,8 @@ namespace Cinder
                 }
                 else Hull(render.gameObject, mesh.bounds.center, mesh.bounds.size);
             }
-            var animator = GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
+            var animator = GetComponent<Animator>();
+            if (animator == null) animator = gameObject.AddComponent<Animator>();
             animator.applyRootMotion = false;
             animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
             _graph = PlayableGraph.Create("Carapace tool pose");

@@ -405,7 +405,8 @@ public sealed class Edible : MonoBehaviour, IWyrmContactReceiver {
 			// Entry point is stored in local space so it follows the body if it moves before the
 			// exit strike.
 			state.entry = transform.InverseTransformPoint(keel.point);
-			var hitch = GetComponent<HullImpactMotion>() ?? gameObject.AddComponent<HullImpactMotion>();
+			var hitch = GetComponent<HullImpactMotion>();
+			if (hitch == null) hitch = gameObject.AddComponent<HullImpactMotion>();
 			hitch.Receive(peakSpeed, headOnImpactNormal, keel.point);
 			var suspension = GetComponentInChildren<CarapaceSuspension>();
 			if (suspension != null) suspension.Receive(peakSpeed, headOnImpactNormal);
