@@ -97,7 +97,7 @@ namespace Cinder {
                 Mesh runtimeMesh = Instantiate(mesh); runtimeMesh.name = mesh.name + " distance-driven belt"; runtimeMesh.MarkDynamic(); filter.sharedMesh = runtimeMesh;
                 filter.gameObject.AddComponent<CarapaceTrackMeshOwner>().OwnedMesh = runtimeMesh;
                 _belts.Add(new Belt { mesh = runtimeMesh, pod = pod, geometry = filter.transform, previous = pod.position,
-                    vertices = vertices, normals = sourceNormals, tangents = sourceTangents, links = links.ToArray(), toMesh = toPod.inverse });
+                    vertices = sourceVertices, normals = sourceNormals, tangents = sourceTangents, links = links.ToArray(), toMesh = toPod.inverse });
             }
         }
 
