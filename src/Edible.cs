@@ -226,16 +226,16 @@ public sealed class Edible : MonoBehaviour, IWyrmContactReceiver {
 	private void SpawnDebrisBurst() {
 		var material = GetOrBuildDebrisMaterial();
 		var go = new GameObject("DebrisBurst");
-		// Parented to the edible, but the particles simulate in world space, so they keep falling
-		// where they spawned while the parent shrinks and moves.
-		go.transform.SetParent(transform, false);
-		go.transform.localPosition = Vector3.zero;
+		// Placed at the edible but not parented to it, so the burst outlives the edible's
+		// deactivation; the particles simulate in world space and keep falling where they spawned.
+		go.transform.position = transform.position;
 		var ps = go.AddComponent<ParticleSystem>();
 
 		var main = ps.main;
 		main.simulationSpace = ParticleSystemSimulationSpace.World;
 		main.playOnAwake = false;
 		main.loop = false;
+		main.stopAction = ParticleSystemStopAction.Destroy;
 		main.maxParticles = 36;
 		main.startLifetime = new ParticleSystem.MinMaxCurve(0.8f, 1.6f);
 		main.startSpeed = new ParticleSystem.MinMaxCurve(2f, 7f);

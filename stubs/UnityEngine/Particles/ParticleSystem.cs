@@ -9,6 +9,7 @@ namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
+    public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, Edge = 12, Rectangle = 18 }
     public enum ParticleSystemEmitterVelocityMode { Transform = 0, Rigidbody = 1, Custom = 2 }
     public enum ParticleSystemInheritVelocityMode { Initial = 0, Current = 1 }
@@ -107,6 +108,7 @@ namespace UnityEngine
             public int maxParticles = 1000;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
             public ParticleSystemEmitterVelocityMode emitterVelocityMode = ParticleSystemEmitterVelocityMode.Rigidbody;
+            public ParticleSystemStopAction stopAction;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, gravityModifier = 0f,
                 startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f;
             public MinMaxGradient startColor = Color.white;
@@ -143,6 +145,7 @@ namespace UnityEngine
             public int maxParticles { get => d.maxParticles; set => d.maxParticles = Math.Max(0, value); }
             public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
             public ParticleSystemEmitterVelocityMode emitterVelocityMode { get => d.emitterVelocityMode; set => d.emitterVelocityMode = value; }
+            public ParticleSystemStopAction stopAction { get => d.stopAction; set => d.stopAction = value; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
             public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
@@ -435,7 +438,12 @@ namespace UnityEngine
                 if (m_Main.loop) m_Time %= m_Main.duration;
                 else { m_Time = m_Main.duration; m_Emitting = false; }
             }
-            if (!m_Emitting && m_Particles.Count == 0 && m_State == State.Playing) m_State = State.Stopped;
+            if (!m_Emitting && m_Particles.Count == 0 && m_State == State.Playing)
+            {
+                m_State = State.Stopped;
+                // A system that stops by itself takes its object with it when told to.
+                if (m_Main.stopAction == ParticleSystemStopAction.Destroy) Destroy(gameObject);
+            }
         }
 
         // Box of the live particles (each grown by half its size), in world space.
