@@ -41,13 +41,14 @@ namespace Cinder
             hash = (hash ^ (uint)Mathf.RoundToInt(position.x * 4)) * 16777619u;
             hash = (hash ^ (uint)Mathf.RoundToInt(position.z * 4)) * 16777619u;
             // Each non-fixed key falls into one of three bands by hash remainder.
-            return hash % 3 switch { 0 => s.newer, 1 => s.working, _ => s.veteran };
+            return (hash % 3) switch { 0 => s.newer, 1 => s.working, _ => s.veteran };
         }
         public static void Attach(GameObject model, string key)
         {
             if (!Supports(key) || Settings == null) return;
             // Reuses an existing component so repeated attaches do not stack.
-            var weathering = model.GetComponent<FleetWeathering>() ?? model.AddComponent<FleetWeathering>();
+            var weathering = model.GetComponent<FleetWeathering>();
+            if (weathering == null) weathering = model.AddComponent<FleetWeathering>();
             weathering.modelKey = key;
             weathering.serviceAge = AgeFor(key, model.transform.position);
             weathering.Refresh();
