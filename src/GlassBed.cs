@@ -650,12 +650,16 @@ namespace Cinder
         public void ExtractBloom(float amount)
         {
             if (amount <= 0f) return;
-            // Persist at most once per ExtractPersistSeconds rather than on every extract. The
-            // richness change still applies immediately; only the persistence is rate-limited.
+            // Save to disk at most once per ExtractPersistSeconds rather than on every extract. The
+            // richness change and the in-memory record still update immediately; only the disk
+            // save is rate-limited.
             bool persistNow = Time.time - _lastExtractPersistTime >= ExtractPersistSeconds;
             if (persistNow) _lastExtractPersistTime = Time.time;
+            float savedAt = _lastSaveTime;
+            if (!persistNow) _lastSaveTime = Time.time;
             // SetBloom clamps at 0, so extracting more than is stored leaves the bloom at 0.
-            SetBloom(Bloom - amount, persist: persistNow);
+            SetBloom(Bloom - amount, persist: true);
+            if (!persistNow) _lastSaveTime = savedAt;
         }
 
         // OVERLOAD: burst, wake splat, flare, ring, camera shake and bloom kick; the bed keeps half

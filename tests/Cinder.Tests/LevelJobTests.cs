@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 using static Cinder.Tests.RunEndJobTests;
 
@@ -73,6 +77,47 @@ namespace Cinder.Tests
             Expect(run, "[Nest] Cave discovered", 180);
             SaveUntil(run, "\"nestDiscovered\":true", 30);
             Assert.Equal(0, run.Quit());
+        }
+    }
+
+    // The rules under jobs 6 and 7, in-process: what a glass bed keeps in the run's record.
+    public class GlassBedRuleTests : IDisposable
+    {
+        readonly string _oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+        public GlassBedRuleTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("cinder-bed-").FullName);
+            EnginePlayer.Boot(null, Array.Empty<string>());
+            RunPersistence.Load();
+        }
+
+        public void Dispose()
+        {
+            EnginePlayer.Reset();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfig);
+        }
+
+        sealed class FlatAsh : ITerrain
+        {
+            public float SampleRockHeight(float x, float z) => -4f;
+            public float SampleAshDepth(float x, float z) => 4f;
+            public float SampleAshSurface(float x, float z) => 0f;
+            public float SampleElevation01(float x, float z) => 0f;
+            public Material AshMaterial => null;
+            public Bounds WorldBounds => new Bounds(Vector3.zero, new Vector3(1024f, 64f, 1024f));
+        }
+
+        // The disk is written at most once a minute while a bed is quarried, but every extraction reaches the run's
+        // record, which the next save writes.
+        [Fact]
+        public void EveryExtractionReachesTheRunRecord()
+        {
+            var bed = GlassBed.Spawn(null, new FlatAsh(), new Vector2(40f, 60f), 0.8f);
+            bed.ExtractBloom(0.1f);
+            bed.ExtractBloom(0.1f);
+            Assert.Equal(0.6f, bed.Bloom, 4);
+            Assert.Equal(bed.Bloom, RunPersistence.Data.beds.Single(b => b.x == 40f && b.z == 60f).richness);
         }
     }
 }
