@@ -530,7 +530,8 @@ namespace Cinder
             heights = new float[cells];
             for (int j = 0; j < side; j++)
                 for (int i = 0; i < side; i++)
-                    heights[j * side + i] = SampleSurface(gridMin + i * MaskCell, gridMin + j * MaskCell);
+                    heights[j * side + i] = SampleSurface(Mathf.Clamp(gridMin + i * MaskCell, -halfExtent, halfExtent),
+                                                          Mathf.Clamp(gridMin + j * MaskCell, -halfExtent, halfExtent));
 
             slope = new float[cells];
             hollow = new float[cells];
