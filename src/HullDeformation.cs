@@ -115,7 +115,8 @@ namespace Cinder
                     if ((r.bounds.ClosestPoint(center) - center).sqrMagnitude <= reach * reach) { touches = true; minimumRadius = Mathf.Min(minimumRadius, patch.radius); }
                 }
                 if (!touches) continue;
-                var deformation = r.GetComponent<HullDeformation>() ?? r.gameObject.AddComponent<HullDeformation>();
+                var deformation = r.GetComponent<HullDeformation>();
+                if (deformation == null) deformation = r.gameObject.AddComponent<HullDeformation>();
                 var stopwatch = Stopwatch.StartNew();
                 // Cell size and subdivision use at least 0.4 so very thin segments do not produce
                 // an enormous grid or over-refined mesh.
