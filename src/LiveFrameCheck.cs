@@ -283,7 +283,7 @@ namespace Cinder
             double median = sorted[sorted.Count / 2];
             double p95 = sorted[(int)(sorted.Count * 0.95)];
             double worst = sorted[sorted.Count - 1];
-            return "{\"median\": " + median.ToString("F2") + ", \"p95\": " + p95.ToString("F2") + ", \"max\": " + worst.ToString("F2") + "}";
+            return "{\"median\": " + median.ToString("F2", CultureInfo.InvariantCulture) + ", \"p95\": " + p95.ToString("F2", CultureInfo.InvariantCulture) + ", \"max\": " + worst.ToString("F2", CultureInfo.InvariantCulture) + "}";
         }
     }
 }
