@@ -353,11 +353,11 @@ namespace Cinder
                 float lookAhead = Mathf.Lerp(Mathf.Lerp(12, 80, homeBlend), 32, digBlend);
                 float backOffset = Mathf.Lerp(Mathf.Lerp(45, 150, homeBlend), 40, digBlend);
                 follower.ChaseHeightOffset = Mathf.MoveTowards(
-                    follower.ChaseHeightOffset, lookAhead, Time.deltaTime * 20f);
+                    follower.ChaseHeightOffset, heightOffset, Time.deltaTime * 20f);
                 follower.ChaseBackOffset = Mathf.MoveTowards(
                     follower.ChaseBackOffset, backOffset, Time.deltaTime * 30f);
                 follower.ChaseLookAheadOffset = Mathf.MoveTowards(
-                    follower.ChaseLookAheadOffset, heightOffset,
+                    follower.ChaseLookAheadOffset, lookAhead,
                     Time.deltaTime * 20f);
                 // At 0.25 per second the world-anchored camera takes 4 s to reach full weight, and
                 // it only engages 5 s into Following.
