@@ -145,9 +145,14 @@ namespace Cinder
             if (_graph.IsValid()) _graph.Destroy();
         }
 
+        private void OnEnable()
+        {
+            if (_graph.IsValid()) _graph.Play();
+        }
+
         private void OnDisable()
         {
-            Release();
+            if (_graph.IsValid()) _graph.Stop();
         }
 
         private void OnDestroy()

@@ -56,7 +56,8 @@ namespace Cinder
                 Hull(render.gameObject, bounds.center, bounds.size);
             }
 
-            var animator = GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
+            var animator = GetComponent<Animator>();
+            if (animator == null) animator = gameObject.AddComponent<Animator>();
             animator.applyRootMotion = false;
             animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
             _graph = PlayableGraph.Create("Mantle harvesting");
@@ -116,7 +117,8 @@ namespace Cinder
 
         private void Sample(float fraction) { if (!_graph.IsValid()) return; _pose.SetTime(fraction * Mathf.Max(0, _duration - 1e-5f)); _graph.Evaluate(); }
         public void Release() { if (_graph.IsValid()) _graph.Destroy(); }
-        private void OnDisable() => Release();
+        private void OnEnable() { if (_graph.IsValid()) _graph.Play(); }
+        private void OnDisable() { if (_graph.IsValid()) _graph.Stop(); }
         private void OnDestroy() => Release();
     }
 }

@@ -68,6 +68,7 @@ namespace UnityEngine.Playables
         public bool IsValid() => m_Data != null && m_Data.valid;
 
         public void Play() => Check();
+        public void Stop() => Check();
 
         public void Destroy()
         {
