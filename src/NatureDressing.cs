@@ -268,7 +268,10 @@ namespace Cinder
             {
                 // The rect is cleared only while this component owns the cover, so a stale texture
                 // is not sampled with a live rect.
-                Shader.SetGlobalVector(CoverRectId, Vector4.zero);
+                if (Shader.GetGlobalTexture(CoverId) == _cover)
+                {
+                    Shader.SetGlobalVector(CoverRectId, Vector4.zero);
+                }
                 if (Application.isPlaying)
                 {
                     Destroy(_cover);

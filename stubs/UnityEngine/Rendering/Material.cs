@@ -69,6 +69,7 @@ namespace UnityEngine
 
         public static Color GetGlobalColor(string name) => s_Globals.Get<Vector4>(PropertyToID(name));
         public static Vector4 GetGlobalVector(string name) => s_Globals.Get<Vector4>(PropertyToID(name));
+        public static Texture GetGlobalTexture(int nameID) => s_Globals.Get<Texture>(nameID);
     }
 
     // Values by property id: floats (ints are kept as floats, as Unity does), vectors (colours too), textures, matrices, arrays.
