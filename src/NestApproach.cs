@@ -83,6 +83,7 @@ namespace Cinder
                     Quad(t, a, a+65+1, a+65+2, a+1);
                 }
             AddMesh("Exposed canyon collision", v,u,t,false,true);
+            BuildCliffSurface(terrain);
             BuildPassage(terrain);
         }
 
