@@ -200,6 +200,16 @@ namespace Cinder
                 }
             }
             TerrainSunShadow.Apply(false, null, Vector3.up);
+            if (landform != null)
+            {
+                foreach (Renderer r in landform)
+                {
+                    if (r != null)
+                    {
+                        r.shadowCastingMode = ShadowCastingMode.On;
+                    }
+                }
+            }
             GroundCover.SetVisible(false);
             landform = null;
             landformTerrain = null;
