@@ -430,7 +430,7 @@ namespace Cinder
                     // Alpha falls from 1 at 78% of the local rim radius to 0 on the outer ring.
                     colors.Add(new Color(1, 1, 1, 1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.78f * distort, distort, f))));
                     // The last spoke wraps to the first vertex of the same ring.
-                    int i = v.Count - 1, next = spoke == spokes - 1 ? i - spoke + 1 : i + 1;
+                    int i = v.Count - 1, next = spoke == spokes - 1 ? i - spoke : i + 1;
                     // The first ring fans from the hub. Later rings form quads with the ring
                     // inside, which starts `spokes` vertices earlier.
                     if (ring == 1) Triangle(t, 0, next, i);
