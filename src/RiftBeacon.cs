@@ -99,19 +99,18 @@ namespace Cinder
         }
 
         // Fixed bearing for the beacon: the rim radius clamped to the safe core
-        // radius, used for both X and Z.
+        // radius, placed along +Z.
         static Vector2 ComputeBearingXZ()
         {
-            // The terrain half-size is held here rather than read from the terrain, so
-            // BearingFraction plays no part in placement. With 512 * 0.88 = 450.56 clamped to
-            // 430.08, the beacon always lands at (430.08, 430.08) in parent space.
+            // The terrain half-size is held here rather than read from the terrain. The safe
+            // radius is BearingFraction of the full size. With 512 * 0.88 = 450.56 clamped to
+            // 430.08, the beacon always lands at (0, 430.08) in parent space.
             float half = 512f;
-            float safeMax = 430.08f;
-            // Rim radius before the clamp; it is used as-is for both axes, so the actual distance
-            // from centre is about 1.41 times rTarget, roughly 608.
+            float safeMax = half * 2f * BearingFraction;
+            // Rim radius before the clamp; the clamped value is the distance from centre along +Z.
             float radius = half * RimBaseFraction;
             float rTarget = Mathf.Min(safeMax, radius);
-            return new Vector2(rTarget, rTarget);
+            return new Vector2(0f, rTarget);
         }
 
         void Build()
