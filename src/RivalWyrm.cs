@@ -662,8 +662,10 @@ namespace Cinder
         {
             _hidden = hidden;
             // Includes inactive children, so every renderer flips, including the rig and the
-            // disabled chain segments. The chain is re-enabled when shown again.
+            // disabled chain segments. While the rig is active, the chain stays disabled when shown again.
             foreach (var r in GetComponentsInChildren<Renderer>(true)) r.enabled = !hidden;
+            if (!hidden && _bodyRig != null && _segmentRenderers != null)
+                foreach (var r in _segmentRenderers) if (r != null) r.enabled = false;
             // While hidden, the wyrm is absent from the registry. Re-showing always registers it
             // with the neutral tint.
             if (hidden) WorldRegistry.Unregister(transform);
