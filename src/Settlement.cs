@@ -202,8 +202,8 @@ namespace Cinder
                         domeRenderer.sharedMaterial = structureMaterial;
                     }
 
-                    BuildWindows(structure.transform, domeRadius * 0.9f,
-                        domeRadius * 0.35f, seed + (i * 7));
+                    BuildWindows(structure.transform, 0.9f,
+                        0.35f, seed + (i * 7));
 
                     // The collider is in the dome's unscaled space: a 2×1×2 box centred at half
                     // height covers the unit dome, and the transform scale brings it to world
@@ -303,6 +303,9 @@ namespace Cinder
                 // structure's centre.
                 window.transform.localRotation = Quaternion.LookRotation(outward,
                     Vector3.up);
+                Vector3 parentScale = structureTransform.localScale;
+                window.transform.localScale = new Vector3(1f / parentScale.x,
+                    1f / parentScale.y, 1f / parentScale.z);
 
                 MeshFilter filter = window.AddComponent<MeshFilter>();
                 filter.sharedMesh = quadMesh;
