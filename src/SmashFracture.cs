@@ -232,17 +232,18 @@ namespace Cinder
         private static Mesh[] GetOrBuildChunks(Transform machineRoot, Transform srcT, Mesh src,
             List<Box> boxes, int partCount)
         {
-            // The outer key is the mesh asset, so every renderer sharing one mesh and the same box
-            // layout reuses one chunk set.
+            // The outer key is the mesh asset, so every renderer sharing one mesh, placement under
+            // the root and box layout reuses one chunk set.
             if (!_cache.TryGetValue(src, out Dictionary<string, ChunkSet> byGeo))
             {
                 byGeo = new Dictionary<string, ChunkSet>();
                 _cache[src] = byGeo;
             }
 
-            // Two renderers sharing a mesh but placed differently under the root still hit the
-            // same entry, because the key holds only box data, not the renderer's transform.
-            string key = BuildKey(boxes);
+            // Two renderers sharing a mesh but placed differently under the root get separate
+            // entries, because the key holds the renderer's root-space transform as well.
+            Matrix4x4 srcToRoot = machineRoot.worldToLocalMatrix * srcT.localToWorldMatrix;
+            string key = BuildKey(boxes) + "|" + srcToRoot.ToString("F2");
             if (byGeo.TryGetValue(key, out ChunkSet cached))
             {
                 if (!cached.IsStale())
@@ -255,7 +256,6 @@ namespace Cinder
                 byGeo.Remove(key);
             }
 
-            Matrix4x4 srcToRoot = machineRoot.worldToLocalMatrix * srcT.localToWorldMatrix;
             Mesh[] chunks = BuildChunks(src, srcToRoot, boxes, partCount);
             bool[] expected = new bool[chunks.Length];
             for (int i = 0; i < chunks.Length; i++)
