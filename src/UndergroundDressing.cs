@@ -999,7 +999,8 @@ namespace Cinder
                     float st = Mathf.Sin(theta), ct = Mathf.Cos(theta);
 
                     // Radius varies by ±jitter around 1, e.g. jitter 0.28 gives 0.72..1.28.
-                    float n = 1f + (ValueNoise.Sample(lat * 1.7f, lon * 1.3f, seed) * 2f - 1f) * jitter;
+                    int nLon = (lat == 0 || lat == latSegs) ? 0 : lon % lonSegs;
+                    float n = 1f + (ValueNoise.Sample(lat * 1.7f, nLon * 1.3f, seed) * 2f - 1f) * jitter;
                     float r = radius * n;
                     int idx = lat * (lonSegs + 1) + lon;
                     verts[idx] = new Vector3(sp * ct, cp, sp * st) * r;
