@@ -32,6 +32,7 @@ namespace Cinder
         private Vector2 _xz;
         private float _phaseSeed;
         private Material _poolMat;
+        private readonly List<Mesh> _meshes = new List<Mesh>(3);
 
         private static readonly Color WaterBase      = new Color(0.06f, 0.1f, 0.14f);
         private static readonly Color RimAccentColor = new Color(0.55f, 0.85f, 1f, 0.35f);
@@ -126,6 +127,10 @@ namespace Cinder
                 _live.RemoveAt(i);
                 _liveRadius.RemoveAt(i);
             }
+            if (_poolMat != null) Destroy(_poolMat);
+            for (int m = 0; m < _meshes.Count; m++)
+                if (_meshes[m] != null) Destroy(_meshes[m]);
+            _meshes.Clear();
         }
 
         private void Build()
@@ -141,6 +146,7 @@ namespace Cinder
 
             // 1) Surface disc — dark water plane at y − SinkDepth
             var discMesh = BuildSurfaceDiscMesh(rimRadii);
+            _meshes.Add(discMesh);
             var discGo = new GameObject("WaterSurface");
             discGo.transform.SetParent(transform, false);
             discGo.AddComponent<MeshFilter>().sharedMesh = discMesh;
@@ -152,6 +158,7 @@ namespace Cinder
 
             // 2) Rim halo — thin accent ring hugging the rim just inside the edge
             var glowMesh = BuildRimGlowMesh(rimRadii);
+            _meshes.Add(glowMesh);
             var glowGo = new GameObject("RimGlow");
             glowGo.transform.SetParent(transform, false);
             glowGo.AddComponent<MeshFilter>().sharedMesh = glowMesh;
@@ -163,6 +170,7 @@ namespace Cinder
 
             // 3) Wet-ash shore ring — dark lip outside the rim
             var shoreMesh = BuildShoreMesh(rimRadii);
+            _meshes.Add(shoreMesh);
             var shoreGo = new GameObject("WetAshShore");
             shoreGo.transform.SetParent(transform, false);
             shoreGo.AddComponent<MeshFilter>().sharedMesh = shoreMesh;
