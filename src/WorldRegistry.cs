@@ -47,7 +47,7 @@ namespace Cinder
                     while (j > 0 && (results[j - 1].T.position - from).sqrMagnitude > d) { results[j] = results[j - 1]; j--; }
                     results[j] = c;
                 }
-                else if (d < (results[n - 1].T.position - from).sqrMagnitude)
+                else if (n > 0 && d < (results[n - 1].T.position - from).sqrMagnitude)
                 {
                     int j = n - 1;
                     while (j > 0 && (results[j - 1].T.position - from).sqrMagnitude > d) { results[j] = results[j - 1]; j--; }
