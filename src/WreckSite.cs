@@ -120,7 +120,7 @@ namespace Cinder
                 var winGo = new GameObject("Window" + i);
                 winGo.transform.SetParent(hulkTransform, false);
                 // The 0.02 offset lifts the quad just off the box face to avoid z-fighting.
-                winGo.transform.localPosition = new Vector3(along, 0.39f, side * HulkWidth * 0.5f + 0.02f);
+                winGo.transform.localPosition = new Vector3(along, 0.39f, side * (HulkWidth * 0.5f + 0.02f));
                 winGo.transform.localRotation = Quaternion.LookRotation(side * Vector3.forward, Vector3.up);
                 var mf = winGo.AddComponent<MeshFilter>();
                 mf.sharedMesh = quadMesh;
