@@ -353,14 +353,17 @@ namespace Cinder
             {
                 for (int k = 0; k < HalfRingVerts - 1; k++)
                 {
-                    tris[t++] = front + k; tris[t++] = front + k + 1; tris[t++] = back + k;
-                    tris[t++] = front + k + 1; tris[t++] = back + k + 1; tris[t++] = back + k;
+                    // Hinge ring indices wrap around the full ring.
+                    int b0 = back < RingVerts ? (back + k) % RingVerts : back + k;
+                    int b1 = back < RingVerts ? (back + k + 1) % RingVerts : back + k + 1;
+                    tris[t++] = front + k; tris[t++] = front + k + 1; tris[t++] = b0;
+                    tris[t++] = front + k + 1; tris[t++] = b1; tris[t++] = b0;
                 }
             }
             Strip(Ring0UpperBase, Ring1UpperBase);
             Strip(Ring0LowerBase, Ring1LowerBase);
-            Strip(Ring1UpperBase, 0);
-            Strip(Ring1LowerBase, HalfRingVerts);
+            Strip(Ring1UpperBase, RingVerts * 3 / 4);
+            Strip(Ring1LowerBase, RingVerts / 4);
 
             // Jaw tips.
             for (int k = 0; k < HalfRingVerts - 1; k++)
