@@ -168,13 +168,13 @@ namespace Cinder
                 // second clash in the same exchange.
                 other.PairFor(this).RamCooldown = _cfg.ramCooldownSeconds;
                 float secs = _cfg.clashDamageSeconds * _cfg.BandMul(band);
-                var mine = MakeHit(CombatVerb.Clash, ring: 0, secs, 0, other.Self.HeadPosition, 1f, _cfg.clashKnockbackSpeed);
+                var mine = MakeHit(CombatVerb.Clash, ring: 0, secs, 0, Self.HeadPosition, 1f, _cfg.clashKnockbackSpeed);
                 Land(other, mine);
                 // The return hit is built by the other component with its own band, so a dominant
                 // wyrm deals 12 x 1.5 = 18 s and takes 12 x 0.5 = 6 s with defaults.
                 var theirsSled = other.MakeHit(CombatVerb.Clash, 0,
                     _cfg.clashDamageSeconds * _cfg.BandMul(_cfg.BandFor(other.Self.CombatScale, Self.CombatScale)),
-                    0, Self.HeadPosition, 1f, _cfg.clashKnockbackSpeed);
+                    0, other.Self.HeadPosition, 1f, _cfg.clashKnockbackSpeed);
                 other.Land(this, theirsSled);
                 return true;
             }
