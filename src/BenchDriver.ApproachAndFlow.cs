@@ -98,17 +98,16 @@ namespace Cinder
             var lakePosition = lake.transform.position;
             // 57 m to the lake's center, about 12 m outside its rim.
             const float lakeOffset = 57f;
-            // The wyrm goes on the lake's +X side even though the local is named westX; the 57 m
-            // offset is measured from the lake's center.
-            float westX = lakePosition.x + lakeOffset, parkZ = lakePosition.z;
-            float surfaceY = _terrain.SampleAshSurface(westX, parkZ);
+            // The wyrm goes on the lake's +X side; the 57 m offset is measured from the lake's center.
+            float parkX = lakePosition.x + lakeOffset, parkZ = lakePosition.z;
+            float surfaceY = _terrain.SampleAshSurface(parkX, parkZ);
             // The wyrm sits 2 m below the sampled ash surface so it starts submerged rather than
             // on top of the ash.
-            Vector3 parked = new Vector3(westX, surfaceY - 2f, parkZ);
+            Vector3 parked = new Vector3(parkX, surfaceY - 2f, parkZ);
             WyrmReflect.Teleport(_wyrm, parked, 90f, 2f);
             // The 45 subtracted here is the rim radius this log assumes, so 57 - 45 reports 12 m
             // outside the rim.
-            LogInfo($"parked {lakeOffset - 45f:0} m outside lake rim at ({westX:0}, {parkZ:0})");
+            LogInfo($"parked {lakeOffset - 45f:0} m outside lake rim at ({parkX:0}, {parkZ:0})");
         }
 
         private void AudioAdvance()

@@ -97,9 +97,9 @@ namespace Cinder
                 if (terrainMesh != null)
                     foreach (var local in terrainMesh.vertices) if (!(sampler.SampleRecentCompaction(local.x, local.z) < 0.02f))
                     {
-                        sampler.SampleMachineGround(local.x, local.z, out var x, out var groundY, out _);
+                        sampler.SampleMachineGround(local.x, local.z, out var groundY, out _, out _);
                         _l3GroundVertices++;
-                        _l3GroundQueryError = Mathf.Max(_l3GroundQueryError, Mathf.Abs(local.y - sampler.SampleAshSurface(local.x, local.z)), Mathf.Abs(local.y - x));
+                        _l3GroundQueryError = Mathf.Max(_l3GroundQueryError, Mathf.Abs(local.y - sampler.SampleAshSurface(local.x, local.z)), Mathf.Abs(local.y - groundY));
                     }
                 if (sampler.RecentGround.Count != 5 || _l3GroundVertices < 100 || _l3GroundQueryError > 0.001f)
                 { WriteLevelThreeReport(false); Finish(false, "recent ground mesh/query agreement failed"); return; }

@@ -487,9 +487,9 @@ namespace Cinder
         {
             // Only hits between the player and the bench rival are counted. Every other hit is
             // logged as ignored.
-            bool atker = hit.Attacker is WyrmController && ReferenceEquals(hit.Victim, _combatRival);
-            bool victimp = hit.Victim is WyrmController && ReferenceEquals(hit.Attacker, _combatRival);
-            if (atker)
+            bool playerHitRival = hit.Attacker is WyrmController && ReferenceEquals(hit.Victim, _combatRival);
+            bool rivalHitPlayer = hit.Victim is WyrmController && ReferenceEquals(hit.Attacker, _combatRival);
+            if (playerHitRival)
             {
                 // The first hit the player lands frees a held rival early. Otherwise the rival is
                 // released when the 12 s hold expires.
@@ -503,8 +503,8 @@ namespace Cinder
                 _combatLastZoneOnRival = hit.Zone;
                 _combatLastRingOnRival = hit.Ring;
             }
-            else if (victimp) _combatHitsOnPlayer++;
-            LogInfo($"hit {hit.Verb} {(atker ? "player->rival" : victimp ? "rival->player" : "other (ignored)")} zone={hit.Zone} ring={hit.Ring} burn={hit.LifeSeconds:0.0}s tear={hit.SegmentsTorn}");
+            else if (rivalHitPlayer) _combatHitsOnPlayer++;
+            LogInfo($"hit {hit.Verb} {(playerHitRival ? "player->rival" : rivalHitPlayer ? "rival->player" : "other (ignored)")} zone={hit.Zone} ring={hit.Ring} burn={hit.LifeSeconds:0.0}s tear={hit.SegmentsTorn}");
         }
 
         private void RunWyrmCombat(float dt)
@@ -566,11 +566,10 @@ namespace Cinder
                 _combatPlayerSpeed = Mathf.Lerp(_combatPlayerSpeed,
                     Vector3.Distance(hp, _combatPrevPlayerHead) / dt, 0.2f);
             _combatPrevPlayerHead = hp;
-            float maxRateDeg = 55f * CinderConfig.StageTurnScale[_wyrm.GrowthStage]
+            float maxRateRad = 55f * CinderConfig.StageTurnScale[_wyrm.GrowthStage]
                                * (1f - 0.6f * _wyrm.Speed01) * Mathf.Deg2Rad;
-            // Minimum turn radius is speed divided by turn rate. maxRateDeg is actually in radians
-            // per second here, which the division needs.
-            float rMin = maxRateDeg > 1e-4f ? _combatPlayerSpeed / maxRateDeg : 0f;
+            // Minimum turn radius is speed divided by turn rate, in radians per second.
+            float rMin = maxRateRad > 1e-4f ? _combatPlayerSpeed / maxRateRad : 0f;
             // The aim point is reachable when the chord distance 2·R·sin(off) fits within the
             // distance to it. For example, R = 10 and off = 30° needs at least 10 m times the
             // margin.

@@ -624,9 +624,9 @@ namespace Cinder
             h = Lerp2(hollow);
             // Both height differences are per metre across the cell. The normal leans away from
             // rising ground.
-            float ez = Mathf.Lerp(heights[b] - heights[a], heights[d] - heights[c], fz) / MaskCell;
-            float ex = Mathf.Lerp(heights[c] - heights[a], heights[d] - heights[b], fx) / MaskCell;
-            normal = new Vector3(-ez, 1f, -ex).normalized;
+            float ex = Mathf.Lerp(heights[b] - heights[a], heights[d] - heights[c], fz) / MaskCell;
+            float ez = Mathf.Lerp(heights[c] - heights[a], heights[d] - heights[b], fx) / MaskCell;
+            normal = new Vector3(-ex, 1f, -ez).normalized;
         }
 
         static float Clump(Layer layer, int index, float x, float z)  // irregular big-scale coverage

@@ -231,17 +231,17 @@ namespace Cinder
         {
             // Nothing needs keeping clear until the opening is requested.
             if(!LowWaterOpening.Requested)return false;
-            CourseSample(p,out float r,out _,out float progress);
+            CourseSample(p,out float distance,out _,out float progress);
             return LowWaterEstablishment.KeepClear(p) || NestRegionEnvironment.Distance(p,LowWaterOpening.BankRoute)<18 ||
-                   LakeRadius(p.x,p.y)<1.12f || r<RiverHalfWidth(progress)+7;
+                   LakeRadius(p.x,p.y)<1.12f || distance<RiverHalfWidth(progress)+7;
         }
         /// <summary>Local visible depth support under the two continuous surfaces.</summary>
         public static float SupportDepth(float x,float z)
         {
             if(!LowWaterOpening.Requested)return 0;
-            CourseSample(new Vector2(x,z),out float r,out _,out float progress);
+            CourseSample(new Vector2(x,z),out float distance,out _,out float progress);
             float lake=1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(5,35,LowWaterGisBasin.ShoreDistance(x,z)));
-            float river=1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(RiverHalfWidth(progress)+20,RiverHalfWidth(progress)+45,r));
+            float river=1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(RiverHalfWidth(progress)+20,RiverHalfWidth(progress)+45,distance));
             float bank=1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(20,40,LowWaterEstablishment.TrailDistance(new Vector2(x,z))));
             // The deepest support (24 m) is taken from whichever of lake, river or bank is
             // nearest.

@@ -128,9 +128,9 @@ namespace Cinder
                 float capillary = Mathf.Min(29f - drift, sill - rel);
                 float cavity = Mathf.Min(value, -capillary);
                 if (LowWaterOpening.Requested) {
-                    LowWaterLandscape.CourseSample(w, out float x, out _, out float halfWidth);
-                    float wetHalfWidth = LowWaterLandscape.RiverHalfWidth(halfWidth);
-                    float openHalfWidth = wetHalfWidth + 45f - x;
+                    LowWaterLandscape.CourseSample(w, out float distance, out _, out float progress);
+                    float wetHalfWidth = LowWaterLandscape.RiverHalfWidth(progress);
+                    float openHalfWidth = wetHalfWidth + 45f - distance;
                     cavity = Mathf.Min(cavity, -openHalfWidth);
                 }
                 return cavity;

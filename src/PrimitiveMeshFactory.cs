@@ -82,10 +82,9 @@ namespace Cinder
             vertices[bottomCenter] = new Vector3(0, -h, 0);
             vertices[topCenter] = new Vector3(0, h, 0);
 
-            // Counts indices, not triangles: two wall triangles, one bottom and one top per side,
-            // 12 per side.
-            int triangleCount = sides * 6 + sides * 3 + sides * 3;
-            int[] indices = new int[triangleCount];
+            // Two wall triangles, one bottom and one top per side: 12 indices per side.
+            int indexCount = sides * 6 + sides * 3 + sides * 3;
+            int[] indices = new int[indexCount];
             int index = 0;
 
             // Walls

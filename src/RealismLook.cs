@@ -391,7 +391,7 @@ namespace Cinder
                             int up = size / 2;
                             // The two rows above the middle and the two below it
                             // are averaged apart; the brighter pair counts.
-                            static Color ColumnMax(NativeArray<Color> samples, int size, int y)
+                            static Color RowMean(NativeArray<Color> samples, int size, int y)
                             {
                                 Color chroma = Color.black;
                                 for (int x = 0; x < size; x++)
@@ -400,8 +400,8 @@ namespace Cinder
                                 }
                                 return chroma / size;
                             }
-                            Color sky = (ColumnMax(data, size, up - 1) + ColumnMax(data, size, up - 2)) * 0.5f;
-                            Color haze = (ColumnMax(data, size, up) + ColumnMax(data, size, up + 1)) * 0.5f;
+                            Color sky = (RowMean(data, size, up - 1) + RowMean(data, size, up - 2)) * 0.5f;
+                            Color haze = (RowMean(data, size, up) + RowMean(data, size, up + 1)) * 0.5f;
                             sum += (Vector4)(sky.grayscale > haze.grayscale ? sky : haze);
                         }
                         // A face that returned an error still counts toward completion, so Done

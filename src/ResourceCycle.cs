@@ -32,9 +32,9 @@ namespace Cinder
             {
                 // An array already sized for more than five crystals that is still at the 1/count
                 // share gets rescaled to the capped share; otherwise stocks are kept.
-                float oldShare = Capacity / count, maior = 0f;
-                foreach (float old in crystalStocks) maior = Math.Max(maior, old);
-                if (count > CrystalsPerLoad && maior <= oldShare + 0.001f && maior > 0f)
+                float oldShare = Capacity / count, largest = 0f;
+                foreach (float old in crystalStocks) largest = Math.Max(largest, old);
+                if (count > CrystalsPerLoad && largest <= oldShare + 0.001f && largest > 0f)
                 {
                     for (int i = 0; i < count; i++) crystalStocks[i] = crystalStocks[i] / oldShare * share;
                 }

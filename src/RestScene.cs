@@ -150,13 +150,12 @@ namespace Cinder
                 // spans the lens at its widest, then search bearings for one
                 // from which the eye can see every target over the terrain.
                 _endAnchor = Vector3.Lerp(plotCenter.Value, poolCenter.Value, 0.5f);
-                // Despite its name, this holds the aspect ratio. When the camera reports none,
-                // 16:9 is used.
-                float halfR = _cam.aspect > 0f ? _cam.aspect : 16f / 9f;
+                // When the camera reports no aspect ratio, 16:9 is used.
+                float aspect = _cam.aspect > 0f ? _cam.aspect : 16f / 9f;
                 // Works out the horizontal half-angle from a 27.5 degree vertical half-angle,
                 // which is half of the 55 degree final FOV. At 16:9, atan(tan 27.5 deg × 1.778) is
                 // about 42.8 degrees.
-                float halfV = Mathf.Atan(Mathf.Tan(27.5f * Mathf.Deg2Rad) * halfR) * Mathf.Rad2Deg;
+                float halfV = Mathf.Atan(Mathf.Tan(27.5f * Mathf.Deg2Rad) * aspect) * Mathf.Rad2Deg;
                 float clearingHalf = Vector3.Distance(plotCenter.Value, poolCenter.Value) * 0.5f
                                      + Mathf.Max(plotR, poolR) * 0.6f;
                 _gardenEdge = Mathf.Min(plotR, poolR) * 0.6f;

@@ -583,8 +583,8 @@ namespace Cinder
         {
             var go = new GameObject("LandingDust");
             go.transform.SetParent(transform, false);
-            float import = _terrain.SampleAshSurface(_landingPoint.x, _landingPoint.z);
-            go.transform.position = new Vector3(_landingPoint.x, import, _landingPoint.z);
+            float groundY = _terrain.SampleAshSurface(_landingPoint.x, _landingPoint.z);
+            go.transform.position = new Vector3(_landingPoint.x, groundY, _landingPoint.z);
             _dust = go.AddComponent<ParticleSystem>();
             var main = _dust.main;
             main.loop = false;

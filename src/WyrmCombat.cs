@@ -81,15 +81,15 @@ namespace Cinder
                 return;
             }
             // An erupting coil victim ends the grapple.
-            bool errupting = Self.IsErupting;
+            bool erupting = Self.IsErupting;
             // Fires only on the rising edge of IsErupting, so a victim that stays erupting across
             // several ticks breaks the hold once, with victimErupted true.
-            if (HeldBy != null && errupting && !_wasErupting) HeldBy.BreakCoil(this, victimErupted: true);
-            _wasErupting = errupting;
+            if (HeldBy != null && erupting && !_wasErupting) HeldBy.BreakCoil(this, victimErupted: true);
+            _wasErupting = erupting;
 
             // True for one tick when the depth leaves Airborne; reading _prevDepth before
             // overwriting it is what makes this an edge rather than a level.
-            bool nowAerial = _prevDepth == DepthState.Airborne && Self.Depth != DepthState.Airborne;
+            bool justLanded = _prevDepth == DepthState.Airborne && Self.Depth != DepthState.Airborne;
             _prevDepth = Self.Depth;
 
             // Legacy model: no verb damage.
@@ -126,7 +126,7 @@ namespace Cinder
 
                 // Crash: the head just came down out of the air onto the other
                 // wyrm's body. Checked before ram/bite.
-                if (nowAerial && pair.CrashCooldown <= 0f)
+                if (justLanded && pair.CrashCooldown <= 0f)
                     TryCrash(other, pair, band);
 
                 // A ram that lands suppresses the bite in the same tick, so one contact never
@@ -172,10 +172,10 @@ namespace Cinder
                 Land(other, mine);
                 // The return hit is built by the other component with its own band, so a dominant
                 // wyrm deals 12 x 1.5 = 18 s and takes 12 x 0.5 = 6 s with defaults.
-                var theirsSled = other.MakeHit(CombatVerb.Clash, 0,
+                var theirs = other.MakeHit(CombatVerb.Clash, 0,
                     _cfg.clashDamageSeconds * _cfg.BandMul(_cfg.BandFor(other.Self.CombatScale, Self.CombatScale)),
                     0, other.Self.HeadPosition, 1f, _cfg.clashKnockbackSpeed);
-                other.Land(this, theirsSled);
+                other.Land(this, theirs);
                 return true;
             }
 
@@ -325,17 +325,17 @@ namespace Cinder
         private void UpdateCoil(WyrmCombat other, PairState pair, SizeBand band, float dt)
         {
             var vBody = other.Self.Body;
-            vBody.TrunkAxis(out var axisStart, out var axisEnd);
+            vBody.TrunkAxis(out var trunkCentroid, out var trunkAxis);
             // Only Shallow and Surface count here, stricter than the Ashore test in FixedUpdate.
-            bool bothWater = Self.Depth == DepthState.Shallow || Self.Depth == DepthState.Surface;
+            bool selfInWater = Self.Depth == DepthState.Shallow || Self.Depth == DepthState.Surface;
             bool otherWater = other.Self.Depth == DepthState.Shallow || other.Self.Depth == DepthState.Surface;
-            bool nearTrunk = Vector3.Distance(Self.HeadPosition, axisStart) <= _cfg.coilRange * Self.CombatScale;
+            bool nearTrunk = Vector3.Distance(Self.HeadPosition, trunkCentroid) <= _cfg.coilRange * Self.CombatScale;
             bool turning = TurnDegrees >= _cfg.coilTurnDegrees;        // the spin acted out
             bool capable = band != SizeBand.Outmatched;
             bool canEngage = Holding == null || Holding == other;
             // No coil starts while held, ramming or outmatched, and a holder cannot take a second
             // victim.
-            bool enter = bothWater && otherWater && nearTrunk && capable && canEngage
+            bool enter = selfInWater && otherWater && nearTrunk && capable && canEngage
                          && !Self.IsRamming && HeldBy == null;          // no chain-hold
 
             if (!pair.Coiling)
@@ -364,7 +364,7 @@ namespace Cinder
             pair.CoilTime += dt;
             // Ring 16 of the victim and ring 12 of the coiler set the helix radius each tick.
             float coilRadius = vBody.RingRadius(16) + Self.Body.RingRadius(12);
-            Self.Body.Articulation.SetCoil(true, axisStart, axisEnd, coilRadius);
+            Self.Body.Articulation.SetCoil(true, trunkCentroid, trunkAxis, coilRadius);
 
             // Seconds of life per second, accumulated fractionally so low rates
             // still deliver whole-second hits.
