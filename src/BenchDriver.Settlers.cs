@@ -113,8 +113,7 @@ namespace Cinder
                 };
                 foreach (CrewFigure crew in _settlerGround)
                 {
-                    var body = (Component)crew;
-                    Vector3 position = body.transform.position;
+                    Vector3 position = crew.transform.position;
                     // Ground error is measured against the settled height with a 0.35 footprint
                     // radius, not the raw surface point, and must stay under 0.02.
                     report.maximumGroundError = Mathf.Max(report.maximumGroundError, Mathf.Abs(
@@ -122,7 +121,7 @@ namespace Cinder
                             _terrain, position.x, position.z, .35f)));
                     // Each crew figure must keep exactly one collider; a duplicate or lost
                     // collider ends the bench at once, before any report is written.
-                    if (body.GetComponentsInChildren<Collider>().Length != 1)
+                    if (crew.GetComponentsInChildren<Collider>().Length != 1)
                     {
                         Finish(false, "crew collider count changed");
                         return;
@@ -136,7 +135,7 @@ namespace Cinder
                     var offset = (Vector3)localOffset.GetValue(rider);
                     report.maximumRiderError = Mathf.Max(report.maximumRiderError,
                         Vector3.Distance(rider.transform.position,
-                            ((Component)anchor).transform.TransformPoint(offset)));
+                            anchor.transform.TransformPoint(offset)));
                 }
                 var legs = _settlerRoot.GetComponentsInChildren<SettlerLocomotion>();
                 report.measuredMotionFrames = legs.Sum(m => m.MeasuredFrames);

@@ -111,7 +111,7 @@ namespace Cinder
                 // straight at the Coil3 goal; renaming those members or the GoalId enum value
                 // breaks this fixture at run time.
                 const BindingFlags pressureBinding = BindingFlags.Instance | BindingFlags.NonPublic;
-                System.Type goalType = typeof(TeachingChecklist).GetNestedType("GoalId", BindingFlags.NonPublic) as System.Type;
+                System.Type goalType = typeof(TeachingChecklist).GetNestedType("GoalId", BindingFlags.NonPublic);
                 // Cursor 1 is set before BeginGoal so the checklist treats Coil3 as the goal at
                 // that position.
                 typeof(TeachingChecklist).GetField("_cursor", pressureBinding).SetValue(l2, 1);
@@ -123,7 +123,7 @@ namespace Cinder
                 var checklist = FindAnyObjectByType<TeachingChecklist>();
                 if (checklist == null) { Finish(false, "Missing teaching checklist"); return; }
                 const BindingFlags lessonBinding = BindingFlags.Instance | BindingFlags.NonPublic;
-                System.Type goalType = typeof(TeachingChecklist).GetNestedType("GoalId", BindingFlags.NonPublic) as System.Type;
+                System.Type goalType = typeof(TeachingChecklist).GetNestedType("GoalId", BindingFlags.NonPublic);
                 // The lesson fixture jumps to cursor 4 and starts the Coil goal, so the earlier L1
                 // goals are skipped.
                 typeof(TeachingChecklist).GetField("_cursor", lessonBinding).SetValue(checklist, 4);

@@ -43,7 +43,7 @@ namespace Cinder
                 camGo.AddComponent<AudioListener>();
             }
             // FollowCamera is added on every build; a camera that already has one gains a second.
-            var follow = ((Component)cam).gameObject.AddComponent<FollowCamera>();
+            var follow = cam.gameObject.AddComponent<FollowCamera>();
             // The opening needs a far, high chase view, so these offsets are set before Init.
             if (LowWaterOpening.Requested)
             {

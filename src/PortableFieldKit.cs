@@ -43,7 +43,7 @@ namespace Cinder
                 LevelThreeFieldLight.Apply(loaded);
                 // Each mesh gets a box collider from its local mesh bounds, on the renderer's own
                 // object so it shares its transform.
-                foreach(var r in loaded.GetComponentsInChildren<MeshRenderer>()){var c=(Component)r;var b=c.GetComponent<MeshFilter>().sharedMesh.bounds;var box=c.gameObject.AddComponent<BoxCollider>();box.center=b.center;box.size=b.size;}
+                foreach(var r in loaded.GetComponentsInChildren<MeshRenderer>()){var b=r.GetComponent<MeshFilter>().sharedMesh.bounds;var box=r.gameObject.AddComponent<BoxCollider>();box.center=b.center;box.size=b.size;}
                 // Salvageable parts: named components, two pipe assemblies, and the survey stakes.
                 foreach(string name in new[]{"FieldHopperFrame","FieldLightTripod","FieldReelFrame","FieldCargoCase_0","FieldCargoCase_1","FieldBundledStakes"})
                     loaded.GetComponentsInChildren<Transform>().Single(t=>t.name==name).gameObject.AddComponent<Edible>().Init(8,0,1,false);

@@ -158,7 +158,7 @@ namespace Cinder
                         var mb = rule.variants[v].bounds;
                         // The scale vector's length exceeds any single axis, so these bounds are
                         // conservative.
-                        float maxScale = ((Vector3)m.lossyScale).magnitude;
+                        float maxScale = m.lossyScale.magnitude;
                         bounds.Encapsulate(new Bounds(m.MultiplyPoint3x4(mb.center), Vector3.one * mb.size.magnitude * maxScale));
                     }
                     var chunk = new Chunk { bounds = bounds, byVariant = new Matrix4x4[matrices.Length][] };

@@ -273,7 +273,6 @@ namespace Cinder
             // With size 32 the centre is 15.5 and the radius 15.5, so the alpha reaches 0 at the
             // inscribed circle and the corners stay fully clear.
             float half = (size - 1) * 0.5f;
-            float inv = half;
             Color32[] pixels = new Color32[size * size];
             for (int y = 0; y < size; y++)
             {
@@ -281,7 +280,7 @@ namespace Cinder
                 {
                     float dx = x - half;
                     float dy = y - half;
-                    float r = Mathf.Sqrt(dx * dx + dy * dy) / inv;
+                    float r = Mathf.Sqrt(dx * dx + dy * dy) / half;
                     // Power falloff to feather the edges — no hard disc.
                     float a = Mathf.Pow(1f - Mathf.Clamp01(r), 1.6f);
                     byte alpha = (byte)Mathf.RoundToInt(a * 255f);

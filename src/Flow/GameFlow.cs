@@ -178,8 +178,8 @@ namespace Cinder.Flow
             if (error != null)
             {
                 _loadingScreen.GetComponentInChildren<Text>().text = "THE BASIN COULD NOT BE LOADED";
-                UiKit.Place((RectTransform)((Component)UiKit.TextButton(_loadingScreen.transform, "Back", "Return to menu", 26,
-                    () => ReloadInto(State.Menu), null, out _)).transform, new Vector2(0.5f, 0.4f), Vector2.zero, new Vector2(500, 60));
+                UiKit.Place((RectTransform)UiKit.TextButton(_loadingScreen.transform, "Back", "Return to menu", 26,
+                    () => ReloadInto(State.Menu), null, out _).transform, new Vector2(0.5f, 0.4f), Vector2.zero, new Vector2(500, 60));
                 yield break;
             }
             LastWorldBuildSeconds = sw.Elapsed.TotalSeconds;
