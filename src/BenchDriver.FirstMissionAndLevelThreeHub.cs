@@ -65,7 +65,7 @@ namespace Cinder
             Finish(passed, reason);
         }
 
-        // Scoped level-three candidate hub (EXPANDED-SCOPE): one required cutter site, one real
+        // Scoped level-three candidate hub: one required cutter site, one real
         // connected utility-module site, and four optional materials.
         void SetupLevelThreeHub()
         {

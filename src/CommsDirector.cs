@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Cinder
 {
-    /// <summary>Arbitrates the crews' radio: one line on air at a time (spec 8.1.4).</summary>
+    /// <summary>Arbitrates the crews' radio: one line on air at a time.</summary>
     ///
     /// <remarks>The director decides which waiting line is said and when; the narrator (CrewNarrator) decides
     /// which lines exist.</remarks>
@@ -106,7 +106,7 @@ namespace Cinder
                 // A request expires by its lifetime counted from notBefore, not from when it was
                 // made.
                 pending.RemoveAll(r => r.site == null || now - r.notBefore > r.lifetime ||
-                    // A follow-on cue speaks after what it follows (spec 7.4), and does not come at all if
+                    // A follow-on cue speaks after what it follows, and does not come at all if
                     // what it follows was dropped unsaid.
                     (r.follows != null && !r.follows.spoken && !pending.Contains(r.follows)));
                 if (pending.Count == 0) return;
@@ -137,7 +137,7 @@ namespace Cinder
                 // The request is removed before the reach and stale checks, so a dropped line is
                 // gone for good and any follow-on to it lapses on the next tick.
                 pending.Remove(best);
-                // Reach is judged when the line could actually be said (spec 8.2.13).
+                // Reach is judged when the line could actually be said.
                 var gap = best.site.Position - head;
                 // Reach is measured flat, ignoring height, so the Wyrm's depth does not count.
                 gap.y = 0;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Cinder
 {
-    /// <summary>Voices for one work site: workers in the open and their camp (the spec's Companies 2 and 3).
+    /// <summary>Voices for one work site: workers in the open and their camp.
     /// A group voice is its camp if it stands alone, else it hangs off a machine or a convoy truck.</summary>
     ///
     /// <remarks>Line selection is shared – CommsDirector for what is said, CrewNarrator for why – and every
@@ -309,7 +309,7 @@ namespace Cinder
                 if (!Visible(w.figure) || !w.figure.Panicking || Time.time < w.next) continue;
                 // Panic cries at ordinary range – one voice per fleeing worker.
                 w.source.minDistance = 3; w.source.maxDistance = 70; w.source.priority = VoicePriority;
-                // Each worker shouts first (spec 8.1.4), then flees.
+                // Each worker shouts first, then flees.
                 var clip = SoundBank.Pick(w.shouted ? "human/flee" : "human/shout");
                 if (clip != null) w.source.PlayOneShot(clip, 1.0f);
                 // The first cry is a shout, and every cry after it is a flee clip.
@@ -404,7 +404,7 @@ namespace Cinder
         }
 
         /// <summary>True when a machine within strike radius – another site's or any company rig – has been
-        /// lost (spec 8.1.4).</summary>
+        /// lost.</summary>
         static bool NearbyMachineLost(Vector3 at)
         {
             foreach (var voice in CommsDirector.Sites)

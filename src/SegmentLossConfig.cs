@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Cinder
 {
     /// <summary>
-    /// F7 — Segment severage + wound behaviour bank. Tunables only live here.
+    /// Segment severage + wound behaviour bank. Tunables only live here.
     /// Loaded from Resources/SegmentLossConfig.asset when present, otherwise an
     /// in-memory default instance is created.
     /// </summary>

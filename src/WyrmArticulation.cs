@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Cinder
 {
     /// <summary>
-    /// F5 — the one additive overlay every restrained pose shares. It layers a
+    /// The one additive overlay every restrained pose shares. It layers a
     /// travelling ripple, a recoil flinch, a bracing lunge, a contact coil
     /// (the wyrm-body "loop"), the thrash and the entangled tear ON TOP of the
     /// procedural spline WITHOUT touching the spline.
@@ -84,7 +84,7 @@ namespace Cinder
             _rings = bodyRings;
         }
 
-        /// <summary>Inject a ripple at the hit ring (prediction hook #3). The
+        /// <summary>Inject a ripple at the hit ring. The
         /// impulse scales with intensity and the per-stage RippleScale;
         /// same-tick multi-injects layer up to MaxRipples — each an additive
         /// perturbation, so order never matters.</summary>
@@ -113,7 +113,7 @@ namespace Cinder
             };
         }
 
-        /// <summary>Inject a flinch (prediction hook #1): recoil along the
+        /// <summary>Inject a flinch: recoil along the
         /// horizontal axis away from the impact, a touch of rearing head-up.</summary>
         public void InjectFlinch(Vector3 fromWorld, Vector3 headPos, float strength01)
         {
@@ -159,7 +159,7 @@ namespace Cinder
             if (!active) _thrashTime = 0f;
         }
 
-        /// <summary>Hook #7: the slacken tear — rings up to the stump ring
+        /// <summary>The slacken tear — rings up to the stump ring
         /// rock sideways for a short while.</summary>
         public void InjectTear(int stumpRing)
         {
@@ -167,10 +167,10 @@ namespace Cinder
             _tearStump = Mathf.Clamp(stumpRing, 0, _rings - 1);
         }
 
-        /// <summary>Hook #9: start pitching the body under.</summary>
+        /// <summary>Start pitching the body under.</summary>
         public void BeginUnder() => _underActive = true;
 
-        /// <summary>Hook #10: stage transition / rebirth — every layer off and
+        /// <summary>Stage transition / rebirth — every layer off and
         /// restartable.</summary>
         public void ResetAll()
         {

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Cinder
 {
     /// <summary>
-    /// Designer-tunable 2026-05-25 wyrm-life knobs, inspector-editable through a CINDER/Wyrm
+    /// Designer-tunable wyrm-life knobs, inspector-editable through a CINDER/Wyrm
     /// Growth asset at Assets/Resources/WyrmGrowth. Absent asset behaves as the constructor
     /// defaults below (no magic numbers outside this asset).
     /// </summary>

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Cinder
 {
     /// <summary>
-    /// Designer-tunable knobs for the 2026-05-25 authored-head and skin-ageing work,
+    /// Designer-tunable knobs for the authored-head and skin-ageing work,
     /// inspector-editable through a CINDER/Wyrm Head asset placed at Assets/Resources/WyrmHead.
     /// Absent asset behaves as the constructor defaults below (no magic numbers outside this asset).
     /// </summary>

@@ -5,7 +5,7 @@ using UnityEngine.Rendering.Universal;
 namespace Cinder
 {
     /// <summary>
-    /// The wyrm's remaining ambient, non-collider reactions (2026-05-25):
+    /// The wyrm's remaining ambient, non-collider reactions:
     ///
     /// - Ash plume: a ground eruption at the impact patch on re-entry and ordinary emphatic
     ///   landings. This component only spawns particles and never queries or mutates terrain
