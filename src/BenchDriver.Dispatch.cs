@@ -571,9 +571,9 @@ namespace Cinder
         private bool RelocateToOpenArena(float halfSize)
         {
             int i = 0, j = 0, dx = 0, segment = -1;
-            for (int t = 0; t < 400; t++)
+            for (int t = 0; t < TeleportMaxRingSteps; t++)
             {
-                var c = new Vector2(_teleportXZ.x + i * 30f, _teleportXZ.y + j * 30f);
+                var c = new Vector2(_teleportXZ.x + i * TeleportSearchStep, _teleportXZ.y + j * TeleportSearchStep);
                 if (OpenArena(c, halfSize))
                 {
                     _teleportXZ = c;
@@ -609,7 +609,7 @@ namespace Cinder
             // only layer 8, so any obstacle on that layer inside the arena rejects the spot.
             return !Physics.CheckBox(new Vector3(c.x, cy - 2f, c.y),
                 new Vector3(halfSize, 8f, halfSize), Quaternion.identity,
-                1 << 8, QueryTriggerInteraction.Ignore);
+                1 << BasaltCollision.Layer, QueryTriggerInteraction.Ignore);
         }
 
         private void SetupWyrmTurns()

@@ -459,7 +459,7 @@ namespace Cinder
                     ? Mathf.Clamp(head.y + AshCeilingClearance, rockFloor, ashCeiling)
                     : head.y;
             }
-            _smoothPos = Vector3.SmoothDamp(_smoothPos, goalPos, ref _posVelocity, submerged ? 0.5f : 0.35f);
+            _smoothPos = Vector3.SmoothDamp(_smoothPos, goalPos, ref _posVelocity, submerged ? 0.5f : PositionSmoothTime);
             _smoothPos = ConstrainTerrain(_smoothPos, submerged);
 
             Vector3 goalAim = lookAt;

@@ -670,9 +670,7 @@ namespace Cinder
 
             // Surface wake at the bed position at the moment of detonation.
             var wake = GetWakeSystem();
-            // These radius and strength values match DetonationWakeRadius and
-            // DetonationWakeStrength.
-            if (wake != null) wake.AddSplat(transform.position, 20f, 1f);
+            if (wake != null) wake.AddSplat(transform.position, DetonationWakeRadius, DetonationWakeStrength);
 
             Pressure = 0f;
             // SetBloom persists by default, so the halved bloom reaches the run data. For example,
@@ -773,7 +771,7 @@ namespace Cinder
             mr.material = mat;
             // The cool colour has alpha 0, so the ring fades out completely by the time it is
             // destroyed.
-            var coolColor = AmberBase * Mathf.Lerp(0.45f, GlowMax, Bloom);
+            var coolColor = AmberBase * Mathf.Lerp(GlowMin, GlowMax, Bloom);
             coolColor.a = 0f;
             Color hotColor = celebration ? new Color(0.7f, 1.0f, 0.85f, 0.65f) : DetonationRingHotColor;
             if (celebration)
@@ -984,18 +982,16 @@ namespace Cinder
             var beds = RunPersistence.Data.beds;
             // The persistence key prefers the XZ the bed was given at spawn over its build XZ.
             Vector2 xz = _persistenceXZ ?? _xz;
-            // Beds match within 1 m.
-            float gridSize = 1f;
-            // This is the squared 1 m match radius. The first stored bed within 1 m is updated,
-            // and otherwise a new entry is appended.
-            float gridThreshold = gridSize * gridSize;
+            // The first stored bed within PersistMatchRadius (1 m) is updated, and otherwise a new
+            // entry is appended.
+            float matchRadiusSq = PersistMatchRadius * PersistMatchRadius;
             RunPersistence.BedState existing = null;
             for (int i = 0; i < beds.Count; i++)
             {
                 var b = beds[i];
                 float dx = b.x - xz.x;
                 float dz = b.z - xz.y;
-                if (dx * dx + dz * dz <= gridThreshold)
+                if (dx * dx + dz * dz <= matchRadiusSq)
                 {
                     existing = b;
                     break;

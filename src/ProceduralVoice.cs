@@ -151,7 +151,7 @@ namespace Cinder
                 // Attack + exponential decay envelope
                 float env = Mathf.Clamp01(_t / Attack[_kind]) * Mathf.Exp(-Mathf.Max(0f, _t - Attack[_kind]) / DecayTau[_kind]);
                 // Index 1 is Roar; at u = 0.8 the level is exp(-1.2), about 0.30.
-                if (_kind == 1) env = Mathf.Clamp01(_t / Attack[_kind]) * (u < 0.6f ? 1f : Mathf.Exp(-(u - 0.6f) * 6f));   // roar holds through the bellow
+                if (_kind == (int)Kind.Roar) env = Mathf.Clamp01(_t / Attack[_kind]) * (u < 0.6f ? 1f : Mathf.Exp(-(u - 0.6f) * 6f));   // roar holds through the bellow
 
                 // Tanh soft-clips, keeping the output within ±Level·gain.
                 float v = (float)Math.Tanh(wet * env) * Level * _gain;

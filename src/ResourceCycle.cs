@@ -10,7 +10,7 @@ namespace Cinder
         
         public const float Capacity = 10f;
         public GatheredMaterial kind;
-        public float remaining = 10f, carried, delivered;
+        public float remaining = Capacity, carried, delivered;
         public float growth;
         public List<DepositMark> deposits = new List<DepositMark>();
 

@@ -43,7 +43,7 @@ namespace Cinder
         Vector3 _viewDir;
         float _gardenEdge;
         bool _viewFound;
-        float _finalPitch = 2f;
+        float _finalPitch = FinalPitchDeg;
         Vector3? _poolCenter;
         Quaternion _camOrigRot;
         float _camOrigFov;
@@ -155,7 +155,7 @@ namespace Cinder
                 // Works out the horizontal half-angle from a 27.5 degree vertical half-angle,
                 // which is half of the 55 degree final FOV. At 16:9, atan(tan 27.5 deg × 1.778) is
                 // about 42.8 degrees.
-                float halfV = Mathf.Atan(Mathf.Tan(27.5f * Mathf.Deg2Rad) * aspect) * Mathf.Rad2Deg;
+                float halfV = Mathf.Atan(Mathf.Tan(FinalFov * 0.5f * Mathf.Deg2Rad) * aspect) * Mathf.Rad2Deg;
                 float clearingHalf = Vector3.Distance(plotCenter.Value, poolCenter.Value) * 0.5f
                                      + Mathf.Max(plotR, poolR) * 0.6f;
                 _gardenEdge = Mathf.Min(plotR, poolR) * 0.6f;
@@ -180,8 +180,8 @@ namespace Cinder
                 // Puts the clearing at 40% of the half-height below the frame centre instead of
                 // dead centre. The pitch is the elevation angle minus that offset, and it never
                 // goes below 2 degrees.
-                float down = Mathf.Atan(0.4f * Mathf.Tan(27.5f * Mathf.Deg2Rad)) * Mathf.Rad2Deg;
-                _finalPitch = Mathf.Max(2f, up - down);
+                float down = Mathf.Atan(0.4f * Mathf.Tan(FinalFov * 0.5f * Mathf.Deg2Rad)) * Mathf.Rad2Deg;
+                _finalPitch = Mathf.Max(FinalPitchDeg, up - down);
                 Debug.Log($"[RestScene] garden view bearing={Mathf.Atan2(_viewDir.x, _viewDir.z) * Mathf.Rad2Deg:F0} " +
                           $"found={_viewFound} reach={reach:F0} height={height:F0} pitch={_finalPitch:F1} anchor={_endAnchor}");
             }
@@ -442,7 +442,7 @@ namespace Cinder
             // Blends from the starting rotation by the pull itself, so the first frame keeps the
             // camera's own view.
             _cam.transform.rotation = Quaternion.Slerp(_camOrigRot, aim, pull);
-            _cam.fieldOfView = Mathf.Lerp(_camOrigFov, 55f, pull);
+            _cam.fieldOfView = Mathf.Lerp(_camOrigFov, FinalFov, pull);
 
             var trails = DescentTrails.Active;
             var endEye = EyeAt(1f);
@@ -459,7 +459,7 @@ namespace Cinder
                 _flashed = true;
                 // The flash sits 230 metres past the clearing along the view line and 30 metres
                 // above the ash there.
-                var sun = endEye + _viewDir * (Vector3.Distance(endEye, _endAnchor) + 230f);
+                var sun = endEye + _viewDir * (Vector3.Distance(endEye, _endAnchor) + FlashDistance);
                 sun.y = (_terrain != null ? _terrain.SampleAshSurface(sun.x, sun.z) : endEye.y) + 30f;
                 trails?.Flash(sun, 90f);
             }

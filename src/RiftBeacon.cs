@@ -125,7 +125,7 @@ namespace Cinder
             BuildEmberColumn();
 
             // Register the beacon with the world registry so fauna keep clear.
-            WorldRegistry.Register(transform, 3f, 0f, SinkMargin);
+            WorldRegistry.Register(transform, SensePeriod, SenseJitter, SenseLoudness);
         }
 
         float BuildSlabs()

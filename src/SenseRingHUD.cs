@@ -170,7 +170,7 @@ namespace Cinder
         const float ObjectiveArrivalMeters = 25f;
         ResourceGlyph _objective;
         Text _objectiveDistance;
-        readonly ArcGraphic[] _resourceArcs = new ArcGraphic[8];
+        readonly ArcGraphic[] _resourceArcs = new ArcGraphic[ResourceArcSlots];
         readonly System.Collections.Generic.List<ResourceGathering.RadarSource> _radarSources = new System.Collections.Generic.List<ResourceGathering.RadarSource>();
         const int ResourceArcSlots = 8;
         const float ResourceArcRadius = 408f;

@@ -420,7 +420,7 @@ namespace Cinder
                 float descend = 1f - Mathf.Pow(1f - aim, BoomShakeSeconds);
                 var vesselPos = CubicBezier(_p0, _p1, _p2, _p3, descend);
                 float track = Mathf.SmoothStep(
-                    0f, 1f, Mathf.Clamp01((t - 7f) / (_cameraSettings != null ? _cameraSettings.trackingBlendSeconds : 5f)));
+                    0f, 1f, Mathf.Clamp01((t - VesselEmergeStart) / (_cameraSettings != null ? _cameraSettings.trackingBlendSeconds : 5f)));
                 rotation = Quaternion.Slerp(_vantageRotation,
                     Quaternion.LookRotation(vesselPos - _vantageAnchor), track);
             }

@@ -308,10 +308,10 @@ namespace Cinder
             {
                 // A coiled stretch is a filled gap, not a shaken one: damp the
                 // wave there by how hard the coil pulls.
-                bool coiled = i >= 4 && i <= 24;
+                bool coiled = i >= CoilStartRing && i <= CoilEndRing;
                 if (coiled)
                 {
-                    float cp = (i - 4) / 20f;
+                    float cp = (i - CoilStartRing) / 20f;
                     float coilStrength = _coilActive ? 1f : _coil01;
                     // The damping is full in the middle of rings 4..24 and fades to none at the
                     // ends; e.g. ring 14 has cp 0.5, and the min of 0.5 times 4 is clamped to 1.
@@ -323,9 +323,9 @@ namespace Cinder
 
             // Flinch: recoil-away + head-up, smoothstep-eased over the first
             // nine rings.
-            if (_flinch01 > 0f && i < 9)
+            if (_flinch01 > 0f && i < FlinchRings)
             {
-                float e = 1f - i / 9f;
+                float e = 1f - i / (float)FlinchRings;
                 e = e * e * (3f - 2f * e);
                 // The flinch may reach twice the ripple clamp, as a head recoil reads larger than
                 // a ripple.
@@ -344,9 +344,9 @@ namespace Cinder
 
             // Contact coil: rings 4..24 wrap around the axis point along
             // ±axisDir. Ring 0 is never touched.
-            if (_coil01 > 0f && i >= 4 && i <= 24)
+            if (_coil01 > 0f && i >= CoilStartRing && i <= CoilEndRing)
             {
-                float cp = (i - 4) / 20f;
+                float cp = (i - CoilStartRing) / 20f;
                 float turns = Mathf.Max(0.25f, _cfg.coilTurns);
                 float axialSpan = _cfg.coilPitchRadii * _coilRadius * turns;
                 Vector3 radial0 = Vector3.Cross(_coilAxisDir, Vector3.up);
@@ -358,7 +358,7 @@ namespace Cinder
 
                 // Latching happens on ring 4 only, so callers must apply ring 4 before rings 5..24
                 // in a frame, or those rings use a stale phase.
-                if (!_coilLatched && i == 4)
+                if (!_coilLatched && i == CoilStartRing)
                 {
                     // Latch phase so the nearest ring barely moves (no pop),
                     // the travel sense from the swing direction, and the axial
@@ -475,9 +475,8 @@ namespace Cinder
         {
             float s = 1f;
             if (i < 9) s *= 1f - _lunge01;
-            // UndulationScale reads only the lunge and coil amounts; this hard-coded range must
-            // match CoilStartRing and CoilEndRing.
-            if (i >= 4 && i <= 24) s *= 1f - _coil01;
+            // UndulationScale reads only the lunge and coil amounts.
+            if (i >= CoilStartRing && i <= CoilEndRing) s *= 1f - _coil01;
             return s;
         }
     }

@@ -139,7 +139,7 @@ namespace Cinder.Flow
             UnityEngine.Debug.Log($"[Flow] start level scenarioIndex={scenarioIndex}");
             CloseScreens(); Set(State.Loading);
 
-            var canvas = UiKit.CreateCanvas(transform, "LoadingCanvas", 4000);
+            var canvas = UiKit.CreateCanvas(transform, "LoadingCanvas", UiKit.FlowSortingOrder);
             _loadingScreen = canvas.gameObject;
             UiKit.FullscreenImage(canvas.transform, "Background", UiKit.Backdrop);
             UiKit.Place(UiKit.Label(canvas.transform, "Loading", "ENTERING THE BASIN…", 32, TextAnchor.MiddleCenter, UiKit.BoneWhite).rectTransform,

@@ -37,8 +37,8 @@ namespace Cinder.Flow
             Time.timeScale = 0f;
             AudioListener.pause = true;
 
-            // Sort order 4500 sits below the settings canvas at 4600.
-            _canvas = UiKit.CreateCanvas(transform, "PauseCanvas", 4500);
+            // PauseSortingOrder (4500) sits below the settings canvas at 4600.
+            _canvas = UiKit.CreateCanvas(transform, "PauseCanvas", UiKit.PauseSortingOrder);
             var root = _canvas.transform;
             UiKit.FullscreenImage(root, "Overlay", new Color(0f, 0f, 0f, OverlayAlpha));
 
