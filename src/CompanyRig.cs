@@ -897,8 +897,8 @@ namespace Cinder
             // Snap to ash surface.
             transform.SetPositionAndRotation(newPos, newRot);
             // Machines with no carapace move freely and are then pressed onto the surface. The
-            // fixed 3.5 and 0.3 values are the small-machine half-length and sink margin.
-            SurfaceAdhesion.Settle(transform, _terrain, 3.5f * _machineScale, 0.3f * _machineScale, alignToSlope: true);
+            // fixed 3.5 is the small-machine half-length.
+            SurfaceAdhesion.Settle(transform, _terrain, 3.5f * _machineScale, SmallSinkMargin * _machineScale, alignToSlope: true);
         }
         /// <summary>Work the glass bed nearest the crawler while it is out of the Wyrm's flee range.
         /// GlassBed handles the empty cases internally.

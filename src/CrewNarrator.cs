@@ -205,7 +205,7 @@ namespace Cinder
             // The sum decays with a 5 s time constant, so turning from long ago fades. After 5 s
             // with no turning, a sum keeps about 37% of its value. Only a sweep of more than 270
             // degrees in either direction counts as circling.
-            turnSweep = turnSweep * Mathf.Exp(-dt / StateLife)
+            turnSweep = turnSweep * Mathf.Exp(-dt / TurnDecay)
                       + Mathf.DeltaAngle(lastYaw, yaw);
             lastYaw = yaw;
             if (Mathf.Abs(turnSweep) > CircleTurn && depth != DepthState.Deep)

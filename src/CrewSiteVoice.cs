@@ -118,7 +118,7 @@ namespace Cinder
                 voice.workers.Add(new Worker
                 {
                     figure = member, next = Time.time + Random.Range(1f, 6f),
-                    source = Spatial(member.gameObject, 3f, 70f, VoicePriority, 0.9f)
+                    source = Spatial(member.gameObject, WorkerMin, WorkerMax, VoicePriority, 0.9f)
                 });
             }
             SoundBank.Prewarm("human/scream", "human/shout", "comms/squelch");
@@ -131,7 +131,7 @@ namespace Cinder
         {
             // The radio carries much further than a voice (40 to 220 m against 3 to 70 m) and has
             // a higher priority, 32 against 64, so Unity drops it last when voices run short.
-            radio = Spatial(gameObject, 40f, 220f, 32, 1);
+            radio = Spatial(gameObject, RadioMin, RadioMax, RadioPriority, 1);
             // A speaker two hundred metres away in a radio – dull, near mono, a touch of fuzz.
             var highPass = gameObject.AddComponent<AudioHighPassFilter>(); highPass.cutoffFrequency = 350f;
             var lowPass = gameObject.AddComponent<AudioLowPassFilter>(); lowPass.cutoffFrequency = 3400f;
@@ -264,7 +264,7 @@ namespace Cinder
             // States only move forward; a call with an equal or earlier state does nothing, and
             // the timers are not reset.
             if (next <= Current) return;
-            // Spec 8.1.4: "convoy drivers sound horns when the Wyrm is detected" – one horn for the column.
+            // Convoy drivers sound horns when the wyrm is detected: one horn for the column.
             if (next == State.Alarm && Convoy != null && Convoy.TryHorn(8f) && home != null && home.gameObject.activeInHierarchy)
             {
                 PlayAt("machine/convoy_horn", home.transform.position + Vector3.up * 2f, 8f, 260f, 32);
@@ -295,7 +295,7 @@ namespace Cinder
                 {
                     // This source is shared with panic cries, so range and priority are set again
                     // before every play.
-                    w.source.minDistance = 2; w.source.maxDistance = 45; w.source.priority = 128;
+                    w.source.minDistance = ToolMin; w.source.maxDistance = ToolMax; w.source.priority = ToolPriority;
                     w.source.PlayOneShot(clip, LossReportDelay);
                 }
                 w.next = Time.time + Random.Range(4f, 10f);
@@ -308,7 +308,7 @@ namespace Cinder
             {
                 if (!Visible(w.figure) || !w.figure.Panicking || Time.time < w.next) continue;
                 // Panic cries at ordinary range – one voice per fleeing worker.
-                w.source.minDistance = 3; w.source.maxDistance = 70; w.source.priority = VoicePriority;
+                w.source.minDistance = WorkerMin; w.source.maxDistance = WorkerMax; w.source.priority = VoicePriority;
                 // Each worker shouts first, then flees.
                 var clip = SoundBank.Pick(w.shouted ? "human/flee" : "human/shout");
                 if (clip != null) w.source.PlayOneShot(clip, 1.0f);
@@ -408,20 +408,20 @@ namespace Cinder
         static bool NearbyMachineLost(Vector3 at)
         {
             foreach (var voice in CommsDirector.Sites)
-                if (voice != null && voice.HomeLost && !voice.camp && (voice.Position - at).sqrMagnitude < 70f * 70f)
+                if (voice != null && voice.HomeLost && !voice.camp && (voice.Position - at).sqrMagnitude < StrikeRadius * StrikeRadius)
                     return true;
             foreach (var rig in CompanyRig.Live)
             {
                 if (rig == null) continue;
                 var edible = rig.Edible;
-                if (edible != null && edible.Consumed && (rig.transform.position - at).sqrMagnitude < 70f * 70f)
+                if (edible != null && edible.Consumed && (rig.transform.position - at).sqrMagnitude < StrikeRadius * StrikeRadius)
                     return true;
             }
             return false;
         }
 
         const float ApproachRadius = 80;
-        /// <summary>Spec 8.2.13: audible communications ("≈90 m").</summary>
+        /// <summary>Audible communications ("≈90 m").</summary>
         public const float AudibleCommsDistance = 90;
         const float StrikeRadius = 70;
         const float WorkerMin = 3, WorkerMax = 70;

@@ -782,8 +782,8 @@ namespace Cinder
             var expander = go.AddComponent<RingExpand>();
             // The detonation ring grows from 2 to 34 m over 1.2 s. The celebration ring covers the
             // same sizes over 3 s.
-            expander.Init(mr, mat, 2.0f, 34f,
-                celebration ? 3.0f : 1.2f, hotColor, coolColor);
+            expander.Init(mr, mat, DetonationRingStartRadius, DetonationRingEndRadius,
+                celebration ? 3.0f : DetonationRingDuration, hotColor, coolColor);
         }
 
         // One reused ground band: r 0.88..1.0 over 40 segments, lying flat in XZ;
@@ -1104,7 +1104,7 @@ namespace Cinder
             shape.enabled = true;
             shape.shapeType = ParticleSystemShapeType.Sphere;
             // The grey ash spawns within the 6 m detonation radius.
-            shape.radius = 6f;
+            shape.radius = DetonationBurstRadius;
             var colorOverLife = ps.colorOverLifetime;
             colorOverLife.enabled = true;
             // Color-over-lifetime fade.
@@ -1129,7 +1129,7 @@ namespace Cinder
 
             // Grey burst first, then amber particles emitted one by one with their own colour.
             ps.Play();
-            ps.Emit(40); // grey ash
+            ps.Emit(DetonationGreyCount); // grey ash
 
             // Amber figure.
             var amberEmitParams = new ParticleSystem.EmitParams
@@ -1137,7 +1137,7 @@ namespace Cinder
                 startColor = new Color(1.8f, 0.95f, 0.35f, 1f),
                 startLifetime = 1.4f
             };
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < DetonationAmberCount; i++)
             {
                 // Amber particles get an explicit velocity of 14 m/s in a random direction plus 6
                 // m/s upward, so they spray high.
@@ -1147,7 +1147,7 @@ namespace Cinder
 
             // The 4 s lifetime is longer than the 2.2 s maximum particle life, so no particle is
             // cut off.
-            Object.Destroy(go, 4f);
+            Object.Destroy(go, DetonationBurstLifetime);
         }
 
         // URP/Particles/Unlit billboard dot on a shared material.

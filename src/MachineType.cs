@@ -19,10 +19,7 @@ namespace Cinder
         // The minimum ram speed shared by the three tool-carrying classes.
         private const float HeavyToolRamSpeed01 = 0.45f;
 
-        /// <summary>
-        /// Only the cutter and the survey crawler take this loop; their initializers repeat the
-        /// literal, so changing this constant does not change them.
-        /// </summary>
+        /// <summary>Only the cutter and the survey crawler take this loop.</summary>
         private const string WorksiteBank = "machine/worksite_loop";
 
         public string Id { get; private set; }
@@ -99,7 +96,7 @@ namespace Cinder
                 if (_toolSize > 0f) return _toolSize;
                 // Set before the override check so that a missing, unparsable or out-of-range
                 // argument still leaves the default of 3.
-                _toolSize = 3f;
+                _toolSize = HeavyToolSize;
                 if (UnityEngine.Application.isEditor && UnityEngine.Application.isBatchMode)
                 {
                     var args = System.Environment.GetCommandLineArgs();
@@ -183,7 +180,7 @@ namespace Cinder
             Crew = 1,
             MinimumRamSpeed01 = HeavyToolRamSpeed01,
             WorkPlume = Plume.CutDust,
-            WorkBank = "machine/worksite_loop"
+            WorkBank = WorksiteBank
         };
 
         public static readonly MachineType Hauler = new MachineType
@@ -217,7 +214,7 @@ namespace Cinder
             MinimumRamSpeed01 = HeavyToolRamSpeed01,
             WorkPlume = Plume.Exhaust,
             SurveyDrill = true,
-            WorkBank = "machine/worksite_loop"
+            WorkBank = WorksiteBank
         };
 
         /// <summary>
@@ -351,7 +348,7 @@ namespace Cinder
         }
 
         /// <summary>
-        /// One stride, in model units, before _scale; the code writes the same 0.5 as a literal.
+        /// One stride, in model units, before _scale.
         /// </summary>
         private const float Stride = 0.5f;
         private const float Lift = 0.18f;
@@ -405,7 +402,7 @@ namespace Cinder
             // Body moves a quarter stride per lift; in the first 0.2 of each lift it slides from
             // the previous foot's offset to the current one, so at time 0 it blends from
             // Offset(3), where Shift ended.
-            return Vector3.forward * (.5f * time / 4f) + Vector3.Lerp(Offset((active + 3) % 4), Offset(active), rise);
+            return Vector3.forward * (Stride * time / 4f) + Vector3.Lerp(Offset((active + 3) % 4), Offset(active), rise);
         }
 
         bool Supported(Vector3 point)
@@ -442,7 +439,7 @@ namespace Cinder
             if (_planSample == 0) { _origin = transform.position; _heading = transform.rotation; }
             // Samples 1 to 41 cover crawl time 0 to 4 in steps of 0.1, and sample 42 is the
             // settled pose one stride ahead; one sample is checked per Tick.
-            Vector3 local = _planSample == 0 ? Vector3.zero : _planSample == 42 ? Vector3.forward * .5f : CrawlOffset((_planSample - 1) / 10f);
+            Vector3 local = _planSample == 0 ? Vector3.zero : _planSample == 42 ? Vector3.forward * Stride : CrawlOffset((_planSample - 1) / 10f);
             SupportBlocked = !Supported(_origin + _heading * (local * _scale));
             // A failed sample resets planning and the work timer, so the rig harvests another full
             // cycle before trying again.
@@ -477,8 +474,8 @@ namespace Cinder
                 if (CurrentPhase == Phase.Shift) local = Offset(3) * Mathf.SmoothStep(0f, 1f, t);
                 else if (CurrentPhase == Phase.Settle)
                 {
-                    local = Vector3.forward * .5f + Offset(3) * (1f - Mathf.SmoothStep(0f, 1f, t));
-                    for (int f = 0; f < MantleLegRig.LegCount; f++) _targets[f] += _heading * (Vector3.forward * (.5f * _scale));
+                    local = Vector3.forward * Stride + Offset(3) * (1f - Mathf.SmoothStep(0f, 1f, t));
+                    for (int f = 0; f < MantleLegRig.LegCount; f++) _targets[f] += _heading * (Vector3.forward * (Stride * _scale));
                 }
                 else
                 {
@@ -488,8 +485,8 @@ namespace Cinder
                     float rise = Mathf.Clamp01((stride - active - .2f) / .6f);
                     local = CrawlOffset(stride);
                     for (int f = 0; f < MantleLegRig.LegCount; f++)
-                        if (f < active) _targets[f] += _heading * (Vector3.forward * (.5f * _scale));
-                        else if (f == active) _targets[f] += _heading * (new Vector3(0f, Lift * Mathf.Pow(Mathf.Sin(Mathf.PI * rise), 2f), .5f * Mathf.SmoothStep(0f, 1f, rise)) * _scale);
+                        if (f < active) _targets[f] += _heading * (Vector3.forward * (Stride * _scale));
+                        else if (f == active) _targets[f] += _heading * (new Vector3(0f, Lift * Mathf.Pow(Mathf.Sin(Mathf.PI * rise), 2f), Stride * Mathf.SmoothStep(0f, 1f, rise)) * _scale);
                 }
                 Vector3 origin = _origin + _heading * (local * _scale);
                 SupportBlocked = !Supported(origin);

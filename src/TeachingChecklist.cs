@@ -782,7 +782,7 @@ namespace Cinder
         {
             if (_wyrm == null) return;
             // Coil3 is done once three beds reached full bloom, so guidance stops.
-            if (fullBloom && _coil3Reached.Count >= 3)
+            if (fullBloom && _coil3Reached.Count >= Coil3BedCount)
             {
                 HasGoalPosition = false;
                 CurrentGoalText = "Glass beds 3/3 complete";
@@ -887,7 +887,7 @@ namespace Cinder
             // Beds are only ever added, so a bed that drops below the threshold afterwards still
             // counts.
             for (int i = 0; i < live.Count; i++) if (live[i] != null && live[i].Bloom >= Coil3BloomThreshold) _coil3Reached.Add(live[i]);
-            float progress = _coil3Reached.Count / 3f;
+            float progress = _coil3Reached.Count / (float)Coil3BedCount;
             UpdateCoilGuidance(progress, fullBloom: true);
             return progress;
         }

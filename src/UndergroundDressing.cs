@@ -479,7 +479,7 @@ namespace Cinder
                 case Kind.Boulder:
                 {
                     // Semi-buried boulder: base height = rock + radius * partial factor.
-                    float r = Mathf.Lerp(1.6f, 4.2f, t3);
+                    float r = Mathf.Lerp(BoulderRadiusMin, BoulderRadiusMax, t3);
                     float baseH = rock + r * Mathf.Lerp(0.25f, 0.55f, t1);
                     it.MF.sharedMesh = t2 > 0.5f ? _boulderMeshA : _boulderMeshB;
                     it.R.sharedMaterial = _opaqueMat;
@@ -537,7 +537,7 @@ namespace Cinder
                 case Kind.GlowPocket:
                 {
                     // Pockets are clumps of crystal shards half-buried in the ash, glowing teal or ember.
-                    float pocketScale = Mathf.Lerp(0.7f, 1.6f, t3);
+                    float pocketScale = Mathf.Lerp(GlowPocketScaleMin, GlowPocketScaleMax, t3);
                     it.MF.sharedMesh = _glowPocketMesh;
                     it.R.sharedMaterial = _glowMat;
                     it.T.position = new Vector3(x, rock, z);
@@ -903,8 +903,8 @@ namespace Cinder
                 UnderworldRemainsMeshes.Structure(1),
                 UnderworldRemainsMeshes.Structure(2)
             };
-            _boulderMeshA     = BuildLumpyMesh(1f, 6, 9, BoulderJitter, 1013);
-            _boulderMeshB     = BuildLumpyMesh(1f, 6, 9, BoulderJitter, 7727);
+            _boulderMeshA     = BuildLumpyMesh(1f, BoulderLatSegs, BoulderLonSegs, BoulderJitter, 1013);
+            _boulderMeshB     = BuildLumpyMesh(1f, BoulderLatSegs, BoulderLonSegs, BoulderJitter, 7727);
             _glowPocketMesh   = BuildCrystalClumpMesh();
         }
 

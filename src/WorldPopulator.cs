@@ -668,7 +668,7 @@ namespace Cinder
                     // bearings are 30, 120, 210 and 300 degrees (RichBedRigOffsetMax is reused as
                     // the 30 degree offset).
                     float baseAngle = 360f / authoredDenominator * i + RichBedRigOffsetMax;
-                    float authoredMinRadius = 100f, authoredMaxRadius = 300f;
+                    float authoredMinRadius = CrawlerSearchMinRadius, authoredMaxRadius = CrawlerSearchMaxRadius;
                     int seedIndex = 6 + i;
                     if (scenario.SettlementOutskirts)
                     {
@@ -676,7 +676,7 @@ namespace Cinder
                         {
                             // The first crawler is a close scout.
                             baseAngle = 390f;
-                            authoredMinRadius = 70f;
+                            authoredMinRadius = ScoutSearchMinRadius;
                             authoredMaxRadius = ScoutSearchMaxRadius;
                         }
                         else if (authoredCrawlerCount > 2)
@@ -687,7 +687,7 @@ namespace Cinder
                             // crawlers, progress is 0, 0.5 and 1, giving -70, 0 and +70. The n > 2
                             // guard keeps the divisor above zero.
                             float progress = (float)parkedIndex / (authoredCrawlerCount - 2);
-                            baseAngle = SettlementOutskirtsBaseAngle + Mathf.Lerp(-70f, 70f, progress);
+                            baseAngle = SettlementOutskirtsBaseAngle + Mathf.Lerp(-InvasionFanHalfAngleDeg, InvasionFanHalfAngleDeg, progress);
                         }
                         else
                         {
