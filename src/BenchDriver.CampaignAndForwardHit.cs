@@ -433,7 +433,7 @@ namespace Cinder
                 // still logs the nearest one.
                 if (FirstContactSequence.Active != null
                     && FirstContactSequence.Active.Target != null) nearest = FirstContactSequence.Active.Target;
-                string heading = nearest.name;
+                string preyName = nearest.name;
                 nearest.gameObject.name = BenchTargetName;
                 _targetTransform = nearest.transform;
                 _contactReceived = false;
@@ -442,7 +442,7 @@ namespace Cinder
                 _previousJumpClearance = float.PositiveInfinity;
                 _campaignTargetStarted = _benchTimer;
                 _jumpReadyAt = Time.time;
-                LogInfo($"next authored prey {heading} at {nearest.transform.position}, distance {nearestDistance:0.0}m, remaining {ScenarioDirector.PreyRemaining}, growth {_wyrm.GrowthStage}");
+                LogInfo($"next authored prey {preyName} at {nearest.transform.position}, distance {nearestDistance:0.0}m, remaining {ScenarioDirector.PreyRemaining}, growth {_wyrm.GrowthStage}");
             }
             if (_wyrm.LifeRemaining01 <= 0f)
             {

@@ -545,17 +545,17 @@ namespace Cinder
 
         private void FinishCombat(string why)
         {
-            bool pok = _combatMinClearancePlayer >= 0.6f;
-            bool rok = _combatMinClearanceRival >= 0.6f;
+            bool playerClear = _combatMinClearancePlayer >= 0.6f;
+            bool rivalClear = _combatMinClearanceRival >= 0.6f;
             bool rivalDown = _combatRival == null;
             // A missing rival means it is down, which counts as damaged and also replaces the need
             // for hits on the player.
             bool rivalDamaged = rivalDown || _combatRival.LifeFraction < _combatRivalLifeAtStart
                                           || _combatRival.SegmentsLost > 0;
-            bool pokay = _combatPeakPlayer >= CombatMinPeakDisplacement
+            bool bothDisplaced = _combatPeakPlayer >= CombatMinPeakDisplacement
                          && _combatPeakRival >= CombatMinPeakDisplacement;
             bool ok = (_combatHitsOnRival > 0 && (_combatHitsOnPlayer > 0 || rivalDown))
-                      && rivalDamaged && pokay && pok && rok;
+                      && rivalDamaged && bothDisplaced && playerClear && rivalClear;
             string msg = $"{why}: hitsOnRival={_combatHitsOnRival} (last zone={_combatLastZoneOnRival} ring={_combatLastRingOnRival}) " +
                 $"hitsOnPlayer={_combatHitsOnPlayer} " +
                 $"rivalUnder={rivalDown} damageShown={rivalDamaged} " +

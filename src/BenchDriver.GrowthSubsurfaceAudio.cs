@@ -150,9 +150,8 @@ namespace Cinder
         /// </summary>
         void RunSubsurface(float dt)
         {
-            // Phase 1 is the one that goes down. The controls are named from the wyrm's side, so
-            // Dive is sent when rising is true.
-            bool rising = _subsurfacePhase == 1;
+            // Phase 1 is the one that goes down.
+            bool diving = _subsurfacePhase == 1;
             // The live route audit adds path-following only to target verification.
             float steer = 0f;
             // Steering is only applied with the route flag set and on the ash generator, which
@@ -174,15 +173,15 @@ namespace Cinder
             // surface.
             WyrmController.Scripted = new WyrmController.ScriptedControls
             {
-                Rise = !rising,
-                Dive = rising,
+                Rise = !diving,
+                Dive = diving,
                 Steer = steer,
-                Throttle = TerrainRoute && rising && _wyrm.Speed01 < 0.2f,
-                Brake = TerrainRoute && (!rising || _wyrm.Speed01 > 0.22f)
+                Throttle = TerrainRoute && diving && _wyrm.Speed01 < 0.2f,
+                Brake = TerrainRoute && (!diving || _wyrm.Speed01 > 0.22f)
             };
             // The deep needs at least 10 m of depth and the surface at most 1 m. The settle timer
             // resets whenever the wyrm leaves that range.
-            bool reached = rising ? _wyrm.DepthMeters >= 10f
+            bool reached = diving ? _wyrm.DepthMeters >= 10f
                                   : _wyrm.DepthMeters <= 1f;
             // The settle time builds up only over consecutive frames at the target depth.
             _subsurfaceSettled = reached ? _subsurfaceSettled + dt : 0f;
@@ -198,12 +197,12 @@ namespace Cinder
                 "-cinderUnderworldSwimReview") >= 0;
             // In the deep phase with a review or route flag, 22 s of settling is needed so the
             // swim can be watched; otherwise 3 s is enough.
-            if (_subsurfaceSettled < (rising && (reviewSwim || TerrainRoute) ? 22f : 3f)) return;
+            if (_subsurfaceSettled < (diving && (reviewSwim || TerrainRoute) ? 22f : 3f)) return;
 
             Camera cam = Camera.main;
             // Underground the camera is expected to clear to a solid colour, and above ground to
             // the skybox.
-            CameraClearFlags expected = rising ? CameraClearFlags.SolidColor : CameraClearFlags.Skybox;
+            CameraClearFlags expected = diving ? CameraClearFlags.SolidColor : CameraClearFlags.Skybox;
             if (cam == null || cam.clearFlags != expected)
             {
                 Finish(false,

@@ -12,7 +12,7 @@ namespace Cinder
         void RunNestMission(float dt)
         {
             var nest = NestLevel.Active;
-            var ground = ResourceGathering.Active;
+            var gathering = ResourceGathering.Active;
             // Either 900 s on the bench timer or zero life left ends the route as a failure,
             // whatever state the mission is in.
             if (_benchTimer > 900f || _wyrm.LifeRemaining01 <= 0f)
@@ -22,14 +22,14 @@ namespace Cinder
             }
             // With no gathering system there is nothing to steer toward, so the creature is held
             // on the brake until one exists.
-            if (ground == null)
+            if (gathering == null)
             {
                 WyrmController.Scripted = new WyrmController.ScriptedControls { Brake = true };
                 return;
             }
-            if (_nestLastCount != ground.CompletedCount)
+            if (_nestLastCount != gathering.CompletedCount)
             {
-                _nestLastCount = ground.CompletedCount;
+                _nestLastCount = gathering.CompletedCount;
                 LogInfo("Nest functions " + _nestLastCount + "/3 at " + _benchTimer.ToString("F1") + "s");
             }
             if (NestLevel.VictoryReached)
@@ -52,8 +52,8 @@ namespace Cinder
             {
                 _nestNextTrace = _benchTimer + 10f;
                 LogInfo($"nest trace head=({_wyrm.HeadPosition.x:F0},{_wyrm.HeadPosition.z:F0}) depth={_wyrm.Depth} " +
-                        $"returning={ground.Returning} interact={ground.CanInteract} " +
-                        $"target={ground.TargetName}@({goal.x:F0},{goal.z:F0}) cargo='{ground.CargoSummary}' " +
+                        $"returning={gathering.Returning} interact={gathering.CanInteract} " +
+                        $"target={gathering.TargetName}@({goal.x:F0},{goal.z:F0}) cargo='{gathering.CargoSummary}' " +
                         $"life={_wyrm.LifeRemaining01:F2} waypoint={_nestWaypoint}/{_nestPath?.Length ?? 0}");
             }
             if (!nest.Discovered)
@@ -64,12 +64,12 @@ namespace Cinder
                 WyrmController.Scripted = ash;
                 return;
             }
-            goal = NestRouteTarget(nest, ground, goal);
+            goal = NestRouteTarget(nest, gathering, goal);
             var largeWorldHome = NestLevel.At(_terrain, NestLevel.HomeXZ + new Vector2(0f, 30f));
             // Once the route is used up while returning, or after all three deliveries, a head
             // that is past the home point in z and more than 16 m off it in x is redirected to a
             // point 30 m beyond home. This keeps it clear of the direct line.
-            if ((ground.Returning || ground.CompletedCount == 3) && _nestWaypoint >= _nestPath.Length
+            if ((gathering.Returning || gathering.CompletedCount == 3) && _nestWaypoint >= _nestPath.Length
                 && _wyrm.HeadPosition.z > largeWorldHome.z && Mathf.Abs(_wyrm.HeadPosition.x - largeWorldHome.x) > 16f)
                 goal = largeWorldHome;
             if (_benchTimer >= _nestStallCheck)
@@ -77,7 +77,7 @@ namespace Cinder
                 // Stall test: moving less than 6 m in 6 s before all three deliveries, while not
                 // transferring, starts a 5 s detour. The check is skipped while an earlier detour
                 // is still active.
-                if (!ground.Transferring && ground.CompletedCount < 3 && FlatDistance(_wyrm.HeadPosition, _nestStallPos) < 6f
+                if (!gathering.Transferring && gathering.CompletedCount < 3 && FlatDistance(_wyrm.HeadPosition, _nestStallPos) < 6f
                     && _benchTimer >= _nestDetourUntil)
                 {
                     var left = Vector3.Cross(Vector3.up, _wyrm.HeadForward).normalized * _nestDetourSide;
@@ -100,8 +100,8 @@ namespace Cinder
             float distance = FlatDistance(_wyrm.HeadPosition, goal);
             // The approach value is checked in this order: gathering 0.12, farther than 30 m 0.65,
             // all delivered 0.04, returning 0.18, otherwise 0.35.
-            var controls = MissionApproach(goal, ground.GatheringNow ? 0.12f : distance > 30f ? 0.65f : ground.CompletedCount == 3 ? 0.04f : ground.Returning ? 0.18f : 0.35f);
-            controls.Gather = ground.CompletedCount == 3 ? distance < ConvoyLeapAfter : ground.Returning && ground.CanInteract;
+            var controls = MissionApproach(goal, gathering.GatheringNow ? 0.12f : distance > 30f ? 0.65f : gathering.CompletedCount == 3 ? 0.04f : gathering.Returning ? 0.18f : 0.35f);
+            controls.Gather = gathering.CompletedCount == 3 ? distance < ConvoyLeapAfter : gathering.Returning && gathering.CanInteract;
             if (nest.Survey != null && !nest.Survey.GuardDown
                 && Vector2.Distance(new Vector2(_wyrm.HeadPosition.x, _wyrm.HeadPosition.z), NestSurvey.SiteXZ)
                    < FlyerAnchorAheadDistance)
@@ -113,7 +113,7 @@ namespace Cinder
             }
             // While a transfer runs, or within 12 m of the goal after all three deliveries, the
             // creature is held still.
-            if (ground.Transferring || (ground.CompletedCount == 3 && distance < 12f))
+            if (gathering.Transferring || (gathering.CompletedCount == 3 && distance < 12f))
             {
                 controls.Throttle = false;
                 controls.Brake = true;

@@ -338,12 +338,12 @@ namespace Cinder
                 }
                 // Dive only once within 52 units of the target and high enough above its ground
                 // for a crash dive.
-                bool air18 = FlatDistance(_wyrm.HeadPosition, target.position) < 52f
+                bool crashDiveReady = FlatDistance(_wyrm.HeadPosition, target.position) < 52f
                              && _wyrm.HeadPosition.y - groundY >= ManeuverConfig.ActiveOrDefaults().crashDiveMinHeight;
                 WyrmController.Scripted = new WyrmController.ScriptedControls
                 {
                     Steer = SteerSignTowards(_wyrm.HeadPosition, _wyrm.HeadForward, target.position),
-                    Dive = air18,
+                    Dive = crashDiveReady,
                 };
                 return true;
             }
