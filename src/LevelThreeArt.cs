@@ -100,14 +100,14 @@ namespace Cinder
             // that layer below.
             interior.cullingMask = 1 << InteriorLayer;
             interior.shadows = LightShadows.None;
-            foreach (MeshRenderer mesh in model.GetComponentsInChildren<MeshRenderer>(true))
+            foreach (MeshRenderer renderer in model.GetComponentsInChildren<MeshRenderer>(true))
             {
-                if (mesh.name == "ShelterInterior_Geometry" || mesh.name.StartsWith("ShelterWindow_"))
+                if (renderer.name == "ShelterInterior_Geometry" || renderer.name.StartsWith("ShelterWindow_"))
                 {
-                    mesh.gameObject.layer = InteriorLayer;
+                    renderer.gameObject.layer = InteriorLayer;
                     // Only the windows get the glazing, while the interior geometry keeps its own
                     // material.
-                    if (mesh.name.StartsWith("ShelterWindow_")) mesh.sharedMaterial = Glazing();
+                    if (renderer.name.StartsWith("ShelterWindow_")) renderer.sharedMaterial = Glazing();
                 }
             }
             interior.shadowBias = 0.02f;

@@ -98,14 +98,14 @@ namespace Cinder
         /// Horizontal distance from p to the ascent path, and the path's height above the plain at
         /// its nearest point.
         /// </summary>
-        public static void AscentSample(Vector2 p, Vector3[] path, out float distance, out float second)
+        public static void AscentSample(Vector2 p, Vector3[] path, out float distance, out float height)
         {
-            float best = float.PositiveInfinity; second = 0f;
+            float best = float.PositiveInfinity; height = 0f;
             for (int i = 1; i < path.Length; i++)
             {
                 Vector3 a = path[i - 1], b = path[i];
                 float d = SegmentSq(p.x, p.y, a.x, a.z, b.x, b.z, out float t);
-                if (d < best) { best = d; second = a.y + (b.y - a.y) * t; }
+                if (d < best) { best = d; height = a.y + (b.y - a.y) * t; }
             }
             distance = Mathf.Sqrt(best);
         }

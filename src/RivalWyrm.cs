@@ -1275,10 +1275,10 @@ namespace Cinder
             }
             // Head lift eases toward its target at 2 m/s.
             _headLift = Mathf.MoveTowards(_headLift, _headLiftTarget, 2f * dt);
-            float baseDepth = _terrain.SampleAshSurface(_position.x, _position.z);
+            float surfaceY = _terrain.SampleAshSurface(_position.x, _position.z);
             // The height is recomputed every tick, even when settled, so it tracks the ash surface
             // and the lift.
-            _position.y = baseDepth - _companionSubmerge + _headLift;
+            _position.y = surfaceY - _companionSubmerge + _headLift;
         }
 
         // ---- Size-wins crush ------------------------------------------------

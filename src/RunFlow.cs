@@ -314,9 +314,9 @@ namespace Cinder
         {
             if (GameFlow.RunInputBlocked) return; // Ending Management controls the next beat
             // Outside sandbox this is -1, so the legacy tree is never offered there.
-            int anyAvailable = ScenarioDirector.Active.Sandbox ? LegacyTree.CheapestAvailableCost() : -1;
+            int cheapestCost = ScenarioDirector.Active.Sandbox ? LegacyTree.CheapestAvailableCost() : -1;
             // The tree opens only when at least the cheapest entry is affordable.
-            if (anyAvailable >= 0 && RunPersistence.Data.bankedWater >= anyAvailable)
+            if (cheapestCost >= 0 && RunPersistence.Data.bankedWater >= cheapestCost)
             {
                 _stage = Stage.Legacy;
                 LegacyTreeView.Show(StartNextLife);

@@ -692,20 +692,20 @@ namespace Cinder
             text.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
             // When a low-water opening is requested, the hint line is built larger, wider and with
             // a heavier outline. This is decided once, at build time.
-            bool lightning = LowWaterOpening.Requested;
-            text.fontSize = lightning ? 28 : HintFontSize;
+            bool largeHint = LowWaterOpening.Requested;
+            text.fontSize = largeHint ? 28 : HintFontSize;
             text.alignment = TextAnchor.LowerCenter;
             text.color = HintColor;
             text.horizontalOverflow = HorizontalWrapMode.Overflow;
             text.verticalOverflow = VerticalWrapMode.Overflow;
 
             SetAnchor(go, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0.5f, 0f));
-            go.anchoredPosition = new Vector2(0f, lightning ? 28f : 20f);
-            go.sizeDelta = new Vector2(lightning ? 1400f : 900f, 40f);
+            go.anchoredPosition = new Vector2(0f, largeHint ? 28f : 20f);
+            go.sizeDelta = new Vector2(largeHint ? 1400f : 900f, 40f);
 
             var outline = go.gameObject.AddComponent<Outline>();
             outline.effectColor = new Color(0.025f, 0.022f, 0.018f, 0.80f);
-            outline.effectDistance = lightning ? new Vector2(2f, -2f) : new Vector2(1f, -1f);
+            outline.effectDistance = largeHint ? new Vector2(2f, -2f) : new Vector2(1f, -1f);
             outline.useGraphicAlpha = true;
 
             _hintText = text;

@@ -65,19 +65,19 @@ namespace Cinder
             if (tipPart == null) { return false; }
             scale = presentation.WorldScale; bore = TipPosition;
             bore.y = terrain.SampleAshSurface(bore.x, bore.z);
-            float unsigned = TipPosition.y - bore.y;
+            float initialGap = TipPosition.y - bore.y;
             // Lowers the tip to the surface and then pushes it feedPenetration into the ground.
             // For example, a gap of 0.05, penetration 0.18 and scale 1 give 0.23, which passes the
             // 0.3 limit.
-            feedOffset = unsigned + feedPenetration * scale;
+            feedOffset = initialGap + feedPenetration * scale;
             // A feed that is too large, upward or downward, means the crown sits too far from the
             // ground to fake contact, so the drill is not attached.
             if (Mathf.Abs(feedOffset) > maximumFeedCorrection * scale)
-            { Debug.LogError($"[SurveyDrill] Unsupported ground at crown: gap={unsigned:F3}m; feed correction rejected"); return false; }
+            { Debug.LogError($"[SurveyDrill] Unsupported ground at crown: gap={initialGap:F3}m; feed correction rejected"); return false; }
             particleMaterial = AshPartingParticles.BuildParticleMaterial(true);
             dust = MakeParticles("Crown contact dust", false); cuttings = MakeParticles("Auger ejected cuttings", true);
             BuildSpoil(); diagnostics = Environment.GetCommandLineArgs().Contains("-cinderDrillDiagnostics");
-            Debug.Log($"[SurveyDrill] {owner.name} initialTipGap={unsigned:F3} feedCorrection={feedOffset:F3} scale={scale:F3}");
+            Debug.Log($"[SurveyDrill] {owner.name} initialTipGap={initialGap:F3} feedCorrection={feedOffset:F3} scale={scale:F3}");
             return true;
         }
         private void Update()

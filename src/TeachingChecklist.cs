@@ -677,22 +677,22 @@ namespace Cinder
             float bodyRadius = 1.6f * wyrmScale, requiredDepth = DiveDepthMeters + bodyRadius;
             float ashHere = _terrain != null ? _terrain.SampleAshDepth(head.x, head.z) : float.PositiveInfinity;
             // The 0.5 m margin flags ground as too shallow slightly before cover strictly fails.
-            bool ground = ashHere < requiredDepth + 0.5f;
+            bool tooShallow = ashHere < requiredDepth + 0.5f;
             // Search only when the cover here falls short and no target is remembered.
-            if (ground && !_haveDiveTarget && Time.time >= _nextDiveSearch)
+            if (tooShallow && !_haveDiveTarget && Time.time >= _nextDiveSearch)
             {
                 // Searches at most every 2 s, since each search may sample thousands of points.
                 _nextDiveSearch = Time.time + 2f;
                 _haveDiveTarget = FindDiveTarget(head, requiredDepth + 1f, out _diveTarget);
             }
-            HasGoalPosition = ground && _haveDiveTarget;
+            HasGoalPosition = tooShallow && _haveDiveTarget;
             if (HasGoalPosition) GoalWorldPosition = _diveTarget;
             // Once the local ash is deep enough, the remembered target is dropped so a later
             // shallow patch searches again.
-            if (!ground) _haveDiveTarget = false;
+            if (!tooShallow) _haveDiveTarget = false;
 
             string depth = $"{Mathf.Max(0f, _wyrm.DepthMeters):F1}/{DiveDepthMeters:F0} m";
-            if (ground)
+            if (tooShallow)
             {
                 int meters = Mathf.RoundToInt(Vector2.Distance(
                     new Vector2(head.x, head.z), new Vector2(_diveTarget.x, _diveTarget.z)));

@@ -437,12 +437,12 @@ namespace Cinder
 
             var emission = _particles.emission;
             // While a wind is active, drifting pairs replace the continuous spray.
-            bool exploration = EnvironmentWind.Active != null;
-            ConfigureDrift(exploration);
-            emission.rateOverTime = !exploration && nearSurface
+            bool windActive = EnvironmentWind.Active != null;
+            ConfigureDrift(windActive);
+            emission.rateOverTime = !windActive && nearSurface
                 ? _wyrm.Speed01 * MaxEmissionRatePerSecond * depthFraction
                 : 0f;
-            if (exploration && nearSurface) EmitDrift(flat.normalized, depthFraction);
+            if (windActive && nearSurface) EmitDrift(flat.normalized, depthFraction);
             else _driftRemainder = 0f;
             // Stored every frame even when not drifting, so the turn rate stays correct once drift
             // starts.

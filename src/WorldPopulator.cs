@@ -488,9 +488,9 @@ namespace Cinder
                 if (!FindDepthRangeSite(terrain, angle, 3 + f,
                         VentSearchMinRadius, VentSearchMaxRadius, VentSearchStep,
                         VentBasinDepthMin, BedAshDepthMax + 21f, out Vector3 ventCenter)) continue;
-                int fieldCount = VentsPerFieldMax - VentsPerFieldMin + 1;
+                int ventCountRange = VentsPerFieldMax - VentsPerFieldMin + 1;
                 // There are 4..6 vents per field. The seed is offset by 977 per field.
-                int ventsInField = VentsPerFieldMin + Mathf.Abs(CinderConfig.Seed + f * 977) % fieldCount;
+                int ventsInField = VentsPerFieldMin + Mathf.Abs(CinderConfig.Seed + f * 977) % ventCountRange;
                 bool emberField = f < EmberVentFieldCount; // converted to ember vents at runtime
                 for (int v = 0; v < ventsInField; v++)
                 {

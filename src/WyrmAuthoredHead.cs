@@ -346,10 +346,10 @@ namespace Cinder
                 max = Mathf.Max(max, _surface[i]);
             }
             var origin = transform.TransformPoint(_restCentre);
-            float depth = origin.y, radius = _restRadius * scale;
+            float centreY = origin.y, radius = _restRadius * scale;
             // 1 = clear of the ground, 0 = buried, -1 = mixed.
-            int state = depth - radius >= max + 0.3f ? 1
-                      : depth + radius <= min - 2f ? 0 : -1;
+            int state = centreY - radius >= max + 0.3f ? 1
+                      : centreY + radius <= min - 2f ? 0 : -1;
             // Squaring eases the throat in. For example, a half-open jaw gives a throat value of
             // 0.25.
             float throat = jawOpen * jawOpen;

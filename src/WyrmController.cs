@@ -1721,11 +1721,11 @@ namespace Cinder
                  Charge01 > 0.05f);
             // Gathering and digging work the jaw partly open.
             ResourceGathering gathering = ResourceGathering.Active;
-            bool autopilotOwnsJaw = gathering != null && gathering.Owner == this && gathering.MouthWorking;
+            bool gatheringWorksJaw = gathering != null && gathering.Owner == this && gathering.MouthWorking;
             LowWaterOpening opening = LowWaterOpening.Active;
             bool digging = opening != null && opening.OwnsWyrm(this) && opening.DigMotion.Working;
             // Bite readiness outranks digging, and digging outranks gathering at 0.4.
-            float jawOpenTarget = biteReady ? 1f : digging ? opening.DigMotion.Jaw : autopilotOwnsJaw ? 0.4f : 0f;
+            float jawOpenTarget = biteReady ? 1f : digging ? opening.DigMotion.Jaw : gatheringWorksJaw ? 0.4f : 0f;
             // Attack fast, release slow.
             float jawRate = jawOpenTarget > JawOpen01
                 ? JawOpenAttackRate : JawOpenReleaseRate;
