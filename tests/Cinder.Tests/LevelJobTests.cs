@@ -98,22 +98,12 @@ namespace Cinder.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfig);
         }
 
-        sealed class FlatAsh : ITerrain
-        {
-            public float SampleRockHeight(float x, float z) => -4f;
-            public float SampleAshDepth(float x, float z) => 4f;
-            public float SampleAshSurface(float x, float z) => 0f;
-            public float SampleElevation01(float x, float z) => 0f;
-            public Material AshMaterial => null;
-            public Bounds WorldBounds => new Bounds(Vector3.zero, new Vector3(1024f, 64f, 1024f));
-        }
-
         // The disk is written at most once a minute while a bed is quarried, but every extraction reaches the run's
         // record, which the next save writes.
         [Fact]
         public void EveryExtractionReachesTheRunRecord()
         {
-            var bed = GlassBed.Spawn(null, new FlatAsh(), new Vector2(40f, 60f), 0.8f);
+            var bed = GlassBed.Spawn(null, new RunEndRuleTests.FlatAsh(), new Vector2(40f, 60f), 0.8f);
             bed.ExtractBloom(0.1f);
             bed.ExtractBloom(0.1f);
             Assert.Equal(0.6f, bed.Bloom, 4);

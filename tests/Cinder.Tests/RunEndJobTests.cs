@@ -235,7 +235,7 @@ namespace Cinder.Tests
             public float VerticalSpeed => 0f;
         }
 
-        sealed class FlatAsh : ITerrain
+        internal sealed class FlatAsh : ITerrain
         {
             public float SampleRockHeight(float x, float z) => -20f;
             public float SampleAshDepth(float x, float z) => 20f;
