@@ -113,8 +113,8 @@ namespace Cinder
                 int next = (i + 1) % sides;
 
                 indices[index++] = bottomCenter;
-                indices[index++] = next;
                 indices[index++] = i;
+                indices[index++] = next;
             }
 
             // Top cap
@@ -123,8 +123,8 @@ namespace Cinder
                 int next = (i + 1) % sides;
 
                 indices[index++] = topCenter;
-                indices[index++] = sides + i;
                 indices[index++] = sides + next;
+                indices[index++] = sides + i;
             }
 
             Mesh mesh = new Mesh();

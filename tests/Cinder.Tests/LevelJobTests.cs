@@ -78,6 +78,15 @@ namespace Cinder.Tests
             SaveUntil(run, "\"nestDiscovered\":true", 30);
             Assert.Equal(0, run.Quit());
         }
+
+        // The nest's guard turret is built from cylinders: both caps face out of the solid.
+        [Fact]
+        public void CylinderCapsFaceOutward()
+        {
+            var normals = PrimitiveMeshFactory.BuildCylinderY(1f, 2f, 8).normals;
+            Assert.True(normals[8 * 2].y < 0f);
+            Assert.True(normals[8 * 2 + 1].y > 0f);
+        }
     }
 
     // The rules under jobs 6 and 7, in-process: what a glass bed keeps in the run's record.
