@@ -7,6 +7,7 @@ namespace Cinder
     /// </summary>
     public interface IWakeSystem
     {
+        /// Queue a wake impulse at worldPos (XZ used). Picked up next LateUpdate.
         void AddSplat(Vector3 worldPos, float radius, float strength);
         RenderTexture WakeRT { get; }
         Vector2 RegionMinXZ { get; }

@@ -3,8 +3,6 @@ using UnityEngine;
 
 namespace Cinder
 {
-    public enum DepthState { Surface, Shallow, Cruising, Deep, Flight }
-
     public interface IWyrmController
     {
         Vector3 HeadPosition { get; }
@@ -34,26 +32,6 @@ namespace Cinder
         Vector3 MainBodyPosition { get; }
         Vector3 LegsPosition { get; }
         float BellyHeightAbove(float surfaceY, float lateralOffset);
-    }
-
-    public interface ITerrain
-    {
-        float SampleHeight(float worldX, float worldZ);
-        Vector3 SampleNormal(float worldX, float worldZ);
-        float SampleAshSurface(float worldX, float worldZ);
-        AshMaterialSampler Material { get; }
-        AshTerrainData Data { get; }
-        void CarveHeatATrail(Vector3 worldPos, float strength);
-        float BarrierLift(float worldX, float clearanceZ, float yaw, float clearance);
-    }
-
-    public interface IWakeSystem
-    {
-        RenderTexture WakeRT { get; }
-        Vector2 RegionMinXZ { get; }
-        float RegionSize { get; }
-        /// Queue a wake impulse at worldPos (XZ used). Picked up next LateUpdate.
-        void AddSplat(Vector3 worldPos, float radius, float strength);
     }
 
     public interface ISettlementSystem
